@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using VelnetoRSSWebServicesSchema;
+using Velneto.RetailPlatform.ContentService;
 using System.Web.Configuration;
 
 using SD = Velneto.RetailPlatform.BusinessObjects;
@@ -10,17 +11,14 @@ using CP = Velneto.RetailPlatform.CommonDefs;
 using KWS  = VelnetoRSSWebServicesSchema;
 using KWSS = VelnetoRSSWebServicesStorage;
 using System.Linq;
-using KWSTA = VelnetoRSSTextAccessor;
-using Velneto.RetailPlatform.PathAccessor;
+using KWSTA = Velneto.RetailPlatform.VelnetoRSSTextAccessor;
 using System.Data.Linq;
 using System.ServiceModel;
 using Microsoft.ApplicationInsights;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
-using Velneto.RetailPlatform.ConfigUtil.Configuration;
 using Velneto.RetailPlatform.ContentGlyphinator;
 
-using CfgUtil = Velneto.RetailPlatform.ConfigUtil;
 using Velneto.RetailPlatform;
 using System.Net.Http;
 using System.Xml.Serialization;

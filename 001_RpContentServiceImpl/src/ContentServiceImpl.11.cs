@@ -8,14 +8,14 @@ using System.Threading;
 using Velneto.RetailPlatform.BusinessObjects;
 using Velneto.RetailPlatform.CommonDefs;
 using Velneto.RetailPlatform.ContentGlyphinator;
+using Velneto.RetailPlatform.ContentService;
 using Velneto.RetailPlatform.ContentService.ServiceRef;
 using Velneto.RetailPlatform.Instrumentation;
 using Velneto.RetailPlatform.LocalContentManager;
 using VelnetoRSSWebServices.Caching;
 using VelnetoRSSWebServicesSchema;
 using VelnetoRSSWebServicesStorage;
-using VelnetoRSSTextAccessor;
-using Velneto.RetailPlatform.PathAccessor;
+using Velneto.RetailPlatform.VelnetoRSSTextAccessor;
 using Velneto.RetailPlatform.Imaging.Common;
 using Velneto.RetailPlatform.Styles;
 using Velneto.RetailPlatform.SOA.Common;
@@ -386,7 +386,7 @@ namespace RpContentServiceImpl
                     catch (Exception ex)
                     {
                         Log.LogException(ex, "ImportContent: Unexpected exception, msg={0}", ex);
-                        CleanupContentJob(jobType, exception: ex, success: null);
+                        CleanupContentJob(jobType, ex: ex, success: null);
                     }
                 });
                 thread.Start();
@@ -394,7 +394,7 @@ namespace RpContentServiceImpl
             catch (Exception ex)
             {
                 Log.LogException(ex, "ImportContent: Unexpected exception, msg={0}", ex);
-                CleanupContentJob(jobType, exception: ex, success: null);
+                CleanupContentJob(jobType, ex: ex, success: null);
             }
 
             Log.LogDebug("Exiting ImportContent(\"{0}\",\"{1}\",{2},{3})", installPath, mediaName, updateExistingContent, installVendorPackage);

@@ -7,7 +7,6 @@ namespace RpContentServiceImpl
     using System.ServiceModel;
     using System.Threading;
     using Velneto.RetailPlatform.CommonDefs;
-    using Velneto.RetailPlatform.ConfigUtil;
     using Velneto.RetailPlatform.ContentGlyphinator;
     using Velneto.RetailPlatform.ContentService;
     using Velneto.RetailPlatform.ContentService.ServiceRef;
@@ -15,7 +14,6 @@ namespace RpContentServiceImpl
     using Velneto.RetailPlatform.LocalContentManager;
     using VelnetoRSSWebServices.Caching;
     using VelnetoRSSWebServicesSchema;
-    using SoaCommon;
     using System.Configuration;
     using System.Xml.Linq;
 

@@ -1,20 +1,11 @@
-extern alias ContentSchema;
-using ContentSchema::Velneto.RetailPlatform.ContentServiceSchema;
-using Velneto.RetailPlatform.BusinessObjects.BOFactory;
-using Velneto.RetailPlatform.BusinessObjects.LinqBusinessObjects;
-using Velneto.RetailPlatform.ContentService.Server;
+using Velneto.RetailPlatform.ContentServiceSchema;
 using Velneto.RetailPlatform.ContentService.ServiceRef;
 using Velneto.RetailPlatform.ContentGlyphinator;
-using Velneto.RetailPlatform.ContentServiceDataAccess;
-using Velneto.RetailPlatform.BusinessObjects.BOPublicInterfacesAndClasses;
 using Velneto.RetailPlatform.Instrumentation;
 using Velneto.RetailPlatform.Config;
 using Velneto.RetailPlatform.Imaging.Common;
 using Velneto.RetailPlatform.VelnetoRSSTextAccessor;
-using Velneto.RetailPlatform.Styles.FilterSyntaxServices;
-using Velneto.RetailPlatform.ContentService.Rss;
 using CardDesignNamespace = Velneto.RetailPlatform.SpecialtyProduct.CardDesign;
-using Velneto.RetailPlatform.ConfigUtil;
 using VelnetoRSSWebServicesStorage;
 using Velneto.RetailPlatform.Styles;
 using VelnetoRSSWebServicesSchema;
@@ -26,10 +17,8 @@ using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using Newtonsoft.Json;
-using LocalContentManagerApp;
 using System.Drawing;
 using System.IO;
-using Velneto.RetailPlatform.BusinessObjects.BOFactory.Implementations.SqlSpecific;
 using System.Reflection;
 using Velneto.RetailPlatform.ContentService;
 using Velneto.RetailPlatform.SOA.Common;
@@ -41,8 +30,6 @@ namespace RpContentServiceImpl
     using GroupingType = Velneto.RetailPlatform.ContentService.ServiceRef.GroupingType;
     using Filter = Velneto.RetailPlatform.ContentService.ServiceRef.Filter;
     using Omit = Velneto.RetailPlatform.ContentService.ServiceRef.Omit;
-    using Product = Velneto.RetailPlatform.BusinessObjects.Common.Product;
-    using Velneto.RetailPlatform.BusinessObjects.LinqBusinessObjects.Mapping;
 
     public partial class ContentServiceImpl : IContentServiceImpl
     {

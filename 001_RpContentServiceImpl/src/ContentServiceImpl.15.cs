@@ -9,11 +9,7 @@ using System.Net.Http.Headers;
 using System.Net.Mail;
 using System.ServiceModel;
 using System.Text;
-using Velneto.RetailPlatform.BusinessObjects.BOFactory;
-using Velneto.RetailPlatform.BusinessObjects.BOPublicInterfacesAndClasses;
-using Velneto.RetailPlatform.BusinessObjects.LinqBusinessObjects.Content;
 using Velneto.RetailPlatform.Config;
-using Velneto.RetailPlatform.ConfigUtil;
 using Velneto.RetailPlatform.ContentGlyphinator;
 using Velneto.RetailPlatform.ContentService;
 using Velneto.RetailPlatform.ContentService.ServiceRef;
@@ -21,13 +17,12 @@ using Velneto.RetailPlatform.ContentServiceSchema;
 using Velneto.RetailPlatform.Instrumentation;
 using Velneto.RetailPlatform.KeyVaultAccessor;
 using Velneto.RetailPlatform.LocalContentManager;
-using Velneto.RetailPlatform.PathAccessor;
 using Velneto.RetailPlatform.SOA.Common;
 using Velneto.RetailPlatform.SpecialtyProduct.CardDesign;
 using VelnetoRSSWebServices.Caching;
 using VelnetoRSSWebServicesSchema;
 using VelnetoRSSWebServicesStorage;
-using VelnetoRSSTextAccessor;
+using Velneto.RetailPlatform.VelnetoRSSTextAccessor;
 using Newtonsoft.Json;
 
 namespace RpContentServiceImpl

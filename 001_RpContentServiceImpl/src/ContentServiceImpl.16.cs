@@ -5,11 +5,6 @@ using System.ServiceModel;
 using System.Configuration;
 using System.Drawing.Imaging;
 using System.Collections.Generic;
-using System.Data.Entity.Core;
-using System.Data.Entity.Core.EntityClient;
-using System.Data.Entity;
-using System.Data.Objects;
-using System.Data.Objects.DataClasses;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Xml.Serialization;
@@ -20,6 +15,7 @@ using VelnetoRSSWebServicesStorage;
 
 using Velneto.RetailPlatform.Instrumentation;
 using Velneto.RetailPlatform.CommonDefs;
+using Velneto.RetailPlatform.ContentService;
 using Velneto.RetailPlatform.ContentService.ServiceRef;
 using Velneto.RetailPlatform.SOA.Common;
 using Velneto.RetailPlatform.BusinessObjects;
@@ -403,6 +399,11 @@ namespace RpContentServiceImpl
       }
     }
 
+    private static void LocalizeValues(DLXEntities DLX, VelnetoRSSWebServicesSchema.FilterInfo info, Language language, IEnumerable<ValueString> values)
+    {
+      LocalizeValues(DLX, info, language, values.Select(v => v.Val));
+    }
+
     /// <summary>
     /// Lookup order: requested language, then en_US, then the key itself. The result is never null
     /// unless key is null.
@@ -667,7 +668,7 @@ namespace RpContentServiceImpl
           ContentFault.Throw(ErrorClass.Request, ErrorCode.LanguageNotSupported, "Unrecognized language \"{0}\"", langToTry);
         }
       }
-      catch (FaultException<ContentServiceFault>)
+      catch (FaultException<ContentFault>)
       {
         throw;
       }

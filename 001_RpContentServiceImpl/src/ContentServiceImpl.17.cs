@@ -750,7 +750,7 @@ namespace RpContentServiceImpl
         //					be null if the attempted operation was not related to a submitter.
         // Exceptions thrown:
         //      Throws ContentFault.
-        private void ThrowAsContentFault(FaultException<ContentServiceFault> fex, string contentId, string submitterId)
+        private void ThrowAsContentFault(FaultException<ContentServiceFault> fex, string contentId = null, string submitterId = null)
         {
             // Every branch calls ContentFault.Throw, so the break statements are never reached.
             switch (fex.Detail.ErrCode)

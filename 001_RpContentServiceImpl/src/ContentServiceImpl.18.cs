@@ -1,6 +1,5 @@
 using VelnetoRSSWebServices.Caching;
 using Velneto.RetailPlatform.ContentService.ServiceRef;
-using VelnetoRSSWebServices.Common;
 using VelnetoRSSWebServicesStorage;
 using RPCommonDefs;
 using Velneto.RetailPlatform.Instrumentation;
@@ -11,13 +10,11 @@ using System.ServiceModel;
 using Newtonsoft.Json;
 using VelnetoRSSWebServicesSchema;
 using Velneto.RetailPlatform.LocalContentManager;
-using RPConfigEnvObjects;
 using Velneto.RetailPlatform.BusinessObjects;
 using System.Drawing;
 using Velneto.RetailPlatform.ContentGlyphinator;
 using Velneto.RetailPlatform.SpecialtyProduct.CardDesign;
 using Velneto.RetailPlatform.ContentService;
-using Velneto.RetailPlatform.ConfigUtil;
 
 namespace RpContentServiceImpl
 {

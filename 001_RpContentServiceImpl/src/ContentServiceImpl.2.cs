@@ -4,40 +4,28 @@ using System.Linq;
 using System.Web.Compilation;
 
 using CD = Velneto.RetailPlatform.CommonDefs;
-using CU = Velneto.RetailPlatform.ConfigUtil;
 using KRSSWS = VelnetoRSSWebServices;
 using KSV = VelnetoRSSWebServices.Caching;
-using KTA = VelnetoRSSTextAccessor;
-using PALib = PathAccessorLibrary;
-using PPIMaint = PpiMaint;
+using KTA = Velneto.RetailPlatform.VelnetoRSSTextAccessor;
 using STY = Velneto.RetailPlatform.Styles;
-using RLCM = Velneto.RetailPlatform.Rendering;
 using Velneto.RetailPlatform.SpecialtyProduct.CardDesign;
 using System.ServiceModel;
 
 using KSchema = VelnetoRSSWebServicesSchema;
 using LSchema = VelnetoRSSWebServicesStorage;
 using Velneto.RetailPlatform.ContentService.ServiceRef;
-using Velneto.RetailPlatform.BusinessObjects.BOFactory;
 using Velneto.RetailPlatform.ContentService;
 using Velneto.RetailPlatform.Imaging.Common;
 using Velneto.RetailPlatform.Instrumentation;
 using Velneto.RetailPlatform.ContentGlyphinator;
 using BOF = Velneto.RetailPlatform.BusinessObjects.BOFactory;
-using Velneto.RetailPlatform.PathAccessor;
-using Velneto.RetailPlatform.BusinessObjects.BOPublicInterfacesAndClasses;
-using static Velneto.RetailPlatform.SOA.Common.SOAUtils;
 using System.Security.Policy;
-using System.Data.Entity;
 using VelnetoRSSWebServicesSchema;
-using CDES = RetailPlatform_CardDesign;
 using Newtonsoft.Json;
-using Velneto.RetailPlatform.BusinessObjects.LinqBusinessObjects;
 using System.ServiceModel.Channels;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using KeyVaultAccessor;
-using Velneto.RetailPlatform.ContentFaultService;
+using Velneto.RetailPlatform.KeyVaultAccessor;
 
 
 using KStrg = VelnetoRSSWebServicesStorage;
@@ -92,11 +80,12 @@ namespace RpContentServiceImpl
 
                 Language implicitOrExplicitFilterLanguage = GetFilterLanguage(filterList);
 
-                // Default and AutomaticClientApplication from the filters mean no filter language
+                // Unspecified, Default and AutomaticClientApplication from the filters mean no filter language
                 // was set, so the caller's language stays in force; any other filter language
                 // replaces it.
                 switch (implicitOrExplicitFilterLanguage)
                 {
+                    case Language.Unspecified:
                     case Language.Default:
                     case Language.AutomaticClientApplication:
                         break;

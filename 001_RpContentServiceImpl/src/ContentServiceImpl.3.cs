@@ -4,24 +4,18 @@ using System.Xml.XPath;
 using System.ServiceModel;
 
 using Velneto.RetailPlatform.CommonDefs;
-using Velneto.RetailPlatform.ConfigUtil;
 using Velneto.RetailPlatform.ContentService;
 using Velneto.RetailPlatform.ContentService.ServiceRef;
 using Velneto.RetailPlatform.ContentServiceSchema;
 using Velneto.RetailPlatform.Instrumentation;
-using Velneto.RetailPlatform.BusinessObjects.BOFactory;
-using Velneto.RetailPlatform.BusinessObjects.BOPublicInterfacesAndClasses;
-using Velneto.RetailPlatform.BusinessObjects.LinqBusinessObjects;
 using Velneto.RetailPlatform.Imaging.Common;
 using Velneto.RetailPlatform.LocalContentManager;
-using Velneto.RetailPlatform.PathAccessor;
 using Velneto.RetailPlatform.SpecialtyProduct.CardDesign;
 using Velneto.RetailPlatform.Styles;
-using VelnetoRSSTextAccessor;
-using VelnetoRSSWebServicesCaching;
+using Velneto.RetailPlatform.VelnetoRSSTextAccessor;
+using VelnetoRSSWebServices.Caching;
 using VelnetoRSSWebServicesSchema;
 using VelnetoRSSWebServicesStorage;
-using RpLinq2Sql;
 
 using ServiceRef = Velneto.RetailPlatform.ContentService.ServiceRef;
 
@@ -590,7 +584,7 @@ namespace RpContentServiceImpl
             }
             catch (FaultException<Velneto.RetailPlatform.ContentService.ServiceRef.ContentServiceFault> ex)
             {
-                CleanupContentJob(jobName, msg: string.Format("FaultException from Content Service - ErrorCode = {0}, Message = {1}", ex.Detail.ErrCode, ex.Detail.Message) );
+                CleanupContentJob(jobName, extraInfo: string.Format("FaultException from Content Service - ErrorCode = {0}, Message = {1}", ex.Detail.ErrCode, ex.Detail.Message) );
 
                 Log.LogErr("RefreshContentUpdatedAt: FaultException from RpContentService - ErrorCode = {0}, Message = {1}",
                    ex.Detail.ErrCode, ex.Detail.Message);
@@ -599,7 +593,7 @@ namespace RpContentServiceImpl
             }
             catch (FaultException<ContentFault> ex)
             {
-                CleanupContentJob(jobName, msg: string.Format("FaultException from Content Service - ErrorCode = {0}, Message = {1}", ex.Detail.ErrCode, ex.Detail.Message));
+                CleanupContentJob(jobName, extraInfo: string.Format("FaultException from Content Service - ErrorCode = {0}, Message = {1}", ex.Detail.ErrCode, ex.Detail.Message));
 
                 Log.LogErr("RefreshContentUpdatedAt: FaultException from RpContentService - ErrorCode = {0}, Message = {1}",
                    ex.Detail.ErrCode, ex.Detail.Message);
@@ -683,7 +677,7 @@ namespace RpContentServiceImpl
             }
             catch (FaultException<Velneto.RetailPlatform.ContentService.ServiceRef.ContentServiceFault> ex)
             {
-                CleanupContentJob(jobName, msg: string.Format("FaultException from Content Service - ErrorCode = {0}, Message = {1}", ex.Detail.ErrCode, ex.Detail.Message));
+                CleanupContentJob(jobName, extraInfo: string.Format("FaultException from Content Service - ErrorCode = {0}, Message = {1}", ex.Detail.ErrCode, ex.Detail.Message));
 
                 Log.LogErr("UpdateContentExpirationDate: FaultException from RpContentService - ErrorCode = {0}, Message = {1}",
                    ex.Detail.ErrCode, ex.Detail.Message);
@@ -692,7 +686,7 @@ namespace RpContentServiceImpl
             }
             catch (FaultException<ContentFault> ex)
             {
-                CleanupContentJob(jobName, msg: string.Format("FaultException from Content Service - ErrorCode = {0}, Message = {1}", ex.Detail.ErrCode, ex.Detail.Message));
+                CleanupContentJob(jobName, extraInfo: string.Format("FaultException from Content Service - ErrorCode = {0}, Message = {1}", ex.Detail.ErrCode, ex.Detail.Message));
 
                 Log.LogErr("UpdateContentExpirationDate: FaultException from RpContentService - ErrorCode = {0}, Message = {1}",
                    ex.Detail.ErrCode, ex.Detail.Message);

@@ -1,15 +1,13 @@
 using Velneto.RetailPlatform.BusinessObjects;
-using Velneto.RetailPlatform.BusinessObjects.BOFactory;
 using Velneto.RetailPlatform.ContentService;
 using Velneto.RetailPlatform.ContentService.ServiceRef;
 using Velneto.RetailPlatform.ContentServiceSchema;
 using Velneto.RetailPlatform.Imaging.Common;
 using Velneto.RetailPlatform.Instrumentation;
 using Velneto.RetailPlatform.LocalContentManager;
-using Velneto.RetailPlatform.PathAccessor;
 using Velneto.RetailPlatform.SpecialtyProduct.CardDesign;
 using Velneto.RetailPlatform.Styles;
-using VelnetoRSSTextAccessor;
+using Velneto.RetailPlatform.VelnetoRSSTextAccessor;
 using VelnetoRSSWebServices.Caching;
 using VelnetoRSSWebServicesSchema;
 using VelnetoRSSWebServicesStorage;
@@ -44,7 +42,7 @@ namespace RpContentServiceImpl
 
             try
             {
-                Language language = ContentServiceImpl.ConvertLanguage(languageStr);
+                Language language = ConvertLanguage(languageStr);
 
                 if (submitterId == null || submitterId.Length == 0)
                 {
@@ -106,7 +104,7 @@ namespace RpContentServiceImpl
                     }
                 }
 
-                GetContentResponse getContentResponse = ContentServiceImpl.GetContent(contentServiceClient, submitterId, language, filterList, startingOffset, maxNumberToGet);
+                GetContentResponse getContentResponse = GetContent(contentServiceClient, submitterId, language, filterList, startingOffset, maxNumberToGet);
                 // If the response is null, the method returns null instead of an empty result.
                 if (getContentResponse != null)
                 {
@@ -135,7 +133,7 @@ namespace RpContentServiceImpl
                 }
                 else
                 {
-                    ContentServiceImpl.ThrowAsContentFault(fe, null, submitterId);
+                    ThrowAsContentFault(fe, null, submitterId);
                 }
                 return null;
             }
@@ -150,7 +148,7 @@ namespace RpContentServiceImpl
             }
             finally
             {
-                ContentServiceImpl.Close(contentServiceClient);
+                Close(contentServiceClient);
             }
             Log.LogDebug($"Leaving GetDesigns() with designType=\"{designType}\", productDescIds=\"{(productDescIds != null ? string.Join(",", productDescIds) : "")}\", submitterId=\"{submitterId}\", language=\"{languageStr}\", filters=\"{filters}\", startingOffset={startingOffset}, maxNumberToGet={maxNumberToGet}.");
             return contentResult;
@@ -215,7 +213,7 @@ namespace RpContentServiceImpl
 
             try
             {
-                Language language = ContentServiceImpl.ConvertLanguage(languageStr);
+                Language language = ConvertLanguage(languageStr);
 
                 if (submitterId == null || submitterId.Length == 0)
                 {
@@ -279,7 +277,7 @@ namespace RpContentServiceImpl
                     }
                 }
 
-                GetContentResponse getContentResponse = ContentServiceImpl.GetContent(contentServiceClient, submitterId, language, filterList, startingOffset, maxNumberToGet);
+                GetContentResponse getContentResponse = GetContent(contentServiceClient, submitterId, language, filterList, startingOffset, maxNumberToGet);
                 if (getContentResponse != null)
                 {
                     // sort by popularity if its at home or instore product
@@ -324,7 +322,7 @@ namespace RpContentServiceImpl
                 }
                 else
                 {
-                    ContentServiceImpl.ThrowAsContentFault(fe, null, submitterId);
+                    ThrowAsContentFault(fe, null, submitterId);
                 }
             }
             catch (System.ServiceModel.FaultException<ContentFault>)
@@ -338,7 +336,7 @@ namespace RpContentServiceImpl
             }
             finally
             {
-                ContentServiceImpl.Close(contentServiceClient);
+                Close(contentServiceClient);
             }
             Log.LogDebug($"Leaving GetContentForDesigns() with designType=\"{designType}\", designIds=\"{(designIds != null ? string.Join(",", designIds) : "")}\", productDescIds=\"{(productDescIds != null ? string.Join(",", productDescIds) : "")}\", submitterId=\"{submitterId}\", language=\"{languageStr}\", filters=\"{filters}\", startingOffset={startingOffset}, maxNumberToGet={maxNumberToGet}.");
             return contentResult;
@@ -414,7 +412,7 @@ namespace RpContentServiceImpl
 			}
 			finally
 			{
-				ContentServiceImpl.Close(contentServiceClient);
+				Close(contentServiceClient);
 				// The leave log is in finally, so it is also written when the call faults, and it
 				// shows the changed maxNumberToGet and the defaulted submitterId.
 				Log.LogDebug($"Leaving GetContentForDesignWithSearchOptions() with submitterId=\"{submitterId}\", searchOptions={searchOptions}, designType = {QuotedStringOrNull(designType)}, designId = {QuotedStringOrNull(designId)}, startingOffset={startingOffset}, maxNumberToGet={maxNumberToGet}.");
@@ -450,7 +448,7 @@ namespace RpContentServiceImpl
 					ContentFault.Throw(ErrorClass.Concern, ErrorCode.InvalidId, "null or empty content id");
 				}
 
-				Language language = ContentServiceImpl.ConvertLanguage(languageStr);
+				Language language = ConvertLanguage(languageStr);
 
 				if (string.IsNullOrEmpty(submitterId))
 				{
@@ -475,7 +473,7 @@ namespace RpContentServiceImpl
 					}
 				}
 
-				GetContentResponse getContentResponse = ContentServiceImpl.GetContent(contentServiceClient, submitterId, language, filterList, startingOffset, maxNumberToGet);
+				GetContentResponse getContentResponse = GetContent(contentServiceClient, submitterId, language, filterList, startingOffset, maxNumberToGet);
 				if (getContentResponse != null)
 				{
 					contentResult = new ContentResults
@@ -500,7 +498,7 @@ namespace RpContentServiceImpl
 				}
 				else
 				{
-					ContentServiceImpl.ThrowAsContentFault(fe, null, submitterId);
+					ThrowAsContentFault(fe, null, submitterId);
 				}
 			}
 			catch (System.ServiceModel.FaultException<ContentFault>)
@@ -514,7 +512,7 @@ namespace RpContentServiceImpl
 			}
 			finally
 			{
-				ContentServiceImpl.Close(contentServiceClient);
+				Close(contentServiceClient);
 				Log.LogDebug($"Leaving {functionCall}");
 			}
 			return contentResult;

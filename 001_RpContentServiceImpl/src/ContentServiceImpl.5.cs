@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Entity;
 using System.Data.Linq;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
@@ -12,21 +11,18 @@ using System.Net.NetworkInformation;
 using System.ServiceModel;
 using System.Text;
 
-using InstLib;
 using VelnetoRSSWebServicesSchema;
 using VelnetoRSSWebServicesStorage;
 using Velneto.RetailPlatform.BusinessObjects;
 using Velneto.RetailPlatform.CommonDefs;
-using Velneto.RetailPlatform.ConfigUtil;
 using Velneto.RetailPlatform.ContentGlyphinator;
+using Velneto.RetailPlatform.ContentService;
 using Velneto.RetailPlatform.ContentService.ServiceRef;
-using Velneto.RetailPlatform.ContentServices;
 using Velneto.RetailPlatform.Imaging.Common;
 using Velneto.RetailPlatform.Instrumentation;
 using Velneto.RetailPlatform.LocalContentManager;
 using Velneto.RetailPlatform.SOA.Common;
 
-using Am = Velneto.RetailPlatform.ContentServices.AppMetrics;
 
 namespace RpContentServiceImpl
 {

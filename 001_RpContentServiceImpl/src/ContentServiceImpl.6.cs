@@ -23,7 +23,7 @@ namespace RpContentServiceImpl
     public partial class ContentServiceImpl : IContentServiceImpl
     {
         #region Public Content API Methods
-        public String CreateDesign_impl(String designType, String desiredId, String name, String filterstr, String glyphURL, int? popularity, DateTime? expirationDate)
+        public String CreateDesign_impl(String designType, String desiredId, String name, String filterstr, String glyphURL, int? popularity = null, DateTime? expirationDate = null)
         {
             String request = String.Format("CreateDesign(\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"{4}\")", designType, desiredId, name, filterstr, glyphURL);
             Log.LogDebug("Entering {0}", request);
@@ -507,6 +507,7 @@ namespace RpContentServiceImpl
                 ServiceRef.Language filterLanguage = GetFilterLanguage(filterList);
                 switch (filterLanguage)
                 {
+                    case ServiceRef.Language.Unspecified:
                     case ServiceRef.Language.ZUL_IGNORED:
                     case ServiceRef.Language.en_US:
                         break;

@@ -1,20 +1,17 @@
 namespace RpContentServiceImpl
 {
     using Velneto.RetailPlatform.BusinessObjects;
-    using Velneto.RetailPlatform.BusinessObjects.Extensions;
     using Velneto.RetailPlatform.ContentService;
     using Velneto.RetailPlatform.ContentService.ServiceRef;
-    using Velneto.RetailPlatform.ContentService.ServiceRef.Transform;
     using Velneto.RetailPlatform.Instrumentation;
     using Velneto.RetailPlatform.SpecialtyProduct.CardDesign;
     using VelnetoRSSWebServicesSchema;
-    using VelnetoTextAccessor;
+    using Velneto.RetailPlatform.VelnetoRSSTextAccessor;
     using System;
     using System.Collections.Generic;
     using System.Drawing.Imaging;
     using System.Linq;
     using System.ServiceModel;
-    using Transform = Velneto.RetailPlatform.ContentService.ServiceRef.Transform;
     using ContentInfo = Velneto.RetailPlatform.ContentService.ServiceRef.ContentInfo;
 
     /// <summary>

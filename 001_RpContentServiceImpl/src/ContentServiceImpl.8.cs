@@ -11,39 +11,23 @@ using System.Xml.XPath;
 using System.Configuration;
 
 using Velneto.RetailPlatform.BusinessObjects;
-using Velneto.RetailPlatform.CardDesign;
 using Velneto.RetailPlatform.CommonDefs;
 using Velneto.RetailPlatform.Config;
-using Velneto.RetailPlatform.ContentManager;
-using Velneto.RetailPlatform.ContentReleaseEngine;
 using Velneto.RetailPlatform.ContentService;
 using Velneto.RetailPlatform.ContentService.ServiceRef;
-using Velneto.RetailPlatform.ContentServiceEntities;
-using Velneto.RetailPlatform.ContentType;
 using Velneto.RetailPlatform.Instrumentation;
 using Velneto.RetailPlatform.LocalContentManager;
-using Velneto.RetailPlatform.PathAccessor;
 using Velneto.RetailPlatform.SpecialtyProduct;
 using Velneto.RetailPlatform.SpecialtyProduct.CardDesign;
 using Velneto.RetailPlatform.Styles;
-using Velneto.RetailPlatform.SubmitterInstance;
 
 using RPCommonDefs;
-using RPCommonDefs.Commands;
-using RPCommonDefs.Queries;
-using RPCommonDefs.Utility;
-using RPLinq2SqlDLX;
-using RPPublicInterfacesClasses.BOInterface;
-using RPServerUtilities;
-using RPServerUtilities.ErrorLog;
-using VelnetoRSSTextAccessor;
+using RpLinq2SqlDLX;
+using Velneto.RetailPlatform.VelnetoRSSTextAccessor;
 using System.Reflection.Emit;
 using System.Linq.Expressions;
 using VelnetoRSSWebServices.Caching;
-using System.Data.Entity;
-using RPContent.Entities;
 using Velneto.RetailPlatform.ContentGlyphinator;
-using Velneto.RetailPlatform.ContentService.Library;
 using System.Security.Cryptography.X509Certificates;
 
 namespace RpContentServiceImpl
@@ -194,7 +178,7 @@ namespace RpContentServiceImpl
 			catch (FaultException<Velneto.RetailPlatform.ContentService.ServiceRef.ContentServiceFault> f2)
 			{
 				Log.LogErr("{0}: FaultException from RpContentService - ErrorCode = {1}, Message = {2}", call, f2.Detail.ErrCode, f2.Detail.Message);
-				ThrowAsContentFault(f2, submitterId);
+				ThrowAsContentFault(f2, null, submitterId);
 				return null;
 			}
 			catch (FaultException<ContentFault>)

@@ -20,26 +20,22 @@ using Velneto.RetailPlatform.Instrumentation;
 using Velneto.RetailPlatform.Config;
 
 // Rss includes - Platform - Content
-using Velneto.RetailPlatform.Variables;
 using Velneto.RetailPlatform.ContentService;
 using Velneto.RetailPlatform.ContentGlyphinator;
 using ServiceRef = Velneto.RetailPlatform.ContentService.ServiceRef;
 
 // Rss includes - Platform - RetailerDetails
-using Velneto.RetailPlatform.RetailerDetails;
 
 // Rss includes - Platform - Specialty Product
 using Velneto.RetailPlatform.SpecialtyProduct.CardDesign;
 
 // Rss includes - Platform - Linq
-using Velneto.RetailPlatform.BusinessObjects.Linq;
-using Velneto.RetailPlatform.BusinessObjects.Linq.dbLite;
 
 // Rss includes - ROS
 using RpLinq2SqlDLX;
 using VelnetoRSSWebServicesSchema;
 using VelnetoRSSWebServicesStorage;
-using VelnetoRSSTextAccessor;
+using Velneto.RetailPlatform.VelnetoRSSTextAccessor;
 using RpLinq2SqlRetailer;
 using VelnetoRSSWebServices.Caching;
 
@@ -49,7 +45,7 @@ using Microsoft.ApplicationInsights.DataContracts;
 
 using Newtonsoft.Json;
 
-using KeyVaultAccessor;
+using Velneto.RetailPlatform.KeyVaultAccessor;
 
 namespace RpContentServiceImpl
 {
@@ -384,7 +380,7 @@ namespace RpContentServiceImpl
                 // The service fault's code and message are logged before being mapped into a
                 // ContentFault.
                 Log.LogErr("{0}: FaultException from RpContentService - ErrorCode = {1}, Message = {2}", methodLogStr, ex.Detail.ErrCode, ex.Detail.Message);
-                ThrowAsContentFault(ex, submitterId, null);
+                ThrowAsContentFault(ex, null, submitterId);
                 // The return only satisfies the compiler's definite-return rule, because
                 // ThrowAsContentFault is an ordinary call; the closing comment of GetContent
                 // treats these fault paths as not returning.
@@ -440,7 +436,7 @@ namespace RpContentServiceImpl
             {
                 // The applicationId, not a submitter, is passed to the fault mapping here.
                 Log.LogErr("{0}: FaultException from RpContentService - ErrorCode = {1}, Message = {2}", methodLogStr, ex.Detail.ErrCode, ex.Detail.Message);
-                ThrowAsContentFault(ex, applicationId, null);
+                ThrowAsContentFault(ex, null, applicationId);
                 // The return only satisfies the compiler's definite-return rule, as in the first
                 // overload.
                 return null;

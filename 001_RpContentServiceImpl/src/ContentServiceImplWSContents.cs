@@ -4,42 +4,28 @@ using System.Linq;
 
 using VelnetoRSSWebServicesSchema;
 using VelnetoRSSWebServicesStorage;
-using VelnetoRSSTextAccessor;
-using VelnetoRSSTextHelper;
+using Velneto.RetailPlatform.VelnetoRSSTextAccessor;
 using VelnetoRSSWebServices.Caching;
 
-using RpContentServiceImplContracts;
 
 using Velneto.RetailPlatform.ContentService;
 using Velneto.RetailPlatform.ContentGlyphinator;
 
 using Velneto.RetailPlatform.Imaging.Common;
 using System.ServiceModel.Channels;
-using Velneto.RetailPlatform.BusinessObjects.ConditionEvaluator;
-using Velneto.RetailPlatform.BusinessObjects.BOFactory;
-using Velneto.RetailPlatform.BusinessObjects.BOPublicInterfacesAndClasses;
 using Velneto.RetailPlatform.Instrumentation;
 using Velneto.RetailPlatform.ContentService.ServiceRef;
-using Velneto.RetailPlatform.BusinessObjects.LinqBusinessObjects;
-using Velneto.RetailPlatform.CommonDefs.Interfaces.CapriServices;
-using Velneto.RetailPlatform.CommonDefs.Captures;
-using Velneto.RetailPlatform.CommonDefs.Enumerations;
 using System.Threading;
 using System.IO.Compression;
 using System.Drawing.Imaging;
 using System.Security.Policy;
-using Velneto.RetailPlatform.ContentGlyphinator.Properties;
 using Velneto.RetailPlatform.Styles;
 using static System.Collections.Specialized.BitVector32;
-using RpCommon;
 using System.Net.Http;
-using Velneto.RetailPlatform.ContentService.Integration;
 using System.Runtime;
 using System.Data.Linq;
-using Velneto.RetailPlatform.BusinessObjects.AuxPhotoInfo;
 using System.Web.UI.WebControls;
 using Newtonsoft.Json;
-using Velneto.RetailPlatform.BusinessObjects.AuxPhotoInfo.Validation;
 using RpContentService = Velneto.RetailPlatform.ContentService.ServiceRef;
 using ServiceRef = Velneto.RetailPlatform.ContentService.ServiceRef;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Velneto.RetailPlatform.ContentService;
 using ServiceRef = Velneto.RetailPlatform.ContentService.ServiceRef;
 
 namespace RpContentServiceImpl

@@ -196,7 +196,7 @@ namespace Zalmelio.Semantic.Metadata
                         // non-spaces. For example, threshold 0.5 label "two words" yields
                         // (threshold, 0.5) and (label, two words).
                         Regex paramRegEx = new Regex("(\\w+)\\s((?:\"[^\"]*\")|\\S+)");
-                        string parameters = line.Substring("-parameter".Length);
+                        string parameters = line.Trim().Substring("-parameter".Length);
                         for (Match m = paramRegEx.Match(parameters); m.Success; m = m.NextMatch())
                         {
                             string key = m.Groups[1].Value;
@@ -523,7 +523,7 @@ namespace Zalmelio.Semantic.Metadata
             {
                 if (String.IsNullOrEmpty(DefaultCmdFile))
                 {
-                    throw new ArgumentNullException("MetadataGenerator passed null/empty script and default script is null");
+                    throw new ArgumentNullException("script", "MetadataGenerator passed null/empty script and default script is null");
                 }
                 else
                 {

@@ -1,0 +1,41 @@
+// The start: the console program that hosts the content service over SOAP (BasicHttpBinding).
+using System;
+using System.Configuration;
+using System.ServiceModel;
+using System.Threading;
+using RpContentServiceImpl;
+
+namespace RpContentServiceHost
+{
+    /// <summary>
+    /// The WCF service class. It derives from ContentServiceImpl, which provides the
+    /// implementation of the service methods.
+    /// </summary>
+    public class ContentService : ContentServiceImpl
+    {
+    }
+
+    public static class Program
+    {
+        /// <summary>
+        /// Opens a service host for ContentService on the given address.
+        /// </summary>
+        public static ServiceHost Open(string address)
+        {
+            ServiceHost host = new ServiceHost(typeof(ContentService));
+            host.AddServiceEndpoint(typeof(IContentServiceImpl), new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue }, address);
+            host.Open();
+            return host;
+        }
+
+        static void Main()
+        {
+            string address = ConfigurationManager.AppSettings["ServiceAddress"];
+            using (ServiceHost host = Open(address))
+            {
+                Console.WriteLine("Content service listening on {0}", address);
+                Thread.Sleep(Timeout.Infinite);
+            }
+        }
+    }
+}

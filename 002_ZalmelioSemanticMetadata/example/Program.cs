@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using System.Linq;
+
+namespace Zalmelio.Semantic.Metadata.Example
+{
+    /// <summary>
+    /// Indexes the files in media/ with the engine script beside the program, saves the RDF, reads it back
+    /// into a new generator and prints the counts.
+    /// </summary>
+    class Program
+    {
+        static void Main()
+        {
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            MetadataGenerator.LibDir = baseDir;
+            MetadataGenerator.DefaultCmdFile = Path.Combine(baseDir, "example-script.txt");
+            MetadataGenerator.DefaultLogLevel = MetadataLogVerbosityLevels.Basic;
+            SystemLoggerDelegate log = (format, args) => Console.WriteLine("  [log] " + format, args);
+
+            var assets = Directory.GetFiles(Path.Combine(baseDir, "media")).OrderBy(f => f)
+                .Select(f => new Asset("http://media.example/" + Path.GetFileName(f), f)).ToList();
+            string rdfPath = Path.Combine(baseDir, "example-metadata.ttl");
+
+            using (var generator = new MetadataGenerator("customer-1", "urn:example:session-1", log))
+            {
+                generator.Load(assets);
+                generator.Index(percent => Console.WriteLine("indexed: {0}%", percent));
+                Console.WriteLine("assets: {0}, usable: {1}, errors: {2}, triples: {3}",
+                    assets.Count, generator.NumberOfUsableAssets, generator.NumObservedErrors, generator.NumberOfTriples);
+                foreach (var t in generator.GetTriples().Where(t => t.Predicate.EndsWith("ImageWidth") || t.Predicate.EndsWith("ImageHeight")))
+                {
+                    Console.WriteLine("  {0} {1} = {2}", t.Subject, t.Predicate.Substring(t.Predicate.LastIndexOf('/') + 1), t.Object);
+                }
+                Console.WriteLine("saved to {0}: {1}", rdfPath, generator.SaveRDF(rdfPath));
+            }
+
+            using (var reader = new MetadataGenerator("customer-1", "urn:example:session-2", log))
+            {
+                Console.WriteLine("read back: {0}", reader.ReadRDF(rdfPath));
+                Console.WriteLine("triples read back: {0} (GetTriples: {1})", reader.NumberOfTriples, reader.GetTriples().Count);
+            }
+        }
+    }
+}

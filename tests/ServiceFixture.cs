@@ -1,0 +1,52 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using RpContentServiceImpl;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Opens the content service host on a free 127.0.0.1 port, as the start does, and hands out
+    /// a SOAP client for it.
+    /// </summary>
+    public class ServiceFixture : IDisposable
+    {
+        readonly ServiceHost mHost;
+        readonly ChannelFactory<IContentServiceImpl> mFactory;
+
+        public ServiceFixture()
+        {
+            string address = "http://127.0.0.1:" + FreePort() + "/ContentService";
+            mHost = RpContentServiceHost.Program.Open(address);
+            mFactory = new ChannelFactory<IContentServiceImpl>(
+                new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue }, address);
+            Client = mFactory.CreateChannel();
+        }
+
+        public IContentServiceImpl Client { get; private set; }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            mFactory.Abort();
+            mHost.Abort();
+        }
+    }
+
+    [CollectionDefinition("Service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+}
