@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 
@@ -17,6 +19,15 @@ namespace Zalmelio.Semantic.Metadata.Example
             MetadataGenerator.DefaultCmdFile = Path.Combine(baseDir, "example-script.txt");
             MetadataGenerator.DefaultLogLevel = MetadataLogVerbosityLevels.Basic;
             SystemLoggerDelegate log = (format, args) => Console.WriteLine("  [log] " + format, args);
+
+            // Two small photos are drawn beside the shot list, so the media folder holds images of known size.
+            foreach (var photo in new[] { Tuple.Create("lake.png", 64, 48), Tuple.Create("sunset.png", 32, 40) })
+            {
+                using (var bitmap = new Bitmap(photo.Item2, photo.Item3))
+                {
+                    bitmap.Save(Path.Combine(baseDir, "media", photo.Item1), ImageFormat.Png);
+                }
+            }
 
             var assets = Directory.GetFiles(Path.Combine(baseDir, "media")).OrderBy(f => f)
                 .Select(f => new Asset("http://media.example/" + Path.GetFileName(f), f)).ToList();
