@@ -7,22 +7,19 @@ using Stubs.Dlx;
 namespace Velneto.RetailPlatform.BusinessObjects
 {
     /// <summary>
-    /// Language codes as stored in Translation.LanguageCode.
+    /// Language codes (LCIDs) as stored in Translation.LanguageCode; the same values as the
+    /// content service's Language enum.
     /// </summary>
     public enum LanguageCode
     {
-        en_US = 1,
-        en_GB = 2,
-        en_CA = 3,
-        en_AU = 4,
-        fr_FR = 5,
-        fr_CA = 6,
-        de_DE = 7,
-        es_ES = 8,
-        es_MX = 9,
-        it_IT = 10,
-        nl_NL = 11,
-        ja_JP = 12
+        de_DE = 1031,
+        en_US = 1033,
+        fr_FR = 1036,
+        en_GB = 2057,
+        es_MX = 2058,
+        es_ES = 3082,
+        fr_CA = 3084,
+        en_CA = 4105
     }
 
     /// <summary>

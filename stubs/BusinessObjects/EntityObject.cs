@@ -116,7 +116,7 @@ namespace Stubs.Dlx
             get
             {
                 object key = IsLoaded ? ObjectContext.KeyOf(mValue) : mKey;
-                return key == null ? null : new EntityKey(mNav.Target, key);
+                return key == null ? null : new EntityKey(key);
             }
         }
 
@@ -235,20 +235,14 @@ namespace Stubs.Dlx
     }
 
     /// <summary>
-    /// Identifies an entity by its entity type and key value.
+    /// Identifies an entity by its key value.
     /// </summary>
     public sealed class EntityKey
     {
-        internal EntityKey(Type entityType, object key)
+        internal EntityKey(object key)
         {
-            EntitySetName = EntityMap.Get(entityType).Table;
-            EntityKeyValues = new[] { new EntityKeyMember { Key = EntityMap.Get(entityType).Key.Name, Value = key } };
+            EntityKeyValues = new[] { new EntityKeyMember { Value = key } };
         }
-
-        /// <summary>
-        /// Table of the entity.
-        /// </summary>
-        public string EntitySetName { get; private set; }
 
         /// <summary>
         /// The key's members (one: the Id column).
@@ -257,12 +251,10 @@ namespace Stubs.Dlx
     }
 
     /// <summary>
-    /// One key column and its value.
+    /// The value of one key column.
     /// </summary>
     public sealed class EntityKeyMember
     {
-        public string Key { get; set; }
-
         public object Value { get; set; }
     }
 

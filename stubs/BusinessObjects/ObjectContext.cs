@@ -29,14 +29,6 @@ namespace Stubs.Dlx
 
         #region Public members
         /// <summary>
-        /// Adds the entity, and every new entity reachable from it, to be inserted by SaveChanges.
-        /// </summary>
-        public void AddObject(string entitySetName, object entity)
-        {
-            Attach((EntityObject)entity);
-        }
-
-        /// <summary>
         /// Marks a tracked entity to be deleted by SaveChanges and takes it out of its related
         /// collections.
         /// </summary>
@@ -91,36 +83,42 @@ namespace Stubs.Dlx
         public int SaveChanges()
         {
             int count = 0;
-            using (mTransaction = mConnection.BeginTransaction())
+            try
             {
-                List<EntityObject> added = mEntities.Where(e => e.mState == EntityState.Added).ToList();
-                while (added.Count > 0)
+                using (mTransaction = mConnection.BeginTransaction())
                 {
-                    EntityObject next = added.FirstOrDefault(e => EntityMap.Get(e.GetType()).References
-                        .Select(r => e.End(r).mValue)
-                        .All(v => v == null || v == e || v.mState != EntityState.Added));
-                    if (next == null)
+                    List<EntityObject> added = mEntities.Where(e => e.mState == EntityState.Added).ToList();
+                    while (added.Count > 0)
                     {
-                        throw new InvalidOperationException("Unable to determine a valid ordering for dependent operations.");
+                        EntityObject next = added.FirstOrDefault(e => EntityMap.Get(e.GetType()).References
+                            .Select(r => e.End(r).mValue)
+                            .All(v => v == null || v == e || v.mState != EntityState.Added));
+                        if (next == null)
+                        {
+                            throw new InvalidOperationException("Unable to determine a valid ordering for dependent operations.");
+                        }
+                        Insert(next);
+                        added.Remove(next);
+                        count++;
                     }
-                    Insert(next);
-                    added.Remove(next);
-                    count++;
+                    foreach (EntityObject changed in mEntities.Where(e => e.mState == EntityState.Unchanged).ToList())
+                    {
+                        count += Update(changed) ? 1 : 0;
+                    }
+                    foreach (EntityObject deleted in mEntities.Where(e => e.mState == EntityState.Deleted).ToList())
+                    {
+                        EntityMap map = EntityMap.Get(deleted.GetType());
+                        Execute("DELETE FROM \"" + map.Table + "\" WHERE \"" + map.Key.Name + "\" = @p0", KeyOf(deleted));
+                        Detach(deleted);
+                        count++;
+                    }
+                    mTransaction.Commit();
                 }
-                foreach (EntityObject changed in mEntities.Where(e => e.mState == EntityState.Unchanged).ToList())
-                {
-                    count += Update(changed) ? 1 : 0;
-                }
-                foreach (EntityObject deleted in mEntities.Where(e => e.mState == EntityState.Deleted).ToList())
-                {
-                    EntityMap map = EntityMap.Get(deleted.GetType());
-                    Execute("DELETE FROM \"" + map.Table + "\" WHERE \"" + map.Key.Name + "\" = @p0", KeyOf(deleted));
-                    Detach(deleted);
-                    count++;
-                }
-                mTransaction.Commit();
             }
-            mTransaction = null;
+            finally
+            {
+                mTransaction = null;
+            }
             return count;
         }
 
@@ -137,6 +135,14 @@ namespace Stubs.Dlx
         protected ObjectSet<T> CreateObjectSet<T>() where T : EntityObject
         {
             return new ObjectSet<T>(this);
+        }
+
+        /// <summary>
+        /// Adds the entity, and every new entity reachable from it, to be inserted by SaveChanges.
+        /// </summary>
+        protected void AddObject(string entitySetName, object entity)
+        {
+            Attach((EntityObject)entity);
         }
 
         /// <summary>
@@ -433,7 +439,7 @@ namespace Stubs.Dlx
     /// <summary>
     /// A query over one entity table; Include names navigations loaded with each row.
     /// </summary>
-    public class ObjectQuery<T> : IQueryable<T> where T : EntityObject
+    public class ObjectQuery<T> : IQueryable<T>, IRowSource where T : EntityObject
     {
         internal readonly ObjectContext mContext;
         readonly string[] mIncludes;
@@ -462,6 +468,19 @@ namespace Stubs.Dlx
             return GetEnumerator();
         }
 
+        IQueryable IRowSource.ToLinqToObjects()
+        {
+            return new EnumerableQuery<T>(Rows());
+        }
+
+        IEnumerable<T> Rows()
+        {
+            foreach (T entity in mContext.ReadAll<T>(mIncludes))
+            {
+                yield return entity;
+            }
+        }
+
         public Type ElementType
         {
             get { return typeof(T); }
@@ -476,6 +495,14 @@ namespace Stubs.Dlx
         {
             get { return DlxQueryProvider.Instance; }
         }
+    }
+
+    /// <summary>
+    /// A table query as LINQ to Objects sees it: a plain sequence of rows.
+    /// </summary>
+    internal interface IRowSource
+    {
+        IQueryable ToLinqToObjects();
     }
 
     /// <summary>
@@ -567,10 +594,17 @@ namespace Stubs.Dlx
 
         /// <summary>
         /// Turns a.B into (a == null ? default : a.B) where a is an entity, and s.M(...) into
-        /// (s == null ? default : s.M(...)) where s is a string.
+        /// (s == null ? default : s.M(...)) where s is a string; table queries become row
+        /// sequences, so LINQ to Objects runs the whole query.
         /// </summary>
         sealed class NullSafeRewriter : ExpressionVisitor
         {
+            protected override Expression VisitConstant(ConstantExpression node)
+            {
+                var source = node.Value as IRowSource;
+                return source == null ? node : Expression.Constant(source.ToLinqToObjects());
+            }
+
             protected override Expression VisitMember(MemberExpression node)
             {
                 Expression target = Visit(node.Expression);
