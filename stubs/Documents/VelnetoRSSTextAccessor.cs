@@ -1,12 +1,14 @@
 // Stand-in for the platform's localization text database (Velneto.RetailPlatform.VelnetoRSSTextAccessor): texts by key and language in a SQLite file.
 using System;
+using System.IO;
 using Mono.Data.Sqlite;
 
 namespace Velneto.RetailPlatform.VelnetoRSSTextAccessor
 {
     /// <summary>
     /// Reads the SoaLocalizationText database, a SQLite file named by the connection string given
-    /// to OpenDatabase ("Data Source=&lt;file&gt;"). Tables:
+    /// to OpenDatabase ("Data Source=&lt;file&gt;"; a relative file is taken from the application's base
+    /// folder). Tables:
     /// TextLanguage(LanguageCode, IsDefault) lists the supported languages, one marked default;
     /// LocalizedText(LookupKey, LanguageCode, Text) holds the texts.
     /// </summary>
@@ -30,7 +32,9 @@ namespace Velneto.RetailPlatform.VelnetoRSSTextAccessor
 
         public void OpenDatabase(string connectionString)
         {
-            mConnection = new SqliteConnection(connectionString + (mReadOnly ? ";Read Only=True" : ""));
+            var builder = new SqliteConnectionStringBuilder(connectionString);
+            builder.DataSource = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, builder.DataSource);
+            mConnection = new SqliteConnection(builder.ConnectionString + (mReadOnly ? ";Read Only=True" : ""));
             mConnection.Open();
             if (!mReadOnly)
             {
