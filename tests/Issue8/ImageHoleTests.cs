@@ -12,8 +12,7 @@ using Xunit;
 namespace Tests.Issue8
 {
     /// <summary>
-    /// GetImageHoleInformation: the image holes of a card's front-face layout (a CTS file among
-    /// the content's assets, which the back-end's GetAssets lists).
+    /// GetImageHoleInformation: the empty images of a card's front-face layout (a CTS asset file).
     /// </summary>
     [Collection("Service")]
     public class ImageHoleTests
@@ -25,10 +24,7 @@ namespace Tests.Issue8
             mClient = service.Client;
         }
 
-        /// <summary>
-        /// A card whose asset files (type, description, file name; one asset group) lie in its
-        /// folder {content-root}\Usage\Class\Identifier.
-        /// </summary>
+        /// <summary>A card with assets (one group); returns its folder, where the asset files go.</summary>
         static string SeedCard(string identifier, params (string Type, string Description, string File)[] assets)
         {
             using (SqliteConnection db = DlxDatabase.Open())

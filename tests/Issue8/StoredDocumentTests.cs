@@ -169,7 +169,7 @@ namespace Tests.Issue8
         /// <summary>Stores the library and drops the cached copy, so the next read sees it.</summary>
         void StoreTemplateLibrary(string english)
         {
-            object template(params object[] layers) => new { Name = "t", Face = new { Layers = layers } };
+            object template(params object[] layers) => new { Face = new { Layers = layers } };
             Documents.Store(LibraryId, LibraryPk, new
             {
                 Translations = new { en_US = english, fr_FR = "Votre texte" },
