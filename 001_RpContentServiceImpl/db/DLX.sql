@@ -1,6 +1,7 @@
 -- DLX database (SQLite): the tables and columns the content service and its stand-ins use.
 -- Applied by DlxDatabase.Open() when the database file has no tables yet.
 -- Key: Id (the schedule: RecordId); a reference navigation X is stored in column XId.
+-- Foreign keys are checked when a SaveChanges commits (DlxDatabase.Open turns them on).
 
 CREATE TABLE ContentSearchStarter (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -19,7 +20,7 @@ CREATE TABLE ContentSearchStarter (
 CREATE TABLE ContentSearchStarterCountry (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     CountryCode TEXT,
-    ContentSearchStarterId INTEGER
+    ContentSearchStarterId INTEGER REFERENCES ContentSearchStarter(Id) DEFERRABLE INITIALLY DEFERRED
 );
 
 CREATE TABLE ContentCategory (
@@ -34,7 +35,7 @@ CREATE TABLE ContentCategorySubmitterIdXRef (
     SubmitterId TEXT,
     SortOrder INTEGER,
     IsEnabled INTEGER,
-    ContentCategoryId INTEGER
+    ContentCategoryId INTEGER REFERENCES ContentCategory(Id) DEFERRABLE INITIALLY DEFERRED
 );
 
 CREATE TABLE ContentCategorySearchStarterXRef (
@@ -42,8 +43,8 @@ CREATE TABLE ContentCategorySearchStarterXRef (
     IsEnabled INTEGER,
     IsEnabledAfterRollOff INTEGER,
     SortOrder INTEGER,
-    ContentCategoryId INTEGER,
-    ContentSearchStarterId INTEGER
+    ContentCategoryId INTEGER REFERENCES ContentCategory(Id) DEFERRABLE INITIALLY DEFERRED,
+    ContentSearchStarterId INTEGER REFERENCES ContentSearchStarter(Id) DEFERRABLE INITIALLY DEFERRED
 );
 
 CREATE TABLE ContentCategorySearchStarterSchedule (

@@ -25,6 +25,7 @@ namespace RpContentServiceHost
             ServiceHost host = new ServiceHost(typeof(ContentService));
             host.AddServiceEndpoint(typeof(IContentServiceImpl), new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue }, address);
             host.Open();
+            Stubs.StandIns.MailStandIn.Start();
             return host;
         }
 

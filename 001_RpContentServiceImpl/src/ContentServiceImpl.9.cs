@@ -330,7 +330,7 @@ namespace RpContentServiceImpl
 
 				// Empty entries are dropped and each code is trimmed. For example, " US, ,CA"
 				// gives US and CA.
-				var countryList = countries.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
+				var countryList = countries.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
 
 				foreach (var country in countryList)
 				{

@@ -274,6 +274,7 @@ namespace Velneto.RetailPlatform.BusinessObjects
     {
         public int Id { get; set; }
         public string Code2 { get; set; }
+        public string Languages { get; set; }
     }
     #endregion
 }

@@ -10,7 +10,7 @@ namespace Stubs.Dlx
     /// <summary>
     /// Opens the DLX database. The file comes from the connection string "DLXEntities" (a relative
     /// Data Source is taken from the application's base folder); a new, empty file gets the schema
-    /// in db/DLX.sql beside the binaries.
+    /// in db/DLX.sql beside the binaries. Foreign keys are enforced.
     /// </summary>
     public static class DlxDatabase
     {
@@ -45,6 +45,10 @@ namespace Stubs.Dlx
 
             var connection = new SqliteConnection(builder.ToString());
             connection.Open();
+            using (var foreignKeys = new SqliteCommand("PRAGMA foreign_keys = ON", connection))
+            {
+                foreignKeys.ExecuteNonQuery();
+            }
             lock (mLock)
             {
                 if (!mReady.Contains(builder.DataSource))

@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using Velneto.RetailPlatform.BusinessObjects;
+using Velneto.RetailPlatform.SOA.Common;
 
 namespace Velneto.RetailPlatform.ContentService.ServiceRef
 {
@@ -320,14 +322,63 @@ namespace Velneto.RetailPlatform.ContentService.ServiceRef
             throw new NotImplementedException("ContentServiceClient.GetCategorizedSearchStartersPkg2: stand-in pending");
         }
 
+        #endregion
+
+        #region Search options
+
+        /// <summary>
+        /// Options for the search starter with the name searchStarter (an enabled one unless
+        /// includeDisabled): its filter string, the language and the refinement groups, as
+        /// UpdateSearchOptions returns them. An unknown starter raises garbageInput.
+        /// </summary>
         public SearchOptions CreateSearchOptions(string submitterId, Language language, bool includeDisabled, string searchStarter, string refinementGroupsToReturn)
         {
-            throw new NotImplementedException("ContentServiceClient.CreateSearchOptions: stand-in pending");
+            string filters;
+            using (var dlx = new DLXEntities())
+            {
+                filters = dlx.ContentSearchStarters.Where(s => s.Name == searchStarter && (includeDisabled || s.IsEnabled)).Select(s => s.Filters).FirstOrDefault();
+            }
+            if (filters == null)
+            {
+                throw Fault(ContentServiceError.garbageInput, "Unknown search starter \"" + searchStarter + "\"");
+            }
+            return UpdateSearchOptions(submitterId, new SearchOptions { SearchStarter = searchStarter, Filters = filters, Language = language, RefinementGroupsToReturn = refinementGroupsToReturn });
         }
 
+        /// <summary>
+        /// Checks the options and returns them with the filters written "GROUP=Value" and the
+        /// refinement groups as GroupingType names, comma separated. A bad filter string raises
+        /// INVALID_FILTERSTRING, an unknown group UnrecognizedGroupName, no options garbageInput.
+        /// </summary>
         public SearchOptions UpdateSearchOptions(string submitterId, SearchOptions searchOptions)
         {
-            throw new NotImplementedException("ContentServiceClient.UpdateSearchOptions: stand-in pending");
+            if (searchOptions == null)
+            {
+                throw Fault(ContentServiceError.garbageInput, "No search options");
+            }
+            List<Filter> filters = ParseFilters(searchOptions.Filters, new LanguageHelperWrapper());
+            var groups = new List<string>();
+            foreach (string group in (searchOptions.RefinementGroupsToReturn ?? "").Split(',').Where(g => g.Trim().Length > 0))
+            {
+                GroupingType grouping;
+                if (!Enum.TryParse(ConvertGroupName(group), out grouping) || !Enum.IsDefined(typeof(GroupingType), grouping))
+                {
+                    throw Fault(ContentServiceError.UnrecognizedGroupName, "Unknown refinement group \"" + group + "\"");
+                }
+                groups.Add(grouping.ToString());
+            }
+            return new SearchOptions
+            {
+                SearchStarter = searchOptions.SearchStarter,
+                Filters = string.Join(",", filters.Select(f => f.Grouping + "=" + f.Id)),
+                Language = searchOptions.Language,
+                RefinementGroupsToReturn = string.Join(",", groups)
+            };
+        }
+
+        private static FaultException<ContentServiceFault> Fault(ContentServiceError error, string message)
+        {
+            return new FaultException<ContentServiceFault>(new ContentServiceFault { ErrCode = error, Message = message }, new FaultReason(message));
         }
 
         #endregion
