@@ -20,6 +20,10 @@ namespace Tests
 
         public ServiceFixture()
         {
+            // Under Mono the first HttpUtility encoding takes its encoder from the web configuration,
+            // which switches ConfigurationManager to the test host's own .exe.config; a preset encoder
+            // keeps Tests.dll.config.
+            System.Web.Util.HttpEncoder.Current = new System.Web.Util.HttpEncoder();
             string address = "http://127.0.0.1:" + FreePort() + "/ContentService";
             mHost = RpContentServiceHost.Program.Open(address);
             mFactory = new ChannelFactory<IContentServiceImpl>(

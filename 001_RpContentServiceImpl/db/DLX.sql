@@ -78,6 +78,9 @@ CREATE TABLE ContentInfo (
     ExpiresAt DATETIME,
     Popularity INTEGER,
     BulkAvailable INTEGER,
+    UpdatedAt DATETIME,
+    BearsRoyalty INTEGER,
+    ImageHoleCount INTEGER,
     DesignerId INTEGER,
     VendorId INTEGER
 );
@@ -156,4 +159,39 @@ CREATE TABLE ProductProperties (
     productIdentifier TEXT,
     propertyName TEXT,
     propertyValue TEXT
+);
+
+-- The back-end content service (ServiceRef.ContentServiceClient): where content is sold, its
+-- linked classifications (a group with a sub group, each named GROUP0..GROUP9), which content
+-- belongs to which design (a ContentInfo row whose Usage is a DesignUsageType name), and asset
+-- files (FileName under the content's folder; Resolution NULL = every resolution).
+CREATE TABLE ContentInfoCountry (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    CountryCode TEXT,
+    ContentInfoId INTEGER
+);
+
+CREATE TABLE ContentLinkedClassification (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    GroupingType TEXT,
+    SubGroupingType TEXT,
+    ContentInfoId INTEGER,
+    GroupId INTEGER,
+    SubGroupId INTEGER
+);
+
+CREATE TABLE DesignContentXRef (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    DesignId INTEGER,
+    ContentInfoId INTEGER
+);
+
+CREATE TABLE ContentAsset (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    AssetGroup INTEGER,
+    Type TEXT,
+    Description TEXT,
+    FileName TEXT,
+    Resolution TEXT,
+    ContentInfoId INTEGER
 );

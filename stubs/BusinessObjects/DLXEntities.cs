@@ -40,6 +40,16 @@ namespace Velneto.RetailPlatform.BusinessObjects
         public ObjectSet<ContentInfoRetailSiteXRef> ContentInfoRetailSiteXRefs { get { return CreateObjectSet<ContentInfoRetailSiteXRef>(); } }
 
         public ObjectSet<DlxCountry> Country { get { return CreateObjectSet<DlxCountry>(); } }
+
+        public ObjectSet<ContentToProductXRef> ContentToProductXRefs { get { return CreateObjectSet<ContentToProductXRef>(); } }
+
+        public ObjectSet<ContentInfoCountry> ContentInfoCountries { get { return CreateObjectSet<ContentInfoCountry>(); } }
+
+        public ObjectSet<ContentLinkedClassification> ContentLinkedClassifications { get { return CreateObjectSet<ContentLinkedClassification>(); } }
+
+        public ObjectSet<DesignContentXRef> DesignContentXRefs { get { return CreateObjectSet<DesignContentXRef>(); } }
+
+        public ObjectSet<ContentAsset> ContentAssets { get { return CreateObjectSet<ContentAsset>(); } }
         #endregion
 
         #region AddTo methods
@@ -159,6 +169,9 @@ namespace Velneto.RetailPlatform.BusinessObjects
         public DateTime? ExpiresAt { get; set; }
         public int Popularity { get; set; }
         public bool BulkAvailable { get; set; }
+        public DateTime? UpdatedAt { get; set; }
+        public bool BearsRoyalty { get; set; }
+        public int ImageHoleCount { get; set; }
 
         public Designer Designer { get { return DesignerReference.Value; } set { DesignerReference.Value = value; } }
         public EntityReference<Designer> DesignerReference { get { return Reference<Designer>("Designer"); } }
@@ -232,6 +245,68 @@ namespace Velneto.RetailPlatform.BusinessObjects
     {
         public int Id { get; set; }
         public string ProductIdentifier { get; set; }
+
+        public ContentInfo ContentInfo { get { return ContentInfoReference.Value; } set { ContentInfoReference.Value = value; } }
+        public EntityReference<ContentInfo> ContentInfoReference { get { return Reference<ContentInfo>("ContentInfo"); } }
+    }
+    #endregion
+
+    #region Content of the back-end content service
+    /// <summary>
+    /// A country the content is sold in; content with none is sold everywhere.
+    /// </summary>
+    public class ContentInfoCountry : EntityObject
+    {
+        public int Id { get; set; }
+        public string CountryCode { get; set; }
+
+        public ContentInfo ContentInfo { get { return ContentInfoReference.Value; } set { ContentInfoReference.Value = value; } }
+        public EntityReference<ContentInfo> ContentInfoReference { get { return Reference<ContentInfo>("ContentInfo"); } }
+    }
+
+    /// <summary>
+    /// A linked classification: group Group of dimension GroupingType (GROUP0..GROUP9) with its
+    /// sub group SubGroup of dimension SubGroupingType.
+    /// </summary>
+    public class ContentLinkedClassification : EntityObject
+    {
+        public int Id { get; set; }
+        public string GroupingType { get; set; }
+        public string SubGroupingType { get; set; }
+
+        public ContentInfo ContentInfo { get { return ContentInfoReference.Value; } set { ContentInfoReference.Value = value; } }
+        public EntityReference<ContentInfo> ContentInfoReference { get { return Reference<ContentInfo>("ContentInfo"); } }
+        public Group Group { get { return GroupReference.Value; } set { GroupReference.Value = value; } }
+        public EntityReference<Group> GroupReference { get { return Reference<Group>("Group"); } }
+        public Group SubGroup { get { return SubGroupReference.Value; } set { SubGroupReference.Value = value; } }
+        public EntityReference<Group> SubGroupReference { get { return Reference<Group>("SubGroup"); } }
+    }
+
+    /// <summary>
+    /// Content ContentInfo belongs to the design Design (a content row whose Usage is a design type).
+    /// </summary>
+    public class DesignContentXRef : EntityObject
+    {
+        public int Id { get; set; }
+
+        public ContentInfo Design { get { return DesignReference.Value; } set { DesignReference.Value = value; } }
+        public EntityReference<ContentInfo> DesignReference { get { return Reference<ContentInfo>("Design"); } }
+        public ContentInfo ContentInfo { get { return ContentInfoReference.Value; } set { ContentInfoReference.Value = value; } }
+        public EntityReference<ContentInfo> ContentInfoReference { get { return Reference<ContentInfo>("ContentInfo"); } }
+    }
+
+    /// <summary>
+    /// An asset file of a content item: FileName in the content's folder, Type an AssetType name,
+    /// Resolution a Resolution name or null for every resolution.
+    /// </summary>
+    public class ContentAsset : EntityObject
+    {
+        public int Id { get; set; }
+        public int AssetGroup { get; set; }
+        public string Type { get; set; }
+        public string Description { get; set; }
+        public string FileName { get; set; }
+        public string Resolution { get; set; }
 
         public ContentInfo ContentInfo { get { return ContentInfoReference.Value; } set { ContentInfoReference.Value = value; } }
         public EntityReference<ContentInfo> ContentInfoReference { get { return Reference<ContentInfo>("ContentInfo"); } }

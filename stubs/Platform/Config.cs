@@ -113,8 +113,9 @@ namespace Velneto.RetailPlatform.Config
 
     /// <summary>
     /// Expands path tokens such as {content-root} or {content-root-url}. Each token's value is the
-    /// Cfg value of that name under the key "PathAccessor"; a pair "X" / "X-url" names one folder
-    /// as a local path and as a web address.
+    /// Cfg value of that name under the key "PathAccessor" (a relative folder is taken from the
+    /// application's base folder); a pair "X" / "X-url" names one folder as a local path and as a
+    /// web address.
     /// </summary>
     public static class PathAccessor
     {
@@ -140,7 +141,12 @@ namespace Velneto.RetailPlatform.Config
                 {
                     return null;
                 }
-                result = result.Substring(0, start) + Cfg.GetString(TokenKey, token) + result.Substring(end + 1);
+                string value = Cfg.GetString(TokenKey, token);
+                if (!IsWebAddress(value) && !Path.IsPathRooted(value))
+                {
+                    value = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, value);
+                }
+                result = result.Substring(0, start) + value + result.Substring(end + 1);
             }
             return IsWebAddress(result) ? result.Replace('\\', '/') : result.Replace('\\', Path.DirectorySeparatorChar);
         }
