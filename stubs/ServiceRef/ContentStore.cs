@@ -62,6 +62,7 @@ namespace Velneto.RetailPlatform.ContentService.ServiceRef
         readonly Dictionary<string, ContentItem> mByIdentifier = new Dictionary<string, ContentItem>(StringComparer.Ordinal);
         readonly Dictionary<string, Dictionary<int, string>> mTranslations = new Dictionary<string, Dictionary<int, string>>(StringComparer.Ordinal);
         readonly ILookup<string, string> mSubmitterSites;
+        readonly string mSuperSubmitterId = ConfigurationManager.AppSettings["SuperSubmitterId"] ?? "Cumulus";
 
         public ContentStore()
         {
@@ -166,7 +167,7 @@ namespace Velneto.RetailPlatform.ContentService.ServiceRef
 
         public bool Visible(ContentItem item, string submitterId)
         {
-            if (string.IsNullOrEmpty(submitterId) || submitterId == (ConfigurationManager.AppSettings["SuperSubmitterId"] ?? "Cumulus"))
+            if (string.IsNullOrEmpty(submitterId) || submitterId == mSuperSubmitterId)
             {
                 return true;
             }
