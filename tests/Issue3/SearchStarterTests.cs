@@ -144,7 +144,7 @@ namespace Tests.Issue3
         {
             var starter = NewStarter(Client, "Options", filters: "Usage=Cards,Class=Birthday");
             var options = Client.CreateSearchOptions("", "fr-FR", starter.Name, "Class");
-            Assert.Equal(new[] { starter.Name, "USAGE=Cards,Class=Birthday", "Class" }, new[] { options.SearchStarter, options.Filters, options.RefinementGroupsToReturn });
+            Assert.Equal(new[] { starter.Name, "Usage=Cards,Class=Birthday", "Class" }, new[] { options.SearchStarter, options.Filters, options.RefinementGroupsToReturn });
             Assert.Equal(Language.fr_FR, options.Language);
 
             Client.SetContentSearchStarterActivationState(starter.Id, false);

@@ -63,7 +63,7 @@ namespace Tests.Issue8
         static string Layer(double x, double y, double w, double h, string image) =>
             $"<Layer XOffset='{x}' YOffset='{y}' Width='{w}' Height='{h}'>{image}</Layer>";
 
-        [Fact(Skip = "needs back-end GetAssets")]
+        [Fact]
         public void GetImageHoleInformationListsTheFrontFacesEmptyImages()
         {
             const string hole = "<Image><ImageSource /></Image>";
@@ -81,7 +81,7 @@ namespace Tests.Issue8
                 holes.Select(r => $"{r.X},{r.Y} {r.W}x{r.H} in {r.ContainerW}x{r.ContainerH}"));
         }
 
-        [Fact(Skip = "needs back-end GetAssets")]
+        [Fact]
         public void GetImageHoleInformationFaultsWithoutAFrontFaceLayout()
         {
             SeedCard("I8HOLES-000000002", ("Layout", "INSIDE_FACE layout", "inside.cts"));
