@@ -6,7 +6,7 @@ namespace Velneto.RetailPlatform.ContentService
     /// <summary>
     /// Usages that make a content item a design; a design's ContentInfo.Usage is one of these
     /// names. A value cast to GroupingType makes a filter for "content assigned to the design
-    /// Filter.Id" (values from 100 up, clear of the named GroupingType members).
+    /// Filter.Id" (the GroupingType members of the same names).
     /// </summary>
     public enum DesignUsageType
     {
