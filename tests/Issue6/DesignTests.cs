@@ -39,7 +39,7 @@ namespace Tests
             }
         }
 
-        Ids Ids(params string[] ids)
+        static Ids Ids(params string[] ids)
         {
             var result = new Ids();
             result.AddRange(ids);
