@@ -67,7 +67,7 @@ namespace Tests
 
         static bool Seed()
         {
-            Clear();
+            Clear("S4-");
             using (var db = new DLXEntities())
             {
                 ContentInfo[] cards = Cards.Select(id => AddContent(db, id, "Cards", "P4-CARD")).ToArray();
@@ -119,13 +119,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// Deletes the rows of an earlier run.
+        /// Deletes the rows an earlier run left, those whose names start with prefix.
         /// </summary>
-        static void Clear()
+        public static void Clear(string prefix)
         {
-            const string content = "(SELECT Id FROM ContentInfo WHERE Identifier LIKE 'S4-%')";
-            const string category = "(SELECT Id FROM ContentCategory WHERE CategoryName LIKE 'S4-%')";
-            const string starter = "(SELECT Id FROM ContentSearchStarter WHERE Name LIKE 'S4-%')";
+            const string content = "(SELECT Id FROM ContentInfo WHERE Identifier LIKE @prefix)";
+            const string category = "(SELECT Id FROM ContentCategory WHERE CategoryName LIKE @prefix)";
+            const string starter = "(SELECT Id FROM ContentSearchStarter WHERE Name LIKE @prefix)";
             string[] statements =
             {
                 "DELETE FROM ContentInfoLanguage WHERE ContentInfoId IN " + content,
@@ -136,16 +136,16 @@ namespace Tests
                 "DELETE FROM ContentLinkedClassification WHERE ContentInfoId IN " + content,
                 "DELETE FROM ContentAsset WHERE ContentInfoId IN " + content,
                 "DELETE FROM DesignContentXRef WHERE ContentInfoId IN " + content + " OR DesignId IN " + content,
-                "DELETE FROM ContentInfo WHERE Identifier LIKE 'S4-%'",
-                "DELETE FROM \"Group\" WHERE Identifier LIKE 'S4-%'",
-                "DELETE FROM RetailSiteSubmitterIdXRef WHERE SubmitterId LIKE 'S4-%'",
-                "DELETE FROM RetailSite WHERE Identifier LIKE 'S4-%'",
-                "DELETE FROM Translation WHERE LookupKey LIKE 'S4-%'",
+                "DELETE FROM ContentInfo WHERE Identifier LIKE @prefix",
+                "DELETE FROM \"Group\" WHERE Identifier LIKE @prefix",
+                "DELETE FROM RetailSiteSubmitterIdXRef WHERE SubmitterId LIKE @prefix",
+                "DELETE FROM RetailSite WHERE Identifier LIKE @prefix",
+                "DELETE FROM Translation WHERE LookupKey LIKE @prefix",
                 "DELETE FROM ContentCategorySubmitterIdXRef WHERE ContentCategoryId IN " + category,
                 "DELETE FROM ContentCategorySearchStarterXRef WHERE ContentCategoryId IN " + category + " OR ContentSearchStarterId IN " + starter,
                 "DELETE FROM ContentSearchStarterCountry WHERE ContentSearchStarterId IN " + starter,
-                "DELETE FROM ContentSearchStarter WHERE Name LIKE 'S4-%'",
-                "DELETE FROM ContentCategory WHERE CategoryName LIKE 'S4-%'"
+                "DELETE FROM ContentSearchStarter WHERE Name LIKE @prefix",
+                "DELETE FROM ContentCategory WHERE CategoryName LIKE @prefix"
             };
             using (SqliteConnection connection = DlxDatabase.Open())
             {
@@ -153,6 +153,7 @@ namespace Tests
                 {
                     using (var command = new SqliteCommand(statement, connection))
                     {
+                        command.Parameters.AddWithValue("@prefix", prefix + "%");
                         command.ExecuteNonQuery();
                     }
                 }
