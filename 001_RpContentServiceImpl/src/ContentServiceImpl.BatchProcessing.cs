@@ -113,11 +113,11 @@ namespace RpContentServiceImpl
                                     // The first faulting pair ends the whole job. Pairs already
                                     // applied stay on the remote service and are not undone, and
                                     // the remaining pairs are never attempted.
-                                    if (ex.Detail.ErrCode == ContentServiceError.UnrecognizedGroup)
+                                    if (ex.Detail.ErrCode == ContentServiceError.UnrecognizedGroupName)
                                     {
                                         CleanupContentJob(jobType, "Unrecognized Group: " + classificationValue);
                                     }
-                                    else if (ex.Detail.ErrCode == ContentServiceError.InvalidGroupingAndValueMismatchRequest)
+                                    else if (ex.Detail.ErrCode == ContentServiceError.UnrecognizedClassification)
                                     {
                                         CleanupContentJob(jobType, "Invalid classification: " + classificationType + " - " + classificationValue);
                                     }
@@ -273,11 +273,11 @@ namespace RpContentServiceImpl
                                 {
                                     // The first faulting pair stops the job. Removals already made
                                     // are not restored, and later pairs are skipped.
-                                    if (ex.Detail.ErrCode == ContentServiceError.UnrecognizedGroup)
+                                    if (ex.Detail.ErrCode == ContentServiceError.UnrecognizedGroupName)
                                     {
                                         CleanupContentJob(jobType, "Unrecognized Group: " + classificationValue);
                                     }
-                                    else if (ex.Detail.ErrCode == ContentServiceError.InvalidGroupingAndValueMismatchRequest)
+                                    else if (ex.Detail.ErrCode == ContentServiceError.UnrecognizedClassification)
                                     {
                                         CleanupContentJob(jobType, "Invalid classification: " + classificationType + " - " + classificationValue);
                                     }
@@ -443,13 +443,13 @@ namespace RpContentServiceImpl
                                 }
                                 catch (FaultException<ContentServiceFault> ex)
                                 {
-                                    if (ex.Detail.ErrCode == ContentServiceError.UnrecognizedGroup)
+                                    if (ex.Detail.ErrCode == ContentServiceError.UnrecognizedGroupName)
                                     {
                                         // For an unrecognized group, the message names the parent
                                         // value.
                                         CleanupContentJob(jobType, "Unrecognized Group: " + classificationValue);
                                     }
-                                    else if (ex.Detail.ErrCode == ContentServiceError.InvalidGroupingAndValueMismatchRequest)
+                                    else if (ex.Detail.ErrCode == ContentServiceError.UnrecognizedClassification)
                                     {
                                         CleanupContentJob(jobType, "Invalid classification: " + classificationType + " / " + subClassificationType + " - " + classificationValue + " / " + subClassificationValue);
                                     }
@@ -457,7 +457,7 @@ namespace RpContentServiceImpl
                                     {
                                         CleanupContentJob(jobType, "Invalid classification: " + classificationType + " / " + subClassificationType + " - " + classificationValue + " / " + subClassificationValue);
                                     }
-                                    else if (ex.Detail.ErrCode == ContentServiceError.ClassificationValidationFailed)
+                                    else if (ex.Detail.ErrCode == ContentServiceError.UnrecognizedSubGroupNameForGroupName)
                                     {
                                         // When classification validation fails, the message names
                                         // the sub value instead.

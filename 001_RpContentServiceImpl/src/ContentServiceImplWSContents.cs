@@ -165,11 +165,11 @@ namespace RpContentServiceImpl
                                     // Known error codes are turned into a readable job message
                                     // that names the offending value. Any other code passes the
                                     // exception itself to the cleanup.
-                                    if (ex.Detail.ErrCode == Velneto.RetailPlatform.ContentService.ServiceRef.ContentServiceError.DatabaseGroupNotFoundError)
+                                    if (ex.Detail.ErrCode == Velneto.RetailPlatform.ContentService.ServiceRef.ContentServiceError.UnrecognizedGroupName)
                                     {
                                         CleanupContentJob(jobType, string.Format("Unrecognized Group: {0}", classificationValue));
                                     }
-                                    else if (ex.Detail.ErrCode == ServiceRef.ContentServiceError.InvalidClassification)
+                                    else if (ex.Detail.ErrCode == ServiceRef.ContentServiceError.UnrecognizedClassification)
                                     {
                                         CleanupContentJob(jobType, string.Format("Invalid classification: {0} / {1} - {2} / {3}", classificationType, subClassificationType, classificationValue, classVal));
                                     }
@@ -177,7 +177,7 @@ namespace RpContentServiceImpl
                                     {
                                         CleanupContentJob(jobType, string.Format("Invalid classification: {0} / {1} - {2} / {3}", classificationType, subClassificationType, classificationValue, classVal));
                                     }
-                                    else if (ex.Detail.ErrCode == ServiceRef.ContentServiceError.DatabaseUnrecognizedClassificationError)
+                                    else if (ex.Detail.ErrCode == ServiceRef.ContentServiceError.UnrecognizedSubGroupNameForGroupName)
                                     {
                                         CleanupContentJob(jobType, string.Format("Unrecognized Group: {0}", classVal));
                                     }
@@ -442,11 +442,11 @@ namespace RpContentServiceImpl
                             }
                             catch (System.ServiceModel.FaultException<Velneto.RetailPlatform.ContentService.ServiceRef.ContentServiceFault> ex)
                             {
-                                if (ex.Detail.ErrCode == Velneto.RetailPlatform.ContentService.ServiceRef.ContentServiceError.DatabaseGroupNotFoundError)
+                                if (ex.Detail.ErrCode == Velneto.RetailPlatform.ContentService.ServiceRef.ContentServiceError.UnrecognizedGroupName)
                                 {
                                     CleanupContentJob(jobType, string.Format("Unrecognized Group: {0}", group6Value));
                                 }
-                                else if (ex.Detail.ErrCode == ServiceRef.ContentServiceError.InvalidClassification)
+                                else if (ex.Detail.ErrCode == ServiceRef.ContentServiceError.UnrecognizedClassification)
                                 {
                                     CleanupContentJob(jobType, string.Format("Invalid classification: {0} - {1}", Velneto.RetailPlatform.ContentService.ServiceRef.ClassificationDimension.GROUP6.ToString(), group6Value));
                                 }

@@ -171,17 +171,11 @@ namespace Velneto.RetailPlatform.ContentService.ServiceRef
         Request_Invalid,
         garbageInput,
         InputParameterErrors,
-        UnrecognizedGroup,
         UnrecognizedGroupName,
         UnrecognizedSubGroupNameForGroupName,
         UnrecognizedClassification,
         UnrecognizedLanguage,
-        InvalidGroupingAndValueMismatchRequest,
-        InvalidClassification,
-        ClassificationNotFound,
-        ClassificationValidationFailed,
-        DatabaseGroupNotFoundError,
-        DatabaseUnrecognizedClassificationError
+        ClassificationNotFound
     }
 
     #endregion
