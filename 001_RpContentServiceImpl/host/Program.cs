@@ -1,6 +1,7 @@
 // The start: the console program that hosts the content service over SOAP (BasicHttpBinding).
 using System;
 using System.Configuration;
+using System.IO;
 using System.ServiceModel;
 using System.Threading;
 using RpContentServiceImpl;
@@ -26,6 +27,9 @@ namespace RpContentServiceHost
             host.AddServiceEndpoint(typeof(IContentServiceImpl), new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue }, address);
             host.Open();
             Stubs.StandIns.MailStandIn.Start();
+            // The empty content package database ExportContent copies, and the folder it may fill the copy in.
+            Stubs.Dlx.DlxDatabase.CreateEmpty(Path.Combine(ConfigurationManager.AppSettings["IEC_BaseExportPath"], ConfigurationManager.AppSettings["IEC_EmptyMDBFileName"]));
+            Directory.CreateDirectory(ConfigurationManager.AppSettings["ExportContentTempMdbFolder"]);
             return host;
         }
 

@@ -292,10 +292,8 @@ namespace RpContentServiceImpl
                                 string[] folderFiles = Directory.GetFiles(folderPath);
                                 foreach (string sfiles in folderFiles)
                                 {
-                                    // GetFiles returns paths that already include folderPath. When
-                                    // configPath is absolute, Path.Combine returns each one
-                                    // unchanged.
-                                    image.Add(Path.Combine(configPath, "Images", sfiles));
+                                    // GetFiles returns paths that already include folderPath.
+                                    image.Add(sfiles);
                                 }
                             }
                             catch (Exception e)

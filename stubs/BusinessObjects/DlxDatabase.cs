@@ -61,6 +61,20 @@ namespace Stubs.Dlx
         }
 
         /// <summary>
+        /// Makes the file at path (replacing any file there) an empty database with the DLX schema.
+        /// </summary>
+        public static void CreateEmpty(string path)
+        {
+            File.Delete(path);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.GetFullPath(path) }.ToString()))
+            {
+                connection.Open();
+                ApplySchemaIfNew(connection);
+            }
+        }
+
+        /// <summary>
         /// Runs db/DLX.sql when the database has no tables yet.
         /// </summary>
         static void ApplySchemaIfNew(SqliteConnection connection)

@@ -535,12 +535,18 @@ namespace Velneto.RetailPlatform.ContentService.ServiceRef
         /// </summary>
         static string Folder(ContentItem item)
         {
-            string folder = PathAccessor.Qualify("{content-root}");
-            if (folder == null)
-            {
-                return null;
-            }
-            foreach (string part in new[] { item.Row.Usage, item.Row.Class, item.Identifier }.Where(p => !string.IsNullOrEmpty(p)))
+            string root = PathAccessor.Qualify("{content-root}");
+            return root == null ? null : Folder(root, item.Row.Usage, item.Row.Class, item.Identifier);
+        }
+
+        /// <summary>
+        /// root\Usage\Class\Identifier, leaving out empty parts: a content's folder in the asset
+        /// store or in a content package.
+        /// </summary>
+        internal static string Folder(string root, string usage, string contentClass, string identifier)
+        {
+            string folder = root;
+            foreach (string part in new[] { usage, contentClass, identifier }.Where(p => !string.IsNullOrEmpty(p)))
             {
                 folder = Path.Combine(folder, part);
             }

@@ -39,8 +39,9 @@ namespace Velneto.RetailPlatform.ContentService.ServiceRef
     }
 
     /// <summary>
-    /// What a filter, group or design reference is about. Values from 100 up that have no name
-    /// here are DesignUsageType values cast to GroupingType (see DesignUsageType).
+    /// What a filter, group or design reference is about. Values from 100 up are DesignUsageType
+    /// values cast to GroupingType (see DesignUsageType), named here too so that a design
+    /// reference can travel over SOAP.
     /// </summary>
     public enum GroupingType
     {
@@ -90,7 +91,12 @@ namespace Velneto.RetailPlatform.ContentService.ServiceRef
         AFTERCARD,
         ENHANCEMENT,
         RETAIL_SITE,
-        COUNTRY
+        COUNTRY,
+        LAYOUT = (int)DesignUsageType.LAYOUT,
+        DesignPortal = (int)DesignUsageType.DesignPortal,
+        ThirdPartyForOnlineEvent = (int)DesignUsageType.ThirdPartyForOnlineEvent,
+        Transaction = (int)DesignUsageType.Transaction,
+        CreativeDesign = (int)DesignUsageType.CreativeDesign
     }
 
     /// <summary>
