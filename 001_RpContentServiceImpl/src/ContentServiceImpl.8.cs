@@ -349,8 +349,9 @@ namespace RpContentServiceImpl
 				{
 					// The match is by substring, so passing a submitterId removes its plain and
 					// "BYCAT." entries for every language and country. It also removes any other
-					// key that happens to contain the same text.
-					if (key.Contains(cacheKeySubstring))
+					// key that happens to contain the same text. The dot added to the key lets a
+					// ".id." pattern match the key's last part too.
+					if ((key + ".").Contains(cacheKeySubstring))
 					{
 						this.ContentSearchStarterCollectionCache.Remove(key);
 					}

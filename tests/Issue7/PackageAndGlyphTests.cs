@@ -158,8 +158,10 @@ namespace Tests.Issue7
 
             Assert.Equal("Content Export", Text(mClient.ExportContent(package, true, true, new[] { "S7-D1" }, null, false, true), "JobType"));
             Assert.Equal("Content Export done", Text(Finish(), "CurrentTask"));
+            Assert.Equal(3, mClient.GetContent(null, "en_US", "Design=S7-D1", 0, 0).ContentCount); // now cached
             mClient.DeleteContent(collection);
             Assert.Equal("Content Delete done", Text(Finish(), "CurrentTask"));
+            Assert.Equal(0, mClient.GetContent(null, "en_US", "Design=S7-D1", 0, 0).ContentCount);
             Assert.Equal(ErrorCode.CONTENT_ID_NOT_RECOGNIZED, FaultOf(() => mClient.GetContentInfo("S7-C1", "en_US")).ErrCode);
             Assert.False(Directory.Exists(folders[1]));
             mClient.ImportContent(package, ConfigurationManager.AppSettings["IEC_EmptyMDBFileName"], false, false);
