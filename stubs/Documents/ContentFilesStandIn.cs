@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Threading;
 using System.Web;
 using Velneto.RetailPlatform.Config;
 
@@ -12,52 +11,28 @@ namespace Stubs.StandIns
     /// Answers GET {content-root-url}/a/b.png with the file {content-root}\a\b.png (PathAccessor
     /// maps one to the other) and a Content-Type from its extension; 404 when there is no such file.
     /// </summary>
-    public class ContentFilesStandIn
+    public class ContentFilesStandIn : HttpStandIn
     {
-        HttpListener mListener;
-
         /// <summary>
         /// Starts listening on the content-root-url path token.
         /// </summary>
         public void Start()
         {
-            mListener = new HttpListener();
-            mListener.Prefixes.Add(PathAccessor.Qualify("{content-root-url}").TrimEnd('/') + "/");
-            mListener.Start();
-            new Thread(Listen) { IsBackground = true }.Start();
+            Start(PathAccessor.Qualify("{content-root-url}").TrimEnd('/') + "/");
         }
 
-        public void Stop()
+        protected override void Answer(HttpListenerContext context)
         {
-            mListener.Close();
-        }
-
-        void Listen()
-        {
-            while (true)
+            string file = PathAccessor.Qualify(context.Request.Url.GetLeftPart(UriPartial.Path), true);
+            if (file != null && File.Exists(file))
             {
-                HttpListenerContext context;
-                try
-                {
-                    context = mListener.GetContext();
-                }
-                catch (Exception)
-                {
-                    return; // stopped
-                }
-
-                string file = PathAccessor.Qualify(context.Request.Url.GetLeftPart(UriPartial.Path), true);
-                if (file != null && File.Exists(file))
-                {
-                    byte[] bytes = File.ReadAllBytes(file);
-                    context.Response.ContentType = MimeMapping.GetMimeMapping(file);
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                }
-                else
-                {
-                    context.Response.StatusCode = 404;
-                }
-                context.Response.Close();
+                byte[] bytes = File.ReadAllBytes(file);
+                context.Response.ContentType = MimeMapping.GetMimeMapping(file);
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+            else
+            {
+                context.Response.StatusCode = 404;
             }
         }
     }

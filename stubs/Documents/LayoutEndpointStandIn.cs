@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
 using Velneto.RetailPlatform.Styles;
 
@@ -19,65 +18,34 @@ namespace Stubs.StandIns
     /// Ocp-Apim-Subscription-Key header get 401, an unknown style 404, a bad size 400, and a
     /// failure (e.g. no motifs file) 500.
     /// </summary>
-    public class LayoutEndpointStandIn
+    public class LayoutEndpointStandIn : HttpStandIn
     {
         const int MaxImageHoles = 3;
 
         readonly string mSubscriptionKey;
-        HttpListener mListener;
 
         public LayoutEndpointStandIn(string subscriptionKey)
         {
             mSubscriptionKey = subscriptionKey;
         }
 
-        /// <summary>
-        /// Starts listening on a prefix such as "http://127.0.0.1:8085/layouts/".
-        /// </summary>
-        public void Start(string prefix)
+        protected override void Answer(HttpListenerContext context)
         {
-            mListener = new HttpListener();
-            mListener.Prefixes.Add(prefix);
-            mListener.Start();
-            new Thread(Listen) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            mListener.Close();
-        }
-
-        void Listen()
-        {
-            while (true)
+            int status = 200;
+            string body;
+            try
             {
-                HttpListenerContext context;
-                try
-                {
-                    context = mListener.GetContext();
-                }
-                catch (Exception)
-                {
-                    return; // stopped
-                }
-
-                int status = 200;
-                string body;
-                try
-                {
-                    body = Answer(context.Request, ref status);
-                }
-                catch (Exception e)
-                {
-                    status = 500;
-                    body = e.Message;
-                }
-                byte[] bytes = Encoding.UTF8.GetBytes(body);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = status == 200 ? "application/json" : "text/plain";
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                body = Answer(context.Request, ref status);
             }
+            catch (Exception e)
+            {
+                status = 500;
+                body = e.Message;
+            }
+            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = status == 200 ? "application/json" : "text/plain";
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
         }
 
         string Answer(HttpListenerRequest request, ref int status)

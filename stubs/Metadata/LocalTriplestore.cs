@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Threading;
+using Stubs.StandIns;
 
 namespace Stubs.Metadata
 {
@@ -12,68 +12,40 @@ namespace Stubs.Metadata
     /// Graph-store style: POST adds the Turtle body to the graph named by ?graph= (none: the default graph),
     /// GET returns the graph's Turtle, or 404 when nothing was posted to it.
     /// </summary>
-    public class LocalTriplestore
+    public class LocalTriplestore : HttpStandIn
     {
         private readonly Dictionary<string, StringBuilder> mGraphs = new Dictionary<string, StringBuilder>();
-        private HttpListener mListener;
 
-        /// <summary>Listens on the prefix, e.g. http://127.0.0.1:8890/triplestore/ (from settings).</summary>
-        public void Start(string prefix)
+        protected override void Answer(HttpListenerContext context)
         {
-            mListener = new HttpListener();
-            mListener.Prefixes.Add(prefix);
-            mListener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            mListener.Close();
-        }
-
-        private void Serve()
-        {
-            while (true)
+            string graph = context.Request.QueryString["graph"] ?? "";
+            HttpListenerResponse response = context.Response;
+            lock (mGraphs)
             {
-                HttpListenerContext context;
-                try
+                StringBuilder turtle;
+                bool known = mGraphs.TryGetValue(graph, out turtle);
+                if (context.Request.HttpMethod == "POST")
                 {
-                    context = mListener.GetContext();
+                    if (!known)
+                    {
+                        mGraphs[graph] = turtle = new StringBuilder();
+                    }
+                    using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                    {
+                        turtle.Append(reader.ReadToEnd());
+                    }
+                    response.StatusCode = 204;
                 }
-                catch (Exception)
+                else if (context.Request.HttpMethod == "GET" && known)
                 {
-                    return;     // stopped
+                    byte[] body = Encoding.UTF8.GetBytes(turtle.ToString());
+                    response.ContentType = "text/turtle";
+                    response.OutputStream.Write(body, 0, body.Length);
                 }
-                string graph = context.Request.QueryString["graph"] ?? "";
-                HttpListenerResponse response = context.Response;
-                lock (mGraphs)
+                else
                 {
-                    StringBuilder turtle;
-                    bool known = mGraphs.TryGetValue(graph, out turtle);
-                    if (context.Request.HttpMethod == "POST")
-                    {
-                        if (!known)
-                        {
-                            mGraphs[graph] = turtle = new StringBuilder();
-                        }
-                        using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-                        {
-                            turtle.Append(reader.ReadToEnd());
-                        }
-                        response.StatusCode = 204;
-                    }
-                    else if (context.Request.HttpMethod == "GET" && known)
-                    {
-                        byte[] body = Encoding.UTF8.GetBytes(turtle.ToString());
-                        response.ContentType = "text/turtle";
-                        response.OutputStream.Write(body, 0, body.Length);
-                    }
-                    else
-                    {
-                        response.StatusCode = known ? 405 : 404;
-                    }
+                    response.StatusCode = known ? 405 : 404;
                 }
-                response.Close();
             }
         }
     }
