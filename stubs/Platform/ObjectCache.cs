@@ -1,7 +1,9 @@
 // Stand-in for the platform's object caches (RPCommonDefs, VelnetoRSSWebServices.Caching): the AppFabric/Cumulus caches kept in process memory.
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 
 namespace RPCommonDefs
@@ -35,20 +37,21 @@ namespace VelnetoRSSWebServices.Caching
 
     /// <summary>
     /// In place of an AppFabric cache: entries live in process memory, and every instance made with
-    /// the same cache name (any case) shares them. Entries stay until removed.
+    /// the same cache name (any case) shares them. Entries stay until removed. Like the real cache, an
+    /// entry is a serialized copy (DataContractSerializer) and each Get returns a new object.
     /// </summary>
     public class ObjectCacheAppFabric : IObjectCache
     {
-        private static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, object>> mCaches =
-            new ConcurrentDictionary<string, ConcurrentDictionary<string, object>>(System.StringComparer.OrdinalIgnoreCase);
+        private static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, KeyValuePair<System.Type, byte[]>>> mCaches =
+            new ConcurrentDictionary<string, ConcurrentDictionary<string, KeyValuePair<System.Type, byte[]>>>(System.StringComparer.OrdinalIgnoreCase);
 
         private readonly string mName;
-        private readonly ConcurrentDictionary<string, object> mEntries;
+        private readonly ConcurrentDictionary<string, KeyValuePair<System.Type, byte[]>> mEntries;
 
         public ObjectCacheAppFabric(string cacheName)
         {
             mName = cacheName;
-            mEntries = mCaches.GetOrAdd(cacheName, n => new ConcurrentDictionary<string, object>());
+            mEntries = mCaches.GetOrAdd(cacheName, n => new ConcurrentDictionary<string, KeyValuePair<System.Type, byte[]>>());
         }
 
         #region IObjectCache
@@ -57,16 +60,28 @@ namespace VelnetoRSSWebServices.Caching
             return mName;
         }
 
-        /// <summary>The stored object, or null when the key is not in the cache.</summary>
+        /// <summary>A copy of the stored object, or null when the key is not in the cache.</summary>
         public object Get(string key)
         {
-            object value;
-            return mEntries.TryGetValue(key, out value) ? value : null;
+            KeyValuePair<System.Type, byte[]> entry;
+            if (!mEntries.TryGetValue(key, out entry))
+            {
+                return null;
+            }
+            using (MemoryStream stream = new MemoryStream(entry.Value))
+            {
+                return new DataContractSerializer(entry.Key).ReadObject(stream);
+            }
         }
 
         public void Save(string key, object value)
         {
-            mEntries[key] = value;
+            System.Type type = value == null ? typeof(object) : value.GetType();
+            using (MemoryStream stream = new MemoryStream())
+            {
+                new DataContractSerializer(type).WriteObject(stream, value);
+                mEntries[key] = new KeyValuePair<System.Type, byte[]>(type, stream.ToArray());
+            }
         }
 
         public List<string> AllKeys()
@@ -76,8 +91,8 @@ namespace VelnetoRSSWebServices.Caching
 
         public void Remove(string key)
         {
-            object value;
-            mEntries.TryRemove(key, out value);
+            KeyValuePair<System.Type, byte[]> entry;
+            mEntries.TryRemove(key, out entry);
         }
 
         public bool RemoveAll()

@@ -245,6 +245,16 @@ namespace Tests
         }
 
         [Fact]
+        public void TheAtHomeSortOfGetContentForDesignsLeavesTheCachedPageAsStored()
+        {
+            ContentSeed.SeedAtHomeDesign(65541, 196609, 131072);
+            ContentResults sorted = mClient.GetContentForDesigns(null, new[] { "S12-D" }, null, null, "en_US", "ENHANCEMENT=S12-Greet", 0, 0);
+            Assert.Equal(new[] { 196608, 131072, 65536 }, sorted.Contents.Select(c => c.Popularity).ToArray());
+            ContentResults stored = mClient.GetContent(null, "en_US", "ENHANCEMENT=S12-Greet,LAYOUT=S12-D", 0, 0);
+            Assert.Equal(new[] { 65541, 196609, 131072 }, stored.Contents.Select(c => c.Popularity).ToArray());
+        }
+
+        [Fact]
         public void PagesPastTheEndAreEmptyAndZeroMeansAll()
         {
             ContentResults past = mClient.GetContent(null, "en_US", SeededCards, 9, 2);

@@ -119,6 +119,35 @@ namespace Tests
         }
 
         /// <summary>
+        /// LAYOUT design S12-D holding three cards of Class Seed12 and at-home product S12-Greet,
+        /// with the popularities given, in that order.
+        /// </summary>
+        public static void SeedAtHomeDesign(params int[] popularities)
+        {
+            Clear("S12-");
+            using (var db = new DLXEntities())
+            {
+                ContentInfo design = AddContent(db, "S12-D", "LAYOUT");
+                for (int i = 0; i < popularities.Length; i++)
+                {
+                    ContentInfo card = AddContent(db, "S12-C" + i, "Cards", "S12-Greet");
+                    card.Class = "Seed12";
+                    card.Popularity = popularities[i];
+                    Assign(db, design, card);
+                }
+                design.Class = "Seed12";
+                db.SaveChanges();
+            }
+            using (SqliteConnection connection = DlxDatabase.Open())
+            using (var command = new SqliteCommand("DELETE FROM ProductProperties WHERE productIdentifier = @id; " +
+                "INSERT INTO ProductProperties VALUES (@id, 'attr.ProductDeliveryPrompt', 'SHIP_TO_HOME')", connection))
+            {
+                command.Parameters.AddWithValue("@id", "S12-Greet");
+                command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
         /// Deletes the rows an earlier run left, those whose names start with prefix.
         /// </summary>
         public static void Clear(string prefix)
