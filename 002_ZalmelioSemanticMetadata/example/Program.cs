@@ -3,12 +3,15 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Stubs.Metadata;
 
 namespace Zalmelio.Semantic.Metadata.Example
 {
     /// <summary>
     /// Indexes the files in media/ with the engine script beside the program, saves the RDF, reads it back
-    /// into a new generator and prints the counts.
+    /// into a new generator, posts it to the triplestore stand-in, loads it back from there and prints the counts.
     /// </summary>
     class Program
     {
@@ -33,6 +36,14 @@ namespace Zalmelio.Semantic.Metadata.Example
                 .Select(f => new Asset("http://media.example/" + Path.GetFileName(f), f)).ToList();
             string rdfPath = Path.Combine(baseDir, "example-metadata.ttl");
 
+            // The triplestore stand-in on a free 127.0.0.1 port.
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Uri store = new Uri("http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/store/");
+            probe.Stop();
+            LocalTriplestore triplestore = new LocalTriplestore();
+            triplestore.Start(store.ToString());
+
             using (var generator = new MetadataGenerator("customer-1", "urn:example:session-1", log))
             {
                 generator.Load(assets);
@@ -44,6 +55,7 @@ namespace Zalmelio.Semantic.Metadata.Example
                     Console.WriteLine("  {0} {1} = {2}", t.Subject, t.Predicate.Substring(t.Predicate.LastIndexOf('/') + 1), t.Object);
                 }
                 Console.WriteLine("saved to {0}: {1}", rdfPath, generator.SaveRDF(rdfPath));
+                Console.WriteLine("posted to {0}: {1}, triples: {2}", store, generator.PostRDF(store), generator.NumberOfTriples);
             }
 
             using (var reader = new MetadataGenerator("customer-1", "urn:example:session-2", log))
@@ -51,6 +63,12 @@ namespace Zalmelio.Semantic.Metadata.Example
                 Console.WriteLine("read back: {0}", reader.ReadRDF(rdfPath));
                 Console.WriteLine("triples read back: {0} (GetTriples: {1})", reader.NumberOfTriples, reader.GetTriples().Count);
             }
+
+            using (var loader = new MetadataGenerator("customer-1", "urn:example:session-3", log))
+            {
+                Console.WriteLine("loaded from {0}: {1}, triples: {2}", store, loader.LoadRDF(store), loader.NumberOfTriples);
+            }
+            triplestore.Stop();
         }
     }
 }
