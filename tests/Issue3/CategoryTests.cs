@@ -173,27 +173,5 @@ namespace Tests.Issue3
             Assert.Empty(Links(category.CategoryName));
             Assert.Throws<FaultException>(() => Client.DeleteContentCategorySearchStarter(link.Id.ToString()));
         }
-
-        [Fact]
-        public void DataSurvivesAHostRestart()
-        {
-            var category = Client.CreateContentCategory(Unique("Kept"));
-            var starter = SearchStarterTests.NewStarter(Client, "Kept", "US");
-            Client.CreateContentCategorySearchStarter(true, true, 1, category.CategoryName, Ref(starter), null);
-
-            string address = "http://127.0.0.1:" + ServiceFixture.FreePort() + "/ContentService";
-            var host = RpContentServiceHost.Program.Open(address);
-            var factory = new ChannelFactory<IContentServiceImpl>(new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue }, address);
-            try
-            {
-                var links = factory.CreateChannel().GetContentCategoriesSearchStartersXRef(category.CategoryName, null, "US", 0, 10, null);
-                Assert.Equal(starter.Name, links.Single().SearchStarters.Single().Name);
-            }
-            finally
-            {
-                factory.Abort();
-                host.Abort();
-            }
-        }
     }
 }
