@@ -174,27 +174,6 @@ namespace Stubs.Dlx
             ObjectContext.Relate(mOwner, mNav, entity);
         }
 
-        /// <summary>
-        /// Ends the relationship between the entity and the owner.
-        /// </summary>
-        public bool Remove(T entity)
-        {
-            EnsureLoaded();
-            if (!mItems.Contains(entity))
-            {
-                return false;
-            }
-            if (mNav.Inverse != null)
-            {
-                ObjectContext.SetReference(entity, mNav.Inverse, null);
-            }
-            else
-            {
-                mItems.Remove(entity);
-            }
-            return true;
-        }
-
         public override void Load()
         {
             foreach (EntityObject item in Context.Read(EntityMap.Get(mNav.Target), mNav.Column, ObjectContext.KeyOf(mOwner)))
