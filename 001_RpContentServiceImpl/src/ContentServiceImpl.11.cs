@@ -349,11 +349,17 @@ namespace RpContentServiceImpl
             }
             catch (Exception ex)
             {
-                Log.LogWarn("ContentGlyphinatorJobs: Failed to get app.config value \"IEC_BaseImportPath\"", ex.Message);
+                Log.LogWarn("ImportContent: Failed to get app.config value \"IEC_BaseImportPath\": {0}", ex.Message);
                 ContentFault.Throw(ErrorClass.SecondaryError, ErrorCode.ErrorReadingConfigurationValues, "error getting config information");
             }
 
             string fullInstallPath = Path.Combine(baseImportPath, installPath);
+            // As in ExportContent, a rooted installPath or ".." segments must not leave the base.
+            if (!IsInsideExportBase(baseImportPath, fullInstallPath))
+            {
+                Log.LogConcern("ImportContent: install path \"{0}\" is not inside \"{1}\"", installPath, baseImportPath);
+                ContentFault.Throw(ErrorClass.PrimaryError, ErrorCode.InvalidArgument, "install path \"{0}\" is not inside the import folder", installPath);
+            }
             if (!Directory.Exists(fullInstallPath))
             {
                 Log.LogConcern("ImportContent: folder \"{0}\" does not exist", fullInstallPath);

@@ -71,7 +71,7 @@ namespace RpContentServiceImpl
             }
             catch (Exception ex)
             {
-                Log.LogWarn("ContentGlyphinatorJobs: Failed to get app.config value \"IEC_BaseExportPath\"", ex.Message);
+                Log.LogWarn("ExportContent: Failed to get app.config value \"IEC_BaseExportPath\": {0}", ex.Message);
                 ContentFault.Throw(ErrorClass.ExternalServiceError, ErrorCode.Unexpected, "error getting config information");
             }
 
@@ -146,6 +146,8 @@ namespace RpContentServiceImpl
             catch (Exception ex)
             {
                 Log.LogConcern("ExportContent: Failed to copy mdb file from \"{0}\" to \"{1}\"", configFilePath, exportMdbFilePath);
+                // The new export folder goes too, so a retry with the same path is not refused.
+                Directory.Delete(fullExportPath, true);
                 ContentFault.Throw(ErrorClass.DeveloperError, ErrorCode.ArgumentValueProblem, "failed to cpy mdb file into export directory");
             }
 
@@ -257,17 +259,19 @@ namespace RpContentServiceImpl
                             var borderfile = Path.Combine(fullExportPath, "Borders.txt");
                             try
                             {
-                                StreamWriter sw = new StreamWriter(borderfile, false);
-                                // All lines except the last get a line break, and the last is
-                                // written without one so the file has no trailing newline. For
-                                // example, ["a","b"] gives "a\r\nb".
-                                for (int i = 0; i < bordersText.Length - 1; i++)
+                                using (StreamWriter sw = new StreamWriter(borderfile, false))
                                 {
-                                    sw.WriteLine(bordersText[i]);
+                                    // All lines except the last get a line break, and the last is
+                                    // written without one so the file has no trailing newline. For
+                                    // example, ["a","b"] gives "a\r\nb".
+                                    for (int i = 0; i < bordersText.Length - 1; i++)
+                                    {
+                                        sw.WriteLine(bordersText[i]);
+                                    }
+                                    sw.Write(bordersText[bordersText.Length - 1]);
+                                    sw.Flush();
+                                    sw.Close();
                                 }
-                                sw.Write(bordersText[bordersText.Length - 1]);
-                                sw.Flush();
-                                sw.Close();
                             }
                             catch (Exception ex)
                             {

@@ -185,10 +185,11 @@ namespace RpContentServiceImpl
                 #region Query the product service
 
                 var allContentInfos = new System.Collections.Generic.List<ContentService.ServiceRef.ContentInfo>();
-                var client = new ContentService.ServiceRef.ContentServiceClient();
 
                 while (true)
                 {
+                    // Each page gets its own client, since the one before is closed below.
+                    var client = new ContentService.ServiceRef.ContentServiceClient();
                     Filter[] daFilters = { new Filter { Grouping = GroupingType.Design, Id = designIdentifier } };
 
                     ServiceRef.GetContentResponse pgcr;
@@ -391,6 +392,7 @@ namespace RpContentServiceImpl
             catch (Exception x)
             {
                 Log.LogException(x, $"GetFontList({id})");
+                ContentFault.Throw();
             }
             finally
             {
@@ -428,7 +430,7 @@ namespace RpContentServiceImpl
 
                 var returnValue = new Dictionary<string, ContentByCatalogNumberAndDesign>();
 
-                if (pgcr != null)
+                if (pgcr != null && pgcr.Content != null)
                 {
                     var designIdCache = new Dictionary<string, string>();
 
@@ -580,7 +582,7 @@ namespace RpContentServiceImpl
         #region GetSearchResults
         byte[] GetSearchResults_impl(string searchId, string searchPk, string searchType, string country, string language)
         {
-            string did = searchPk ?? searchType; // depricated variable name support
+            string did = string.IsNullOrEmpty(searchPk) ? searchType : searchPk; // depricated variable name support
             if (string.IsNullOrEmpty(searchPk) && !string.IsNullOrEmpty(searchType))
             {
                 Log.LogWarn("searchType, which has been depricated, was used in leiu of searchPk");

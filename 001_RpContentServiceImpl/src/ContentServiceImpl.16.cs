@@ -43,16 +43,16 @@ namespace RpContentServiceImpl
       script.AppendLine("USE DLX");
       script.AppendLine("GO");
 
-      // Cleanup old data
+      // Cleanup old data, the rows that reference a starter or category first
       script.AppendLine("DELETE FROM ContentCategorySearchStarterSchedule");
-      script.AppendLine("GO");
-      script.AppendLine("DELETE FROM ContentSearchStarter");
       script.AppendLine("GO");
       script.AppendLine("DELETE FROM ContentSearchStarterCountry");
       script.AppendLine("GO");
       script.AppendLine("DELETE FROM ContentCategorySubmitterIdXRef");
       script.AppendLine("GO");
       script.AppendLine("DELETE FROM ContentCategorySearchStarterXRef");
+      script.AppendLine("GO");
+      script.AppendLine("DELETE FROM ContentSearchStarter");
       script.AppendLine("GO");
       script.AppendLine("DELETE FROM ContentCategory");
       script.AppendLine("GO");
@@ -98,7 +98,7 @@ namespace RpContentServiceImpl
           string cssSQL = String.Format("insert into ContentSearchStarter(Id,Name,GlyphURL,ShortDescTextFile,LongDescTextFile,Filters,IsEnabled, RollOnDayOfYear, RollOffDayOfYear,  DisplayName, Description ) Values({0},'{1}','{2}',{3},{4},'{5}',{6}, {7}, {8}, {9}, {10})",
               css.Id,
               css.Name.Replace("'", "''"),
-              css.GlyphURL.Replace("'", "''"),
+              (css.GlyphURL ?? "").Replace("'", "''"),
               String.IsNullOrEmpty(css.ShortDescTextFile) ? "null" : String.Format("'{0}'", css.ShortDescTextFile.Replace("'", "''")),
               String.IsNullOrEmpty(css.LongDescTextFile) ? "null" : String.Format("'{0}'", css.LongDescTextFile.Replace("'", "''")),
               css.Filters.Replace("'", "''"),

@@ -435,7 +435,7 @@ namespace RpContentServiceImpl
             if (CalendarContentPath == null)
             {
                 Log.LogDebug("{0} => unable to retrieve app setting for CalendarContentPath.",
-                    CalendarContentResponseFormat);
+                    key);
                 return null;
             }
 

@@ -420,11 +420,8 @@ namespace RpContentServiceImpl
                     ContentDescription contentDesc = PopulateContentResult(ci);
 
                     contentResults.Contents.Add(contentDesc);
+                    ExpireCachedObjects("." + ci.Usage);
                 }
-                // ci is dereferenced here outside the null check above, so a null reply from the
-                // backend ends up in the general catch and is reported to the client as an
-                // uncategorized error, not a null result.
-                ExpireCachedObjects("." + ci.Usage);
                 CleanupContentJob(contentJob, null);
 			}
 			catch (FaultException<ContentServiceFault> fault)
@@ -508,10 +505,8 @@ namespace RpContentServiceImpl
                     ContentDescription contentDesc = PopulateContentResult(ci);
 
                     contentResults.Contents.Add(contentDesc);
+                    ExpireCachedObjects("." + ci.Usage);
                 }
-                // ci is dereferenced outside the null check, so a null reply from the backend
-                // surfaces as an uncategorized fault rather than a null result.
-                ExpireCachedObjects("." + ci.Usage);
                 CleanupContentJob(contentJob, null);
 			}
 			catch (FaultException<ContentServiceFault> fault)
@@ -596,10 +591,8 @@ namespace RpContentServiceImpl
                     ContentDescription contentDesc = PopulateContentResult(ci);
 
                     contentResults.Contents.Add(contentDesc);
+                    ExpireCachedObjects("." + ci.Usage);
                 }
-                // ci is dereferenced outside the null check, so a null reply from the backend
-                // surfaces as an uncategorized fault rather than a null result.
-                ExpireCachedObjects("." + ci.Usage);
                 CleanupContentJob(contentJob, null);
 			}
 			catch (FaultException<ContentServiceFault> fault)

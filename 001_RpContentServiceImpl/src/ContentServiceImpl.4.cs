@@ -291,13 +291,12 @@ namespace RpContentServiceImpl
                                 {
                                     // This writes the masked value back into each content item, so
                                     // Popularity is changed for good in the response and not only
-                                    // for the sort key. The cast to int keeps the 32 bits. With
-                                    // the high mask the result is negative whenever bit 31 is set,
-                                    // and such items sort below the others.
+                                    // for the sort key. The cast to int keeps the 32 bits, and
+                                    // the sort reads them back unsigned, so bit 31 ranks highest.
                                     c.Popularity &= (int)sortMask;
                                     return c;
                                 })
-                            .OrderByDescending(c => c.Popularity).ToArray();
+                            .OrderByDescending(c => (uint)c.Popularity).ToArray();
                     }
 
                     contentResult = new ContentResults

@@ -55,6 +55,10 @@ namespace RpContentServiceImpl
                         Log.LogErr("Conversion to filter list from filter string \"{0}\" failed with an exception : {1}", filterstr, ex.ToString());
                         ContentFault.Throw(ErrorClass.Sender, ErrorCode.Invalid_Parameter, "Invalid filter string \"{0}\"", filterstr);
                     }
+                    finally
+                    {
+                        Close(csClient);
+                    }
                 }
 
                 using (DLXEntities efContext = new DLXEntities())
@@ -328,7 +332,7 @@ namespace RpContentServiceImpl
         private void CreateStationeryDesignGlyphs(String designId, Velneto.RetailPlatform.ContentService.ServiceRef.ContentInfo content, Boolean isPreferredCard, ServiceRef.ContentServiceClient csClient)
         {
             Log.LogDebug("Entering CreateStationeryDesignGlyphs({0},{1},{2},csClient)", designId, content == null ? "null" : content.Id, isPreferredCard);
-            if (content.Class.Contains("Stationery") && content.Class.Contains("Greeting Card"))
+            if (content != null && content.Class != null && content.Class.Contains("Stationery") && content.Class.Contains("Greeting Card"))
             {
                 foreach (var cul in content.SupportedLanguages)
                 {
@@ -348,8 +352,14 @@ namespace RpContentServiceImpl
         private void CreateStationaryDesignGlyphs(String designId, Velneto.RetailPlatform.ContentService.ServiceRef.ContentInfo content, Boolean isPreferredCard)
         {
             ContentServiceClient csClient = new ContentServiceClient();
-            CreateStationeryDesignGlyphs(designId, content, isPreferredCard, csClient);
-            try { csClient.Close(); } catch { }
+            try
+            {
+                CreateStationeryDesignGlyphs(designId, content, isPreferredCard, csClient);
+            }
+            finally
+            {
+                try { csClient.Close(); } catch { }
+            }
         }
 
         private void CreateDesignGlyph(String glyphURL, String glyphLocalPath)

@@ -372,6 +372,7 @@ namespace RpContentServiceImpl
             {
                 glyphUrl = designerGlyphUrl;
             }
+            response.Dispose();
 
             Log.LogDebug("Chose glyph at url: {0}", glyphUrl);
             return glyphUrl;
@@ -564,7 +565,7 @@ namespace RpContentServiceImpl
                         Log.LogConcern(
                             "{0} did not find a RetailSite row with identifier (aka contentCollectionId) = \"{1}\"",
                             methodForLogging, contentCollectionId);
-                        ContentFault.Throw(ErrorClass.MalformedData, ErrorCode.COLLECTION_ALREADY_EXISTS,
+                        ContentFault.Throw(ErrorClass.MalformedData, ErrorCode.INVALID_ARGUMENT,
                             "contentCollectionId passed to AssignContentToContentCollection does not identify a content collection");
                     }
 

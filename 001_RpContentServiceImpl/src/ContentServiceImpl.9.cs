@@ -315,7 +315,7 @@ namespace RpContentServiceImpl
 				}
 
 				// replace any spaces with %20
-				newSearchStarter.GlyphURL = glyphUrl.Replace(" ", "%20");
+				newSearchStarter.GlyphURL = glyphUrl?.Replace(" ", "%20");
 				// New search starters are always created enabled.
 				newSearchStarter.IsEnabled = true;
 				newSearchStarter.Description = description;

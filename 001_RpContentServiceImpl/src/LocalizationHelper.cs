@@ -45,6 +45,11 @@ namespace RpContentServiceImpl
 
             // If we don't have a given localization, we will "localize" to en-US
             translation = LocalizeText(YourTextHere, languageLCN);
+            if (translation == null)
+            {
+                // The lookup failed, so nothing is cached and the next call tries again.
+                return YourTextHere;
+            }
 
             lock (YourTextHereTranslationsLock)
             {
@@ -74,7 +79,7 @@ namespace RpContentServiceImpl
         {
             string localizedString = s;
 
-            // Any parse or database failure is swallowed and the input text is returned unchanged.
+            // Any parse or database failure returns null; no translation found returns the input text.
             if (!string.IsNullOrEmpty(language))
             {
                 try
@@ -89,7 +94,7 @@ namespace RpContentServiceImpl
                         localizedString = ((string)rows[0]["Text"]);
                     }
                 }
-                catch { }
+                catch { return null; }
             }
 
             return localizedString;

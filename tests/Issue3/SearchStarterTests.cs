@@ -134,6 +134,9 @@ namespace Tests.Issue3
             Assert.DoesNotContain("Dropped" + starter.Id, script);
             Assert.Contains($"4,1,0,{category.Id},{starter.Id})", script);
             Assert.Contains($"N'{category.CategoryName}',1031,null,N'{category.CategoryName}',null)", script);
+            // Rows that reference a starter or a category are deleted before it.
+            Assert.Equal(new[] { "ContentCategorySearchStarterSchedule", "ContentSearchStarterCountry", "ContentCategorySubmitterIdXRef", "ContentCategorySearchStarterXRef", "ContentSearchStarter", "ContentCategory" },
+                script.Split('\n').Where(l => l.StartsWith("DELETE FROM ContentCategory") || l.StartsWith("DELETE FROM ContentSearch")).Select(l => l.Substring(12).Trim()));
             Assert.Equal(mails + 1, Directory.GetFiles(pickup).Length);
             Assert.Contains(Directory.GetFiles(pickup).Select(File.ReadAllText), m => m.Contains("To: admin@example.org") && m.Contains("Subject: Content Search Starters SQL Script"));
             Assert.False(Client.GenerateContentSearchStartersDatabaseScript(null, ""));

@@ -69,7 +69,7 @@ namespace Tests
             mClient.AssignContentToContentCollection("S6-Col3", Ids("^" + K1, "^"));
             Assert.Contains(K1 + ":", Seen(Super));
 
-            Assert.Equal(ErrorCode.COLLECTION_ALREADY_EXISTS, FaultOf(() => mClient.AssignContentToContentCollection("S6-None", Ids(K1))));
+            Assert.Equal(ErrorCode.INVALID_ARGUMENT, FaultOf(() => mClient.AssignContentToContentCollection("S6-None", Ids(K1))));
         }
 
         [Fact]

@@ -205,7 +205,8 @@ namespace Tests.Issue7
             }
             Assert.Equal("Content Delete done", Text(Finish(), "CurrentTask"));
             // A failed job frees the slot too: a package without its database.
-            mClient.ImportContent(".", "S7-none.db", false, false);
+            Directory.CreateDirectory(Path.Combine(ConfigurationManager.AppSettings["IEC_BaseImportPath"], "S7-nodb"));
+            mClient.ImportContent("S7-nodb", "S7-none.db", false, false);
             Assert.Equal("Content Import failed", Text(Finish(), "CurrentTask"));
             mClient.DeleteContent(new[] { "S7-D2" });
             Assert.Equal("Content Delete done", Text(Finish(), "CurrentTask"));
@@ -219,6 +220,10 @@ namespace Tests.Issue7
             Assert.Equal("no content ids were provided", FaultOf(() => mClient.DeleteContent(new string[0])).Message);
             Assert.Equal("installPath is null", FaultOf(() => mClient.ImportContent("", "Content.db", false, false)).Message);
             Assert.EndsWith("S7-none\" does not exist", FaultOf(() => mClient.ImportContent("S7-none", "Content.db", false, false)).Message);
+            foreach (string path in new[] { "..", Path.GetTempPath() })
+            {
+                Assert.Equal("install path \"" + path + "\" is not inside the import folder", FaultOf(() => mClient.ImportContent(path, "Content.db", false, false)).Message);
+            }
             Assert.Equal("no jobs were asked to be checked", FaultOf(() => mClient.EvaulateGlyphinateContentJobs(new Data[0])).Message);
             Assert.Equal(ErrorCode.ParamMissing, FaultOf(() => mClient.GlyphinateContent(null, new Data[0], null)).ErrCode);
             Assert.Equal(ErrorCode.ParamOotBounds, FaultOf(() => mClient.GetPreferredCard("S7-Kiosk", "")).ErrCode);
