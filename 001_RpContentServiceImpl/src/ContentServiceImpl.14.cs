@@ -136,19 +136,20 @@ namespace RpContentServiceImpl
                     ContentFault.Throw();
                 }
 
-                System.Diagnostics.Process process = new System.Diagnostics.Process()
+                using (System.Diagnostics.Process process = new System.Diagnostics.Process()
                 {
                     StartInfo = new ProcessStartInfo()
                     {
                         FileName = "cmd.exe",
                         Arguments = $@"/c """"cdctool.exe"" script ""{scriptFileName}"" > ""{logFileName}"" """
                     }
-                };
-
-                string directory = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
-                process.StartInfo.WorkingDirectory = directory;
-                process.Start();
-                Log.LogInfo($"ExexuteCDCTool - Process started.  Working Directory:{directory}  ScriptFileName:{scriptFileName}   LogFileName:{logFileName}");
+                })
+                {
+                    string directory = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
+                    process.StartInfo.WorkingDirectory = directory;
+                    process.Start();
+                    Log.LogInfo($"ExexuteCDCTool - Process started.  Working Directory:{directory}  ScriptFileName:{scriptFileName}   LogFileName:{logFileName}");
+                }
 
             }
             catch (FaultException<ContentFault>)
