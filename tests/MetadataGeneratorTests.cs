@@ -15,13 +15,13 @@ using Zalmelio.Semantic.Metadata;
 namespace Tests
 {
     /// <summary>
-    /// Library 002: MetadataGenerator and Asset over the engine stand-in, one test per job.
+    /// MetadataGenerator and Asset over the engine stand-in.
     /// </summary>
     public class MetadataGeneratorTests : IDisposable
     {
         private const string Algorithm = "http://ns.velneto.com/sem/1.0/SceneContentAnalysisIviLite";
         private const string Width = "http://ns.velneto.com/sem/1.0/ImageWidth";
-        private readonly string mDir = Path.Combine(Path.GetTempPath(), "lib002-" + Guid.NewGuid().ToString("N"));
+        private readonly string mDir = Path.Combine(Path.GetTempPath(), "metadata-" + Guid.NewGuid().ToString("N"));
 
         public MetadataGeneratorTests()
         {
