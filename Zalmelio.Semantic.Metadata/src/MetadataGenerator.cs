@@ -652,7 +652,7 @@ namespace Zalmelio.Semantic.Metadata
                 }
                 else if (t == typeof(string) || t == typeof(Uri))
                 {
-                    string v = (string)pred.Value.ToString();
+                    string v = pred.Value.ToString();
                     triples.Add(new Triple(subj, pred.Key, v));
                 }
                 else if (t == typeof(DateTime))
