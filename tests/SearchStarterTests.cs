@@ -9,7 +9,7 @@ using Velneto.RetailPlatform.ContentService.ServiceRef;
 using Xunit;
 using ContentSearchStarter = VelnetoRSSWebServicesSchema.ContentSearchStarter;
 
-namespace Tests.Issue3
+namespace Tests
 {
     [Collection("Service")]
     public class SearchStarterTests

@@ -13,7 +13,7 @@ using Velneto.RetailPlatform.Config;
 using Velneto.RetailPlatform.ContentService;
 using Xunit;
 
-namespace Tests.Issue8
+namespace Tests
 {
     /// <summary>
     /// Documents the tests put in the DocumentDB stand-in's folder, and the faults they expect.

@@ -42,7 +42,7 @@ namespace Tests
             return Assert.Throws<FaultException<ContentFault>>(call).Detail.ErrCode;
         }
 
-        #region One test per job
+        #region Operations
 
         [Fact]
         public void GetContentPagesWhatTheSubmitterSees()

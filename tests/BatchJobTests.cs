@@ -9,7 +9,7 @@ using Velneto.RetailPlatform.ContentService;
 using VelnetoRSSWebServicesSchema;
 using Xunit;
 
-namespace Tests.Issue5
+namespace Tests
 {
     /// <summary>
     /// The batch jobs, ContentJobStatus and the process-wide job slot over SOAP. A job is held
@@ -86,7 +86,7 @@ namespace Tests.Issue5
             return ids.Select(id => string.Join(",", read(mClient.GetContentInfo(id, "en_US").Contents.Single()))).ToArray();
         }
 
-        #region One test per job
+        #region Operations
 
         [Fact]
         public void BatchAddContentClassificationAddsEveryValueToEveryId()

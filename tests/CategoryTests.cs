@@ -7,7 +7,7 @@ using VelnetoRSSWebServicesSchema;
 using Xunit;
 using SD = Velneto.RetailPlatform.BusinessObjects;
 
-namespace Tests.Issue3
+namespace Tests
 {
     [Collection("Service")]
     public class CategoryTests

@@ -8,7 +8,7 @@ using Velneto.RetailPlatform.ContentService;
 using VelnetoRSSWebServicesSchema;
 using Xunit;
 
-namespace Tests.Issue5
+namespace Tests
 {
     /// <summary>
     /// Content rows for the edit tests, Class Seed5, named "S5-": once per run the rows of an
@@ -112,7 +112,7 @@ namespace Tests.Issue5
             Assert.Equal("False", EditSeed.Status(status, "InProgress"));
         }
 
-        #region One test per job
+        #region Operations
 
         [Fact]
         public void UpdateContentPopularitySetsIt()

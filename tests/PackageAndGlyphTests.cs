@@ -18,7 +18,7 @@ using VelnetoRSSWebServicesSchema;
 using Xunit;
 using SR = Velneto.RetailPlatform.ContentService.ServiceRef;
 
-namespace Tests.Issue7
+namespace Tests
 {
     /// <summary>
     /// Content packages and glyph jobs, on content seeded afresh for each test: cards S7-C1, S7-C2

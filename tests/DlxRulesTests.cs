@@ -2,7 +2,7 @@ using RpContentServiceImpl;
 using Velneto.RetailPlatform.BusinessObjects;
 using Xunit;
 
-namespace Tests.Issue3
+namespace Tests
 {
     [Collection("Service")]
     public class DlxRulesTests

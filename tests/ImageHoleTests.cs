@@ -9,7 +9,7 @@ using Velneto.RetailPlatform.Config;
 using Velneto.RetailPlatform.ContentService;
 using Xunit;
 
-namespace Tests.Issue8
+namespace Tests
 {
     /// <summary>
     /// GetImageHoleInformation: the empty images of a card's front-face layout (a CTS asset file).

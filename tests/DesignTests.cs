@@ -46,7 +46,7 @@ namespace Tests
             return result;
         }
 
-        #region One test per job
+        #region Operations
 
         [Fact]
         public void CreateDesignWritesTheDesignAndFetchesItsGlyph()

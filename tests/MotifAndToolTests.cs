@@ -14,7 +14,7 @@ using Velneto.RetailPlatform.KeyVaultAccessor;
 using Velneto.RetailPlatform.VelnetoRSSTextAccessor;
 using Xunit;
 
-namespace Tests.Issue8
+namespace Tests
 {
     /// <summary>
     /// Motifs, LayoutsMulti built through the layout endpoint, and the CDC tool.
@@ -118,7 +118,7 @@ namespace Tests.Issue8
         [Fact]
         public void ExexuteCDCToolRunsTheScriptIntoTheLog()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "issue8-cdc-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Path.GetTempPath(), "cdc-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string script = Path.Combine(folder, "script.txt");
             string log = Path.Combine(folder, "run.log");
