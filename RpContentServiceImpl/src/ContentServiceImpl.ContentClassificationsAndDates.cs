@@ -72,7 +72,7 @@ namespace RpContentServiceImpl
 
             try
             {
-                ServiceRef.Classification groups = new ServiceRef.Classification { GroupingType = classificationType, Id = classificationValue };
+                ServiceRef.Classification classification = new ServiceRef.Classification { GroupingType = classificationType, Id = classificationValue };
                 // The submitter id is read once into a local so the same value goes to the service
                 // call.
                 string superSubmitterId = this.SuperSubmitterId;
@@ -86,7 +86,7 @@ namespace RpContentServiceImpl
 
                 contentServiceClient = new ContentServiceClient();
 
-                ServiceRef.ContentInfo updatedContent = contentServiceClient.AddContentInfoClassification(superSubmitterId, language, contentId, groups);
+                ServiceRef.ContentInfo updatedContent = contentServiceClient.AddContentInfoClassification(superSubmitterId, language, contentId, classification);
 
                 // A null reply is not treated as an error. The method then returns null with no
                 // fault, so callers must check for null.
@@ -207,11 +207,11 @@ namespace RpContentServiceImpl
 
             try
             {
-                ServiceRef.Classification classification1 = new ServiceRef.Classification { GroupingType = classificationType, Id = classificationValue };
-                ServiceRef.Classification classification2 = new ServiceRef.Classification { GroupingType = subClassificationType, Id = subClassificationValue };
+                ServiceRef.Classification classification = new ServiceRef.Classification { GroupingType = classificationType, Id = classificationValue };
+                ServiceRef.Classification subClassification = new ServiceRef.Classification { GroupingType = subClassificationType, Id = subClassificationValue };
                 // Order in the array is significant: the main classification is at index 0 and the
                 // sub-classification at index 1.
-                ServiceRef.Classification[] groups = new ServiceRef.Classification[2] { classification1, classification2 };
+                ServiceRef.Classification[] groups = new ServiceRef.Classification[2] { classification, subClassification };
                 string superSubmitterId = this.SuperSubmitterId;
 
                 lock (mContentJobStatusLockObject)
@@ -328,7 +328,7 @@ namespace RpContentServiceImpl
 
             try
             {
-                ServiceRef.Classification groups = new ServiceRef.Classification { GroupingType = classificationType, Id = classificationValue };
+                ServiceRef.Classification classification = new ServiceRef.Classification { GroupingType = classificationType, Id = classificationValue };
                 string superSubmitterId = this.SuperSubmitterId;
 
                 lock (mContentJobStatusLockObject)
@@ -338,7 +338,7 @@ namespace RpContentServiceImpl
 
                 contentServiceClient = new ContentServiceClient();
 
-                ServiceRef.ContentInfo updatedContent = contentServiceClient.RemoveContentInfoClassification(superSubmitterId, language, contentId, groups);
+                ServiceRef.ContentInfo updatedContent = contentServiceClient.RemoveContentInfoClassification(superSubmitterId, language, contentId, classification);
 
                 if (updatedContent != null)
                 {
@@ -448,10 +448,10 @@ namespace RpContentServiceImpl
 
             try
             {
-                ServiceRef.Classification classification1 = new ServiceRef.Classification { GroupingType = classificationType, Id = classificationValue };
-                ServiceRef.Classification classification2 = new ServiceRef.Classification { GroupingType = subClassificationType, Id = subClassificationValue };
+                ServiceRef.Classification classification = new ServiceRef.Classification { GroupingType = classificationType, Id = classificationValue };
+                ServiceRef.Classification subClassification = new ServiceRef.Classification { GroupingType = subClassificationType, Id = subClassificationValue };
                 // Main first, then sub, matching the order used when the pair was added.
-                ServiceRef.Classification[] groups = new ServiceRef.Classification[2] { classification1, classification2 };
+                ServiceRef.Classification[] groups = new ServiceRef.Classification[2] { classification, subClassification };
                 string superSubmitterId = this.SuperSubmitterId;
 
                 lock (mContentJobStatusLockObject)

@@ -53,7 +53,7 @@ namespace RpContentServiceImpl
 			Log.LogDebug("Entering {0}", sig);
 
 			ContentSummaryResults csr = null;
-			ContentServiceClient csucs = null;
+			ContentServiceClient contentServiceClient = null;
 			try
 			{
                 // Convert language string to enum, without validation.
@@ -67,12 +67,12 @@ namespace RpContentServiceImpl
 					submitterId = DefaultSubmitterId;
 				}
 
-				csucs = new ContentServiceClient();
+				contentServiceClient = new ContentServiceClient();
 
                 // Convert filter string into a list of Filter instances.
                 //   Noting that some Filters have an implicit or explicit language, adjust the language we use
                 //   to call GetContent if a filter that specifies some other language exists.
-				List<Filter> filterList = CreateFilterList(filters, language, csucs);
+				List<Filter> filterList = CreateFilterList(filters, language, contentServiceClient);
 
                 // The omission list is parsed before the backend call, so a bad value fails early
                 // and lands in the general handler.
@@ -98,7 +98,7 @@ namespace RpContentServiceImpl
 
 
                 // Call GetContent service method and build an instance of ContentSummaryResults.
-                GetContentResponse gcr = GetContentEx2(csucs, submitterId, language, filterList, startingOffset, maxNumberToGet, omitValue);
+                GetContentResponse gcr = GetContentEx2(contentServiceClient, submitterId, language, filterList, startingOffset, maxNumberToGet, omitValue);
                 if (gcr != null)
                 {
                     csr = new ContentSummaryResults();
@@ -175,9 +175,9 @@ namespace RpContentServiceImpl
 			}
 			finally
 			{
-				// Runs on success and on every fault path; csucs is still null if construction
+				// Runs on success and on every fault path; contentServiceClient is still null if construction
 				// failed, so Close must accept null.
-				Close(csucs);
+				Close(contentServiceClient);
 			}
 			Log.LogDebug("Leaving {0}", sig);
 			return csr;
@@ -194,7 +194,7 @@ namespace RpContentServiceImpl
             ContentResults cr = null;
 
 
-            ContentServiceClient csucs = null;
+            ContentServiceClient contentServiceClient = null;
 
 
 			try
@@ -217,9 +217,9 @@ namespace RpContentServiceImpl
 				// does not limit what is visible.
 				string submitterId = SuperSubmitterId;
 
-				csucs = new ContentServiceClient();
+				contentServiceClient = new ContentServiceClient();
 
-				ContentInfo ci = csucs.GetContentInfo(submitterId, language, contentId);
+				ContentInfo ci = contentServiceClient.GetContentInfo(submitterId, language, contentId);
                 if (ci != null)
                 {
                     cr = new ContentResults();
@@ -265,7 +265,7 @@ namespace RpContentServiceImpl
 			}
 			finally
 			{
-				Close(csucs);
+				Close(contentServiceClient);
 			}
 			Log.LogDebug("Leaving GetContentInfo() with content id = \"{0}\", language = \"{1}\".", contentId, languageStr);
 			return cr;

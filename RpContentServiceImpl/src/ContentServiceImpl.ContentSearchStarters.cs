@@ -376,9 +376,8 @@ namespace RpContentServiceImpl
 			{
 				// Ids from both cross-reference tables are merged, and each id is returned only
 				// once.
-				string[] retObj = dlxCtx.RetailSiteSubmitterIdXRefs.Select(z => z.SubmitterId).Concat(dlxCtx.ContentCategorySubmitterIdXRefs.Select(a => a.SubmitterId)).Distinct()
+				return dlxCtx.RetailSiteSubmitterIdXRefs.Select(z => z.SubmitterId).Concat(dlxCtx.ContentCategorySubmitterIdXRefs.Select(a => a.SubmitterId)).Distinct()
 					.ToArray();
-				return retObj;
 			}
 		}
 

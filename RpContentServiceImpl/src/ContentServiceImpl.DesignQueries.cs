@@ -171,9 +171,9 @@ namespace RpContentServiceImpl
                 if (atHome ^ inStore)
                 {
                     // Keep only one 16-bit half of Popularity: an at-home product keeps the high
-                    // half (mask 0xFFFF0000), an in-store product keeps the low half (mask
-                    // 0x0000FFFF). The two halves are never mixed in one sort.
-                    return (uint)(atHome ? 0xFFFF0000 : 0x0000FFFF);
+                    // half (ATHOMEMASK), an in-store product keeps the low half (INSTOREMASK).
+                    // The two halves are never mixed in one sort.
+                    return atHome ? ATHOMEMASK : INSTOREMASK;
                 }
             }
 
@@ -351,8 +351,8 @@ namespace RpContentServiceImpl
 		{
 			Log.LogDebug($"Entering GetContentForDesignWithSearchOptions() with submitterId=\"{submitterId}\", searchOptions={searchOptions}, designType = {QuotedStringOrNull(designType)}, designId = {QuotedStringOrNull(designId)}, startingOffset={startingOffset}, maxNumberToGet={maxNumberToGet}.");
 
-			// Only this method checks the offset and count itself. The others pass startingOffset
-			// and maxNumberToGet on to GetContent unchecked.
+			// This method calls the client itself rather than GetContent, so it checks the offset
+			// and count here.
 			if (startingOffset < 0)
 			{
 				Log.LogConcern($"GetContentForDesignWithSearchOptions: invalid startingOffset {startingOffset}");

@@ -349,7 +349,7 @@ namespace RpContentServiceImpl
             }
         }
 
-        private void CreateStationaryDesignGlyphs(String designId, Velneto.RetailPlatform.ContentService.ServiceRef.ContentInfo content, Boolean isPreferredCard)
+        private void CreateStationeryDesignGlyphs(String designId, Velneto.RetailPlatform.ContentService.ServiceRef.ContentInfo content, Boolean isPreferredCard)
         {
             ContentServiceClient csClient = new ContentServiceClient();
             try
@@ -370,7 +370,7 @@ namespace RpContentServiceImpl
 
             if (glyphLocalPath != null)
             {
-                //Convert back to a fully-qualified path before writing to local filesystem
+                //Use the designer-provided glyph beside the card image, when there is one
                 glyphURL = GetGlyphUrl(glyphURL);
                 Log.LogDebug("Writing design glyph to [{0}] from [{1}]", glyphLocalPath, glyphURL);
                 try
@@ -533,22 +533,22 @@ namespace RpContentServiceImpl
                 {
                     foreach (var docResponse in response.Content)
                     {
-                        Boolean productsOnly = false;
+                        Boolean hasProductDesign = false;
                         // cycle through the existing designs for this content
                         // and only add this content to the unassigned list if there
                         // are no product-type designs in this list.
                         if ((docResponse.Designs != null) && (docResponse.Designs.Length > 0))
                         {
-                            for (int currDesignIdx = 0; (currDesignIdx < docResponse.Designs.Length) && !productsOnly; currDesignIdx++)
+                            for (int currDesignIdx = 0; (currDesignIdx < docResponse.Designs.Length) && !hasProductDesign; currDesignIdx++)
                             {
                                 if (docResponse.Designs[currDesignIdx].GroupingType == omitGrouping)
                                 {
-                                    productsOnly = true;
+                                    hasProductDesign = true;
                                 }
                             }
                         }
 
-                        if (!productsOnly)
+                        if (!hasProductDesign)
                         {
                             DesignUsageType docDesignUsageType;
                             if ((docResponse.Usage == null) || !Enum.TryParse<DesignUsageType>(docResponse.Usage, out docDesignUsageType))
@@ -633,13 +633,13 @@ namespace RpContentServiceImpl
             {
                 return null;
             }
-            Char[] vendorsToUseOffsetOne = new Char[] { 'L', 'P', 'S', 'l', 'p', 's' };
+            Char[] orientationCodes = new Char[] { 'L', 'P', 'S', 'l', 'p', 's' };
             int offset = 4;
-            if (vendorsToUseOffsetOne.Contains(contentIdentifier[1]))
+            if (orientationCodes.Contains(contentIdentifier[1]))
             {
                 offset = 2;
             }
-            else if (vendorsToUseOffsetOne.Contains(contentIdentifier[2]))
+            else if (orientationCodes.Contains(contentIdentifier[2]))
             {
                 offset = 3;
             }

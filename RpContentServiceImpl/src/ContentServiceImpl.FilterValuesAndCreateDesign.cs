@@ -33,7 +33,7 @@ namespace RpContentServiceImpl
         {            
             Log.LogDebug("Entering GetFilterValues(\"{0}\",\"{1}\")", lang, filterids);
 
-            Language rp_lang = ConvertLanguage(lang, /*logWarning*/ false);
+            Language rp_lang = ConvertLanguage(lang, /*permitAll*/ false);
 
             FilterInfos filterInfos = new FilterInfos();
             try
@@ -224,9 +224,9 @@ namespace RpContentServiceImpl
                                                                       select uprod.Key));
                                 break;
                             case Velneto.RetailPlatform.ContentService.ServiceRef.GroupingType.RECIPE_FLA:
-                                // Every member of Language except the one with value 0 is offered;
+                                // Every member of Language except Unspecified is offered;
                                 // the value list therefore follows the enum, not the data.
-                                LocalizeValues(dlx, filter, rp_lang, from lng in (Language[])Enum.GetValues(typeof(Language)) where (int)lng != 0 select lng.ToString());
+                                LocalizeValues(dlx, filter, rp_lang, from lng in (Language[])Enum.GetValues(typeof(Language)) where lng != Language.Unspecified select lng.ToString());
                                 break;
                             case Velneto.RetailPlatform.ContentService.ServiceRef.GroupingType.BULK_AVAILABLE:
                                 LocalizeValues(dlx, filter, rp_lang, (from ci in dlx.ContentInfos
@@ -279,11 +279,10 @@ namespace RpContentServiceImpl
 
         public String CreateDesign(String designType, String desiredId, String name, String filterstr, String glyphURL)
         {
-            // The glyph URL is resolved to a local path before the design is created, so the
-            // implementation works on a local file rather than the URL.
-            String localPath = GetGlyphUrl(glyphURL);
+            // A designer-provided glyph beside the given URL is used instead of it, when there is one.
+            String chosenGlyphUrl = GetGlyphUrl(glyphURL);
 
-            return CreateDesign_impl(designType, desiredId, name, filterstr, localPath);
+            return CreateDesign_impl(designType, desiredId, name, filterstr, chosenGlyphUrl);
         }
     }
 }

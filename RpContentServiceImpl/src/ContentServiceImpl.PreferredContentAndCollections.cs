@@ -131,7 +131,7 @@ namespace RpContentServiceImpl
 
                 // Glyphs are created after the design exists and has its content, because they are
                 // keyed on the new design id.
-                CreateStationaryDesignGlyphs(designId, bestContent, true);
+                CreateStationeryDesignGlyphs(designId, bestContent, true);
 
 
                 return designId;
@@ -290,18 +290,18 @@ namespace RpContentServiceImpl
                 // Each candidate's id must yield a SKU and a sequence digit; one malformed id
                 // among the candidates faults the whole call, not only that candidate.
                 preferredCard = preferredCards.First();
-                int maxSequenceNum = ExtractSequenceNumber(preferredCard.Id);
-                Log.LogDebug("Starting preferred card to Id:{0} with sequenceNum:{1}", preferredCard.Id, maxSequenceNum);
+                int lowestSequenceNum = ExtractSequenceNumber(preferredCard.Id);
+                Log.LogDebug("Starting preferred card to Id:{0} with sequenceNum:{1}", preferredCard.Id, lowestSequenceNum);
                 foreach (var content in preferredCards.Skip(1))
                 {
                     int sequenceNum = ExtractSequenceNumber(content.Id);
                     // Strict less-than keeps the earliest candidate on a tie, so equal sequence
                     // numbers resolve to input order.
-                    if (sequenceNum < maxSequenceNum)
+                    if (sequenceNum < lowestSequenceNum)
                     {
                         preferredCard = content;
-                        maxSequenceNum = sequenceNum;
-                        Log.LogDebug("Changing preferred card to Id:{0} with sequenceNum:{1}", preferredCard.Id, maxSequenceNum);
+                        lowestSequenceNum = sequenceNum;
+                        Log.LogDebug("Changing preferred card to Id:{0} with sequenceNum:{1}", preferredCard.Id, lowestSequenceNum);
                     }
                 }
             }
@@ -360,7 +360,7 @@ namespace RpContentServiceImpl
 
             // Construct the url for the designer provided glyph.
             var urlBase = cardUrl.Substring(0, cardUrl.LastIndexOf('/'));
-            var designerGlyphUrl = urlBase + "/DesignGlyph.jpg";
+            var designerGlyphUrl = urlBase + "/" + DesignerSupplierDesignGlyphFilename;
             var response = GetImageResponse(designerGlyphUrl);
 
             Log.LogDebug("Checked for designer provided glyph:{0} status:{1}",

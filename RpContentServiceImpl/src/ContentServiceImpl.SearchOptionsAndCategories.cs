@@ -215,9 +215,9 @@ namespace RpContentServiceImpl
 
 			using (SD.DLXEntities db = new SD.DLXEntities())
 			{
-				var con = new SD.ContentCategory();
-				con.CategoryName = contentcategoryName;
-				db.ContentCategories.AddObject(con);
+				var newCategory = new SD.ContentCategory();
+				newCategory.CategoryName = contentcategoryName;
+				db.ContentCategories.AddObject(newCategory);
 
 				// Only the stored key is trimmed, so a name with surrounding spaces will not match
 				// a trimmed key.
@@ -243,7 +243,7 @@ namespace RpContentServiceImpl
 				// A single SaveChanges commits the new category and its translations together.
 				db.SaveChanges();
 				// Id is read after SaveChanges because the store assigns it on insert.
-				cCategory = new VelnetoRSSWebServicesSchema.ContentCategory { Id = con.Id, CategoryName = con.CategoryName };
+				cCategory = new VelnetoRSSWebServicesSchema.ContentCategory { Id = newCategory.Id, CategoryName = newCategory.CategoryName };
 
 			}
 			Log.LogDebug("Leaving {0}", traceParams);
@@ -252,15 +252,13 @@ namespace RpContentServiceImpl
 
 		public VelnetoRSSWebServicesSchema.ContentCategory UpdateContentcategory(VelnetoRSSWebServicesSchema.ContentCategory cCategory)
 		{
-			VelnetoRSSWebServicesSchema.ContentCategory updatedOptions = null;
+			VelnetoRSSWebServicesSchema.ContentCategory updatedCategory = null;
 			string traceParams = String.Format("Entering UpdateContentcategory(\"{0}\")", cCategory.Id);
 			Log.LogDebug("Entering {0}", traceParams);
 
 			try
 			{
-				// This throws FormatException if Id is not numeric. The catch below reports it as
-				// an internal error.
-				var id = Convert.ToInt32(cCategory.Id);
+				var id = cCategory.Id;
 				using (var ctx = new SD.DLXEntities())
 				{
 					// Single loads the existing row into the context, so ApplyCurrentValues can
@@ -278,7 +276,7 @@ namespace RpContentServiceImpl
 					// carries a new value, since Id is the same key.
 					ctx.ApplyCurrentValues<SD.ContentCategory>("ContentCategories", newCC);
 					ctx.SaveChanges();
-					updatedOptions = new VelnetoRSSWebServicesSchema.ContentCategory() { Id = newCC.Id, CategoryName = newCC.CategoryName };
+					updatedCategory = new VelnetoRSSWebServicesSchema.ContentCategory() { Id = newCC.Id, CategoryName = newCC.CategoryName };
 				}
 
 			}
@@ -289,7 +287,7 @@ namespace RpContentServiceImpl
 			}
 
 			Log.LogDebug("Leaving {0}.", traceParams);
-			return updatedOptions;
+			return updatedCategory;
 		}
 
 		public void DeleteContentCategory(string contentcategoryId)
@@ -302,22 +300,22 @@ namespace RpContentServiceImpl
 				{
 					// First throws if no category has this id. The cross-references are included
 					// so they can be removed with the category.
-					var deleteCecom = db.ContentCategories
+					var categoryToDelete = db.ContentCategories
 						   .Include("ContentCategorySearchStarterXRefs")
 						   .Include("ContentCategorySubmitterIdXRefs")
 						   .Where(cc => cc.Id == id)
 						   .First();
 					//Delete other parent objects that are in db.
-					foreach (var c in deleteCecom.ContentCategorySearchStarterXRefs.ToArray())
+					foreach (var c in categoryToDelete.ContentCategorySearchStarterXRefs.ToArray())
 					{
 						db.DeleteObject(c);
 					}
-					foreach (var c in deleteCecom.ContentCategorySubmitterIdXRefs.ToArray())
+					foreach (var c in categoryToDelete.ContentCategorySubmitterIdXRefs.ToArray())
 					{
 						db.DeleteObject(c);
 					}
 					//Delete the content category
-					db.DeleteObject(deleteCecom);
+					db.DeleteObject(categoryToDelete);
 					db.SaveChanges();
 
 				}
@@ -379,7 +377,7 @@ namespace RpContentServiceImpl
 				isEnabled, sortOrder, QuotedStringOrNull(submitterId), QuotedStringOrNull(contentCategoryName));
 			Log.LogDebug("Entering {0}", traceParams);
 
-			VelnetoRSSWebServicesSchema.ContentCategorySubmitter cCategoryFormatted = null;
+			VelnetoRSSWebServicesSchema.ContentCategorySubmitter createdSubmitter = null;
 
 			using (SD.DLXEntities db = new SD.DLXEntities())
 			{
@@ -398,15 +396,15 @@ namespace RpContentServiceImpl
 				cc.ContentCategorySubmitterIdXRefs.Add(sub);
 				db.SaveChanges();
 
-				cCategoryFormatted = new VelnetoRSSWebServicesSchema.ContentCategorySubmitter { Id = sub.Id, SubmitterId = sub.SubmitterId, IsEnabled = sub.IsEnabled, SortOrder = sub.SortOrder };
-				var _ccategories = new VelnetoRSSWebServicesSchema.ContentCategoryCollection();
+				createdSubmitter = new VelnetoRSSWebServicesSchema.ContentCategorySubmitter { Id = sub.Id, SubmitterId = sub.SubmitterId, IsEnabled = sub.IsEnabled, SortOrder = sub.SortOrder };
+				var categories = new VelnetoRSSWebServicesSchema.ContentCategoryCollection();
 				// sub.ContentCategory is available because it was attached to cc above.
-				_ccategories.Add(new VelnetoRSSWebServicesSchema.ContentCategory { Id = sub.ContentCategory.Id, CategoryName = sub.ContentCategory.CategoryName });
-				cCategoryFormatted.ContentCategories = _ccategories;
+				categories.Add(new VelnetoRSSWebServicesSchema.ContentCategory { Id = sub.ContentCategory.Id, CategoryName = sub.ContentCategory.CategoryName });
+				createdSubmitter.ContentCategories = categories;
 
 			}
 			Log.LogDebug("Leaving {0}", traceParams);
-			return cCategoryFormatted;
+			return createdSubmitter;
 		}
 
 		public VelnetoRSSWebServicesSchema.ContentCategorySubmitter UpdateContentCategorySubmitter(int id, bool isEnabled,
@@ -416,7 +414,7 @@ namespace RpContentServiceImpl
 				id, isEnabled, sortOrder, QuotedStringOrNull(submitterId), QuotedStringOrNull(contentCategoryName), cCategoryId);
 			Log.LogDebug("Entering {0}", traceParams);
 
-			VelnetoRSSWebServicesSchema.ContentCategorySubmitter updatedOptions = null;
+			VelnetoRSSWebServicesSchema.ContentCategorySubmitter updatedSubmitter = null;
 
 			using (SD.DLXEntities db = new SD.DLXEntities())
 			{
@@ -441,14 +439,14 @@ namespace RpContentServiceImpl
 				db.ApplyCurrentValues<SD.ContentCategorySubmitterIdXRef>("ContentCategorySubmitterIdXRefs", contentCategorySubmitter);
 				db.SaveChanges();
 
-				updatedOptions = new VelnetoRSSWebServicesSchema.ContentCategorySubmitter { Id = contentCategorySubmitter.Id, SubmitterId = contentCategorySubmitter.SubmitterId, SortOrder = contentCategorySubmitter.SortOrder, IsEnabled = contentCategorySubmitter.IsEnabled };
-				var _ccategories = new VelnetoRSSWebServicesSchema.ContentCategoryCollection();
-				_ccategories.Add(new VelnetoRSSWebServicesSchema.ContentCategory { Id = contentCategorySubmitter.ContentCategory.Id, CategoryName = contentCategorySubmitter.ContentCategory.CategoryName });
-				updatedOptions.ContentCategories = _ccategories;
+				updatedSubmitter = new VelnetoRSSWebServicesSchema.ContentCategorySubmitter { Id = contentCategorySubmitter.Id, SubmitterId = contentCategorySubmitter.SubmitterId, SortOrder = contentCategorySubmitter.SortOrder, IsEnabled = contentCategorySubmitter.IsEnabled };
+				var categories = new VelnetoRSSWebServicesSchema.ContentCategoryCollection();
+				categories.Add(new VelnetoRSSWebServicesSchema.ContentCategory { Id = contentCategorySubmitter.ContentCategory.Id, CategoryName = contentCategorySubmitter.ContentCategory.CategoryName });
+				updatedSubmitter.ContentCategories = categories;
 
 			}
 			Log.LogDebug("Leaving {0}", traceParams);
-			return updatedOptions;
+			return updatedSubmitter;
 		}
 
 		public void DeleteContentCategorySubmitter(int submitterId_Id)

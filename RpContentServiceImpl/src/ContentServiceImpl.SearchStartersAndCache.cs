@@ -44,8 +44,8 @@ namespace RpContentServiceImpl
 			{
 				if (String.IsNullOrEmpty(submitterId))
 				{
-					Log.LogConcern("Null or empty submitterId passed to UnMapSubmitterFromContentCollection", new object[] { });
-					ContentFault.Throw(ErrorClass.CALLER_ERROR, ErrorCode.INVALID_INFO, "Null or emtpy submitterId passed to UnMapSubmitterFromContentCollection", new object[] { });
+					Log.LogConcern("Null or empty submitterId passed to UnMapSubmitterFromContentCollection");
+					ContentFault.Throw(ErrorClass.CALLER_ERROR, ErrorCode.INVALID_INFO, "Null or emtpy submitterId passed to UnMapSubmitterFromContentCollection");
 				}
 				using (var DLX = new DLXEntities())
 				{
@@ -105,8 +105,8 @@ namespace RpContentServiceImpl
 			}
 			catch (Exception ex)
 			{
-				Log.LogException(ex, method, new object[] { });
-				ContentFault.Throw(ErrorClass.UNKNOWN_CLASS, ErrorCode.UNKNOWN_CODE, "Internal Error", new object[] { });
+				Log.LogException(ex, method);
+				ContentFault.Throw(ErrorClass.UNKNOWN_CLASS, ErrorCode.UNKNOWN_CODE, "Internal Error");
 				return;
 			}
 			finally
@@ -131,7 +131,7 @@ namespace RpContentServiceImpl
 
 			// The remote call is passed as a lambda so the shared implementation owns client
 			// creation, fault translation, closing and caching.
-			return GetContentSearchStarters_impl(method, cacheKey, submitterId, convertedLang, (convertedLang2, csClient) => csClient.GetContentSearchStarters(submitterId, convertedLang2));
+			return GetContentSearchStarters_impl(method, cacheKey, submitterId, convertedLang, (lang, csClient) => csClient.GetContentSearchStarters(submitterId, lang));
 		}
 
 		public VelnetoRSSWebServicesSchema.ContentSearchStarterCollection GetContentSearchStarters2(string submitterId, string languageStr, string countryCode, string[] productDescIds)
@@ -150,7 +150,7 @@ namespace RpContentServiceImpl
 
 			// The key includes country and product ids, so results from this overload are cached
 			// apart from the plain overload's keys, which use "null" for the country.
-			return GetContentSearchStarters_impl(method, cacheKey, submitterId, convertedLang, (convertedLang2, csClient) => csClient.GetContentSearchStarters2(submitterId, convertedLang2, countryCode, productDescIds));
+			return GetContentSearchStarters_impl(method, cacheKey, submitterId, convertedLang, (lang, csClient) => csClient.GetContentSearchStarters2(submitterId, lang, countryCode, productDescIds));
 		}
 
 		private VelnetoRSSWebServicesSchema.ContentSearchStarterCollection GetContentSearchStarters_impl(string call, string cacheKey, string submitterId, Language convertedLang, Func<Language, ContentServiceClient, GetContentSearchStartersResponse> f)
@@ -175,10 +175,10 @@ namespace RpContentServiceImpl
 					result = NewContentSearchStarterCollection(gcssr.ContentSearchStarterInfos);
 				}
 			}
-			catch (FaultException<Velneto.RetailPlatform.ContentService.ServiceRef.ContentServiceFault> f2)
+			catch (FaultException<Velneto.RetailPlatform.ContentService.ServiceRef.ContentServiceFault> fe)
 			{
-				Log.LogErr("{0}: FaultException from RpContentService - ErrorCode = {1}, Message = {2}", call, f2.Detail.ErrCode, f2.Detail.Message);
-				ThrowAsContentFault(f2, null, submitterId);
+				Log.LogErr("{0}: FaultException from RpContentService - ErrorCode = {1}, Message = {2}", call, fe.Detail.ErrCode, fe.Detail.Message);
+				ThrowAsContentFault(fe, null, submitterId);
 				return null;
 			}
 			catch (FaultException<ContentFault>)
@@ -188,7 +188,7 @@ namespace RpContentServiceImpl
 			catch (Exception ex)
 			{
 				Log.LogException(ex, "{0}: Unexpected exception, msg={1}", call, ex.Message);
-				ContentFault.Throw(ErrorClass.UNKNOWN_CLASS, ErrorCode.UNKNOWN_CODE, "Unexpected exception", new object[] { });
+				ContentFault.Throw(ErrorClass.UNKNOWN_CLASS, ErrorCode.UNKNOWN_CODE, "Unexpected exception");
 			}
 			finally
 			{
@@ -270,7 +270,7 @@ namespace RpContentServiceImpl
 
 					try
 					{
-						string str = System.Configuration.ConfigurationManager.AppSettings["UseCache"] as string;
+						string str = System.Configuration.ConfigurationManager.AppSettings["UseCache"];
 						if (str != null)
 						{
 							// Only "true", in any case, enables caching here. Any other value

@@ -369,10 +369,10 @@ namespace RpContentServiceImpl
                     ContentFault.Throw(ErrorClass.InvalidRequest, ErrorCode.RequiredParameterMissing, "{0}: Null or empty submitterId", methodLogStr);
                 }
                 // A null response leaves the empty package created above as the result.
-                ServiceRef.GetCategorizedSearchStartersPkgResponse contentCategorySearchStartersPkg = contentService.GetCategorizedSearchStartersPkg(submitterId, country, ifModifiedSince);
-                if (contentCategorySearchStartersPkg != null)
+                ServiceRef.GetCategorizedSearchStartersPkgResponse searchStartersPkgResponse = contentService.GetCategorizedSearchStartersPkg(submitterId, country, ifModifiedSince);
+                if (searchStartersPkgResponse != null)
                 {
-                    package = ConvertPackage(contentCategorySearchStartersPkg.Package, contentService);
+                    package = ConvertPackage(searchStartersPkgResponse.Package, contentService);
                 }
             }
             catch (System.ServiceModel.FaultException<ServiceRef.ContentServiceFault> ex)
@@ -381,9 +381,7 @@ namespace RpContentServiceImpl
                 // ContentFault.
                 Log.LogErr("{0}: FaultException from RpContentService - ErrorCode = {1}, Message = {2}", methodLogStr, ex.Detail.ErrCode, ex.Detail.Message);
                 ThrowAsContentFault(ex, null, submitterId);
-                // The return only satisfies the compiler's definite-return rule, because
-                // ThrowAsContentFault is an ordinary call; the closing comment of GetContent
-                // treats these fault paths as not returning.
+                // ThrowAsContentFault always throws, so this return is never reached.
                 return null;
             }
             catch (System.ServiceModel.FaultException<ContentFault>)
@@ -426,10 +424,10 @@ namespace RpContentServiceImpl
                     Log.LogConcern("{0}: Null or empty parameter list.", methodLogStr);
                     ContentFault.Throw(ErrorClass.InvalidRequest, ErrorCode.RequiredParameterMissing, "{0}: Null or empty parameter list", methodLogStr);
                 }
-                ServiceRef.GetCategorizedSearchStartersPkgResponse contentCategorySearchStartersPkg = contentService.GetCategorizedSearchStartersPkg2(deviceId, storeId, retailerId, applicationId, country, lastUpdateToken);
-                if (contentCategorySearchStartersPkg != null)
+                ServiceRef.GetCategorizedSearchStartersPkgResponse searchStartersPkgResponse = contentService.GetCategorizedSearchStartersPkg2(deviceId, storeId, retailerId, applicationId, country, lastUpdateToken);
+                if (searchStartersPkgResponse != null)
                 {
-                    package = ConvertPackage(contentCategorySearchStartersPkg.Package, contentService);
+                    package = ConvertPackage(searchStartersPkgResponse.Package, contentService);
                 }
             }
             catch (System.ServiceModel.FaultException<ServiceRef.ContentServiceFault> ex)
@@ -437,8 +435,7 @@ namespace RpContentServiceImpl
                 // The applicationId, not a submitter, is passed to the fault mapping here.
                 Log.LogErr("{0}: FaultException from RpContentService - ErrorCode = {1}, Message = {2}", methodLogStr, ex.Detail.ErrCode, ex.Detail.Message);
                 ThrowAsContentFault(ex, null, applicationId);
-                // The return only satisfies the compiler's definite-return rule, as in the first
-                // overload.
+                // ThrowAsContentFault always throws, so this return is never reached.
                 return null;
             }
             catch (System.ServiceModel.FaultException<ContentFault>)
@@ -520,13 +517,13 @@ namespace RpContentServiceImpl
                 }
 
                 package.SubmitterToContentCategoryXrefs = new ContentCategoryMap();
-                foreach (ServiceRef.SubmitterToCategoryXRef searchStarterXref in categorizedContentSearchStartersPkg.SubmitterToCategoryMap)
+                foreach (ServiceRef.SubmitterToCategoryXRef submitterXref in categorizedContentSearchStartersPkg.SubmitterToCategoryMap)
                 {
                     ContentCategoryMapping webXref = new ContentCategoryMapping();
-                    webXref.CategoryId = searchStarterXref.CategoryId.ToString();
-                    webXref.IsEnabled = searchStarterXref.IsEnabled;
-                    webXref.SortOrder = searchStarterXref.SortOrder;
-                    webXref.SubmitterId = searchStarterXref.SubmitterId;
+                    webXref.CategoryId = submitterXref.CategoryId.ToString();
+                    webXref.IsEnabled = submitterXref.IsEnabled;
+                    webXref.SortOrder = submitterXref.SortOrder;
+                    webXref.SubmitterId = submitterXref.SubmitterId;
                     package.SubmitterToContentCategoryXrefs.Add(webXref);
                 }
 
@@ -608,12 +605,12 @@ namespace RpContentServiceImpl
             List<ServiceRef.SubmitterToCategoryXRef> subToCatXrefs = new List<ServiceRef.SubmitterToCategoryXRef>();
             foreach (ContentCategoryMapping webXref in package.SubmitterToContentCategoryXrefs)
             {
-                ServiceRef.SubmitterToCategoryXRef searchStarterXref = new ServiceRef.SubmitterToCategoryXRef();
-                searchStarterXref.CategoryId = Convert.ToInt32(webXref.CategoryId);
-                searchStarterXref.IsEnabled = webXref.IsEnabled;
-                searchStarterXref.SortOrder = webXref.SortOrder;
-                searchStarterXref.SubmitterId = webXref.SubmitterId;
-                subToCatXrefs.Add(searchStarterXref);
+                ServiceRef.SubmitterToCategoryXRef submitterXref = new ServiceRef.SubmitterToCategoryXRef();
+                submitterXref.CategoryId = Convert.ToInt32(webXref.CategoryId);
+                submitterXref.IsEnabled = webXref.IsEnabled;
+                submitterXref.SortOrder = webXref.SortOrder;
+                submitterXref.SubmitterId = webXref.SubmitterId;
+                subToCatXrefs.Add(submitterXref);
             }
             categorizedContentSearchStartersPkg.SubmitterToCategoryMap = subToCatXrefs.ToArray();
             // Submitter-to-search-starter links are always sent as an empty array, which matches
