@@ -1,4 +1,4 @@
-// The start: the console program that hosts the content service over SOAP (BasicHttpBinding).
+// The console program that hosts the content service over SOAP (BasicHttpBinding).
 using System;
 using System.Configuration;
 using System.IO;

@@ -32,11 +32,11 @@ namespace RpContentServiceImpl
 
             // Empty strings count as well as nulls. Every invalid id is counted before the fault,
             // so the message gives the full count, e.g. "2 provided content ids were null".
-            int x = contentIds.Count(id => string.IsNullOrEmpty(id));
-            if (x > 0)
+            int nullIds = contentIds.Count(id => string.IsNullOrEmpty(id));
+            if (nullIds > 0)
             {
-                Log.LogConcern("BatchAddContentClassification: {0} provided content id{1} {2} null", x, x > 1 ? "s" : "", x > 1 ? "were" : "was");
-                ContentFault.Throw(ErrorClass.InvalidParameter, ErrorCode.ParameterIsNull, "{0} provided content id{1} {2} null", x, x > 1 ? "s" : "", x > 1 ? "were" : "was");
+                Log.LogConcern("BatchAddContentClassification: {0} provided content id{1} {2} null", nullIds, nullIds > 1 ? "s" : "", nullIds > 1 ? "were" : "was");
+                ContentFault.Throw(ErrorClass.InvalidParameter, ErrorCode.ParameterIsNull, "{0} provided content id{1} {2} null", nullIds, nullIds > 1 ? "s" : "", nullIds > 1 ? "were" : "was");
             }
 
             if (string.IsNullOrEmpty(classificationType))
@@ -62,7 +62,7 @@ namespace RpContentServiceImpl
             //instanciate worker thread and go.
             try
             {
-                System.Threading.Thread jt = new System.Threading.Thread(() =>
+                System.Threading.Thread jobThread = new System.Threading.Thread(() =>
                 {
                     ContentServiceClient client = null;
                     try
@@ -167,7 +167,7 @@ namespace RpContentServiceImpl
                 });
                 // Start returns at once, and the caller does not wait for the job. Completion is
                 // reported only through the shared job status.
-                jt.Start();
+                jobThread.Start();
             }
             catch (Exception ex)
             {
@@ -202,11 +202,11 @@ namespace RpContentServiceImpl
                 ContentFault.Throw(ErrorClass.InvalidParameter, ErrorCode.ParameterIsNull, "no content ids were provided");
             }
 
-            int x = contentIds.Count(id => string.IsNullOrEmpty(id));
-            if (x > 0)
+            int nullIds = contentIds.Count(id => string.IsNullOrEmpty(id));
+            if (nullIds > 0)
             {
-                Log.LogConcern("BatchRemoveContentClassification: {0} provided content id{1} {2} null", x, x > 1 ? "s" : "", x > 1 ? "were" : "was");
-                ContentFault.Throw(ErrorClass.InvalidParameter, ErrorCode.ParameterIsNull, "{0} provided content id{1} {2} null", x, x > 1 ? "s" : "", x > 1 ? "were" : "was");
+                Log.LogConcern("BatchRemoveContentClassification: {0} provided content id{1} {2} null", nullIds, nullIds > 1 ? "s" : "", nullIds > 1 ? "were" : "was");
+                ContentFault.Throw(ErrorClass.InvalidParameter, ErrorCode.ParameterIsNull, "{0} provided content id{1} {2} null", nullIds, nullIds > 1 ? "s" : "", nullIds > 1 ? "were" : "was");
             }
 
             if (string.IsNullOrEmpty(classificationType))
@@ -228,7 +228,7 @@ namespace RpContentServiceImpl
             //instanciate worker thread and go.
             try
             {
-                System.Threading.Thread jt = new System.Threading.Thread(() =>
+                System.Threading.Thread jobThread = new System.Threading.Thread(() =>
                 {
                     ContentServiceClient client = null;
                     try
@@ -324,7 +324,7 @@ namespace RpContentServiceImpl
                 });
                 // The caller is not blocked. The outcome is visible only through the shared job
                 // status.
-                jt.Start();
+                jobThread.Start();
             }
             catch (Exception ex)
             {
@@ -356,11 +356,11 @@ namespace RpContentServiceImpl
                 ContentFault.Throw(ErrorClass.InvalidParameter, ErrorCode.ParameterIsNull, "no content ids were provided");
             }
 
-            int x = contentIds.Count(id => string.IsNullOrEmpty(id));
-            if (x > 0)
+            int nullIds = contentIds.Count(id => string.IsNullOrEmpty(id));
+            if (nullIds > 0)
             {
-                Log.LogConcern("BatchAddContentLinkedClassification: {0} provided content id{1} {2} null", x, x > 1 ? "s" : "", x > 1 ? "were" : "was");
-                ContentFault.Throw(ErrorClass.InvalidParameter, ErrorCode.ParameterIsNull, "{0} provided content id{1} {2} null", x, x > 1 ? "s" : "", x > 1 ? "were" : "was");
+                Log.LogConcern("BatchAddContentLinkedClassification: {0} provided content id{1} {2} null", nullIds, nullIds > 1 ? "s" : "", nullIds > 1 ? "were" : "was");
+                ContentFault.Throw(ErrorClass.InvalidParameter, ErrorCode.ParameterIsNull, "{0} provided content id{1} {2} null", nullIds, nullIds > 1 ? "s" : "", nullIds > 1 ? "were" : "was");
             }
 
             if (string.IsNullOrEmpty(classificationType))
@@ -394,7 +394,7 @@ namespace RpContentServiceImpl
             //instanciate worker thread and go.
             try
             {
-                System.Threading.Thread jt = new System.Threading.Thread(() =>
+                System.Threading.Thread jobThread = new System.Threading.Thread(() =>
                 {
                     ContentServiceClient client = null;
                     try
@@ -511,7 +511,7 @@ namespace RpContentServiceImpl
                     }
                 });
                 // This returns at once. The linked additions continue in the background.
-                jt.Start();
+                jobThread.Start();
             }
             catch (Exception ex)
             {

@@ -191,12 +191,12 @@ namespace RpContentServiceImpl
                 {
                     // Each page gets its own client, since the one before is closed below.
                     var client = new ContentService.ServiceRef.ContentServiceClient();
-                    Filter[] daFilters = { new Filter { Grouping = GroupingType.Design, Id = designIdentifier } };
+                    Filter[] designFilters = { new Filter { Grouping = GroupingType.Design, Id = designIdentifier } };
 
                     ServiceRef.GetContentResponse pgcr;
                     try
                     {
-                        pgcr = client.GetContent(null, ContentService.ServiceRef.Language.LanguageIndependent, daFilters, allContentInfos.Count, Int32.MaxValue);
+                        pgcr = client.GetContent(null, ContentService.ServiceRef.Language.LanguageIndependent, designFilters, allContentInfos.Count, Int32.MaxValue);
                     }
                     catch (FaultException<ContentService.ServiceRef.ContentServiceFault> fault)
                     {
@@ -294,7 +294,7 @@ namespace RpContentServiceImpl
                     ContentFault.Throw(ErrorClass.Downstream, ErrorCode.InvalidSearchId, "Unexpected ID provided");
                 }
 
-                var returnDocument = new ContentFonts();
+                var contentFonts = new ContentFonts();
 
                 if(id == LayoutsMultiSearchId)
                 {
@@ -322,7 +322,7 @@ namespace RpContentServiceImpl
                                 var distincFonts = fonts.Distinct().ToList();
                                 fonts = new FontNames();
                                 fonts.AddRange(distincFonts);
-                                returnDocument.Add(new ContentFont
+                                contentFonts.Add(new ContentFont
                                 {
                                     CosmosId = id,
                                     CosmosPk = document.Obj.Pk,
@@ -344,7 +344,7 @@ namespace RpContentServiceImpl
                         if (document.Obj.Fonts == null || document.Obj.Fonts.Count() == 0) continue;
                         var fonts = new FontNames();
                         fonts.AddRange(document.Obj.Fonts);
-                        returnDocument.Add(new ContentFont
+                        contentFonts.Add(new ContentFont
                         {
                             CosmosId = id,
                             CosmosPk = document.Obj.pk,
@@ -372,7 +372,7 @@ namespace RpContentServiceImpl
                         var distictFonts = fonts.Distinct().ToList();
                         fonts = new FontNames();
                         fonts.AddRange(distictFonts);
-                        returnDocument.Add(new ContentFont
+                        contentFonts.Add(new ContentFont
                         {
                             CosmosId = id,
                             CosmosPk = document.Obj.pk,
@@ -383,7 +383,7 @@ namespace RpContentServiceImpl
                     #endregion
                 }
 
-                return returnDocument;
+                return contentFonts;
                 #endregion
             }
             catch (FaultException<ContentFault>)
@@ -439,7 +439,7 @@ namespace RpContentServiceImpl
                     {
                         ContentService.ServiceRef.ContentInfo info = pgcr.Content[i];
 
-                        var glyphUrl = ExtractSKU(info.Id);
+                        var catalogNumber = ExtractSKU(info.Id);
                         var designId = "";
                         var designGlyphUrl = "";
 
@@ -469,16 +469,16 @@ namespace RpContentServiceImpl
                         #endregion
 
                         #region Build Object
-                        if (glyphUrl == null)
+                        if (catalogNumber == null)
                         {
                             Log.LogWarn($"GetContentByCatalogNumberAndDesign - Could not extract CatalogNumber from content with id: {info.Id}");
                             continue;
                         }
 
                         ContentByCatalogNumberAndDesign contentByCatalogNumberAndDesignResult = null;
-                        if (returnValue.ContainsKey(glyphUrl))
+                        if (returnValue.ContainsKey(catalogNumber))
                         {
-                            contentByCatalogNumberAndDesignResult = returnValue[glyphUrl];
+                            contentByCatalogNumberAndDesignResult = returnValue[catalogNumber];
                             var existingDesignWithContent = contentByCatalogNumberAndDesignResult.Designs.Where(x => x.Id == designId).SingleOrDefault();
                             if(existingDesignWithContent != null)
                             {
@@ -515,7 +515,7 @@ namespace RpContentServiceImpl
                         else
                         {
                             contentByCatalogNumberAndDesignResult = new ContentByCatalogNumberAndDesign();
-                            contentByCatalogNumberAndDesignResult.CatalogNumber = glyphUrl;
+                            contentByCatalogNumberAndDesignResult.CatalogNumber = catalogNumber;
                             contentByCatalogNumberAndDesignResult.Designs = new DesignWithContents();
 
                             var designWithContent = new DesignWithContent();
@@ -530,7 +530,7 @@ namespace RpContentServiceImpl
                             designWithContent.Contents.Add(result);
                             contentByCatalogNumberAndDesignResult.Designs.Add(designWithContent);
 
-                            returnValue[glyphUrl] = contentByCatalogNumberAndDesignResult;
+                            returnValue[catalogNumber] = contentByCatalogNumberAndDesignResult;
                         }
                         
                         #endregion
@@ -583,7 +583,7 @@ namespace RpContentServiceImpl
         #region GetSearchResults
         byte[] GetSearchResults_impl(string searchId, string searchPk, string searchType, string country, string language)
         {
-            string did = string.IsNullOrEmpty(searchPk) ? searchType : searchPk; // depricated variable name support
+            string partitionKey = string.IsNullOrEmpty(searchPk) ? searchType : searchPk; // depricated variable name support
             if (string.IsNullOrEmpty(searchPk) && !string.IsNullOrEmpty(searchType))
             {
                 Log.LogWarn("searchType, which has been depricated, was used in leiu of searchPk");
@@ -591,7 +591,7 @@ namespace RpContentServiceImpl
 
             if (string.Compare(searchId, LayoutsMultiSearchId, true) != 0)
             {
-                var doc = GetJSONDocumentFromDocumentDB(searchId, did, "GetSearchResults", "search results", true);
+                var doc = GetJSONDocumentFromDocumentDB(searchId, partitionKey, "GetSearchResults", "search results", true);
                 if (doc != null)
                 {
                     var sr = doc.DeserializeDocument<CardDesignNamespace.CardDesignSearchResult>();
@@ -602,7 +602,7 @@ namespace RpContentServiceImpl
             }
             else
             {
-                return GetLayoutsMultiSearchResult(did);
+                return GetLayoutsMultiSearchResult(partitionKey);
             }
         }
 

@@ -60,15 +60,15 @@ namespace RpContentServiceImpl
                 if (contentCategoryName != "" && contentCategoryName != null)
                 {
                     contentCategorySearchStarterXRefList = dlxEnt.ContentCategorySearchStarterXRefs
-                        .Where(ContentCategorySearchStarterXRef => (ContentCategorySearchStarterXRef.ContentCategory.CategoryName == contentCategoryName) && (ContentCategorySearchStarterXRef.ContentSearchStarter.ContentSearchStarterCountries.Any(searchStarterCountry => countries.Contains(searchStarterCountry.CountryCode))))
-                        .OrderBy(ContentCategorySearchStarterXRef => ContentCategorySearchStarterXRef.ContentCategory.CategoryName).ThenBy(ContentCategorySearchStarterXRef => ContentCategorySearchStarterXRef.SortOrder).Skip(jtStartIndex).Take(jtPageSize);
+                        .Where(xref => (xref.ContentCategory.CategoryName == contentCategoryName) && (xref.ContentSearchStarter.ContentSearchStarterCountries.Any(searchStarterCountry => countries.Contains(searchStarterCountry.CountryCode))))
+                        .OrderBy(xref => xref.ContentCategory.CategoryName).ThenBy(xref => xref.SortOrder).Skip(jtStartIndex).Take(jtPageSize);
                 }
                 else
                 {
                     // Case where they want all the search starters
                     contentCategorySearchStarterXRefList = dlxEnt.ContentCategorySearchStarterXRefs
-                        .Where(ContentCategorySearchStarterXRef => (ContentCategorySearchStarterXRef.ContentSearchStarter.ContentSearchStarterCountries.Any(searchStarterCountry => countries.Contains(searchStarterCountry.CountryCode))))
-                        .OrderBy(ContentCategorySearchStarterXRef => ContentCategorySearchStarterXRef.ContentCategory.CategoryName).ThenBy(ContentCategorySearchStarterXRef => ContentCategorySearchStarterXRef.SortOrder).Skip(jtStartIndex).Take(jtPageSize);
+                        .Where(xref => (xref.ContentSearchStarter.ContentSearchStarterCountries.Any(searchStarterCountry => countries.Contains(searchStarterCountry.CountryCode))))
+                        .OrderBy(xref => xref.ContentCategory.CategoryName).ThenBy(xref => xref.SortOrder).Skip(jtStartIndex).Take(jtPageSize);
                 }
 
                 foreach (var record in contentCategorySearchStarterXRefList.ToArray())
@@ -132,11 +132,11 @@ namespace RpContentServiceImpl
         {
             CategorySSXRef CategorySSXRef = null;
 
-            var tmpArr = ContentSearchStarterName.Split(new string[] { " -- " }, StringSplitOptions.None);
-            ContentSearchStarterId = tmpArr[0];
+            var idAndName = ContentSearchStarterName.Split(new string[] { " -- " }, StringSplitOptions.None);
+            ContentSearchStarterId = idAndName[0];
             int cssId = Convert.ToInt32(ContentSearchStarterId);
 
-            ContentSearchStarterName = tmpArr[1];
+            ContentSearchStarterName = idAndName[1];
 
             using (DLXEntities dlxEnt = new DLXEntities())
             {
@@ -195,11 +195,11 @@ namespace RpContentServiceImpl
         public CategorySSXRef UpdateContentCategorySearchStarter(int Id, bool IsEnabled, bool IsEnabledAfterRollOff
                                                                          , int SortOrder, string ContentCategoryName, string ContentSearchStarterName, string ContentSearchStarterId)
         {
-            var tmpArr = ContentSearchStarterName.Split(new string[] { " -- " }, StringSplitOptions.None);
-            ContentSearchStarterId = tmpArr[0];
+            var idAndName = ContentSearchStarterName.Split(new string[] { " -- " }, StringSplitOptions.None);
+            ContentSearchStarterId = idAndName[0];
             int ssId = Convert.ToInt32(ContentSearchStarterId);
 
-            ContentSearchStarterName = tmpArr[1];
+            ContentSearchStarterName = idAndName[1];
             CategorySSXRef CategorySSXRef = null;
 
             using (DLXEntities dlxEnt = new DLXEntities())
@@ -355,7 +355,7 @@ namespace RpContentServiceImpl
 
             string fullInstallPath = Path.Combine(baseImportPath, installPath);
             // As in ExportContent, a rooted installPath or ".." segments must not leave the base.
-            if (!IsInsideExportBase(baseImportPath, fullInstallPath))
+            if (!IsInsideBase(baseImportPath, fullInstallPath))
             {
                 Log.LogConcern("ImportContent: install path \"{0}\" is not inside \"{1}\"", installPath, baseImportPath);
                 ContentFault.Throw(ErrorClass.PrimaryError, ErrorCode.InvalidArgument, "install path \"{0}\" is not inside the import folder", installPath);

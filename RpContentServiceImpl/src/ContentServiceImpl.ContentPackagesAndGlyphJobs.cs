@@ -79,7 +79,7 @@ namespace RpContentServiceImpl
             // Path.Combine returns exportPath unchanged when it is rooted, and ".." segments can
             // climb out of the base. Resolving both full paths and comparing them covers both
             // cases.
-            if (!IsInsideExportBase(baseExportPath, fullExportPath))
+            if (!IsInsideBase(baseExportPath, fullExportPath))
             {
                 Log.LogConcern("ExportContent: export path \"{0}\" is not inside \"{1}\"", exportPath, baseExportPath);
                 ContentFault.Throw(ErrorClass.DeveloperError, ErrorCode.ArgumentValueProblem, "export path \"{0}\" is not inside the export folder", exportPath);
@@ -93,8 +93,8 @@ namespace RpContentServiceImpl
                 ContentFault.Throw(ErrorClass.DeveloperError, ErrorCode.ArgumentValueProblem, "folder \"{0}\" already exists", fullExportPath);
             }
 
-            string configFilePath = Path.Combine(baseExportPath, mdbFileName);
-            if (!File.Exists(configFilePath))
+            string emptyMdbFilePath = Path.Combine(baseExportPath, mdbFileName);
+            if (!File.Exists(emptyMdbFilePath))
             {
                 Log.LogConcern("ExportContent: mdb file \"{0}\" does not exist in \"{1}\"", mdbFileName, baseExportPath);
                 ContentFault.Throw(ErrorClass.DeveloperError, ErrorCode.ArgumentValueProblem, "mdb file \"{0}\" does not exist in \"{1}\"", mdbFileName, baseExportPath);
@@ -135,17 +135,17 @@ namespace RpContentServiceImpl
                 {
                     // The empty mdb is the template that BackupData fills. It is copied even when
                     // includeDatabase is false.
-                    File.Copy(configFilePath, exportMdbFilePath);
+                    File.Copy(emptyMdbFilePath, exportMdbFilePath);
                 }
                 else
                 {
-                    File.Copy(configFilePath, exportContentTempMdbFileFullPath);
+                    File.Copy(emptyMdbFilePath, exportContentTempMdbFileFullPath);
                 }
-                Log.LogInfo(" UseLocalTempMDBFile:{0}  Empty Content file copied from:{1} to:{2}", useLocalTempMDBFile, configFilePath, useLocalTempMDBFile ? exportContentTempMdbFileFullPath : exportMdbFilePath);
+                Log.LogInfo(" UseLocalTempMDBFile:{0}  Empty Content file copied from:{1} to:{2}", useLocalTempMDBFile, emptyMdbFilePath, useLocalTempMDBFile ? exportContentTempMdbFileFullPath : exportMdbFilePath);
             }
             catch (Exception ex)
             {
-                Log.LogConcern("ExportContent: Failed to copy mdb file from \"{0}\" to \"{1}\"", configFilePath, exportMdbFilePath);
+                Log.LogConcern("ExportContent: Failed to copy mdb file from \"{0}\" to \"{1}\"", emptyMdbFilePath, exportMdbFilePath);
                 // The new export folder goes too, so a retry with the same path is not refused.
                 Directory.Delete(fullExportPath, true);
                 ContentFault.Throw(ErrorClass.DeveloperError, ErrorCode.ArgumentValueProblem, "failed to cpy mdb file into export directory");
@@ -172,7 +172,7 @@ namespace RpContentServiceImpl
                             try
                             {
                                 client = new ContentServiceClient();
-                                var tempResult = new List<string>();
+                                var expandedIds = new List<string>();
                                 for (int index = 0; index < contentIds.Length; index += chunkSize)
                                 {
                                     var chunk = contentIds.Skip(index).Take(chunkSize).ToArray();
@@ -181,12 +181,12 @@ namespace RpContentServiceImpl
                                     {
                                         throw new Exception("Collection is null");
                                     }
-                                    tempResult.AddRange(fullyFormedResponse.Content.Select(c => c.Id));
+                                    expandedIds.AddRange(fullyFormedResponse.Content.Select(c => c.Id));
                                 }
                                 // Collections from different chunks can share members, so
                                 // duplicates are removed before the backup runs. The expanded list
                                 // replaces the caller's ids only for the rest of this job.
-                                contentIdsList = tempResult.Distinct().ToList();
+                                contentIdsList = expandedIds.Distinct().ToList();
                             }
                             catch (Exception ex)
                             {
@@ -315,7 +315,7 @@ namespace RpContentServiceImpl
             return ContentJobStatus();
         }
 
-        private static bool IsInsideExportBase(string basePath, string path)
+        private static bool IsInsideBase(string basePath, string path)
         {
             try
             {
@@ -563,24 +563,24 @@ namespace RpContentServiceImpl
                     results.Add(cardresult);
                 }
 
-                foreach (var card in doc.Root.Element("Designs").Elements().ToList())
+                foreach (var design in doc.Root.Element("Designs").Elements().ToList())
                 {
-                    var cardresult = new Data();
-                    cardresult.Add(new Datum { Name = "Name", Type = DatumType.DTString, StringVal = new StringVal { Value = card.Element("Name").Value } });
-                    cardresult.Add(new Datum { Name = "Order", Type = DatumType.DTInt, IntVal = new IntVal { Value = int.Parse(card.Element("Order").Value) } });
-                    cardresult.Add(new Datum { Name = "Filters", Type = DatumType.DTString, StringVal = new StringVal { Value = card.Element("Filters").Value } });
+                    var designresult = new Data();
+                    designresult.Add(new Datum { Name = "Name", Type = DatumType.DTString, StringVal = new StringVal { Value = design.Element("Name").Value } });
+                    designresult.Add(new Datum { Name = "Order", Type = DatumType.DTInt, IntVal = new IntVal { Value = int.Parse(design.Element("Order").Value) } });
+                    designresult.Add(new Datum { Name = "Filters", Type = DatumType.DTString, StringVal = new StringVal { Value = design.Element("Filters").Value } });
 
-                    var imgs = card.Element("Images").Elements().ToList();
+                    var imgs = design.Element("Images").Elements().ToList();
                     for (int i = 0; i < imgs.Count; i++)
                     {
                         var img = imgs[i];
-                        cardresult.Add(new Datum { Name = string.Format("Image{0}Type", i), Type = DatumType.DTString, StringVal = new StringVal { Value = img.Name.ToString() } });
-                        cardresult.Add(new Datum { Name = string.Format("Image{0}", i), Type = DatumType.DTString, StringVal = new StringVal { Value = img.Value } });
+                        designresult.Add(new Datum { Name = string.Format("Image{0}Type", i), Type = DatumType.DTString, StringVal = new StringVal { Value = img.Name.ToString() } });
+                        designresult.Add(new Datum { Name = string.Format("Image{0}", i), Type = DatumType.DTString, StringVal = new StringVal { Value = img.Value } });
                     }
 
-                    cardresult.Add(new Datum { Name = "Type", Type = DatumType.DTString, StringVal = new StringVal { Value = "Design" } });
+                    designresult.Add(new Datum { Name = "Type", Type = DatumType.DTString, StringVal = new StringVal { Value = "Design" } });
 
-                    results.Add(cardresult);
+                    results.Add(designresult);
                 }
 
                 return results.ToArray();

@@ -320,30 +320,30 @@ namespace RpContentServiceImpl
             Log.LogDebug("Calling into GetAssets() with submitterId=\"{0}\", language=\"{1}\", contentId={2}, res={3}.",
             	new object[] { submitterId, language.ToString(), cr.Id, resolution.ToString() });
             // An exception from GetAssets is not caught here and propagates to the caller.
-            GetAssetsResponse gcResponse = csClient.GetAssets(submitterId, language, cr.Id, resolution);
+            GetAssetsResponse assetsResponse = csClient.GetAssets(submitterId, language, cr.Id, resolution);
             Log.LogDebug("Returned from GetAssets() with submitterId=\"{0}\", language=\"{1}\", contentId={2}, res={3}.",
             	new object[] { submitterId, language.ToString(), cr.Id, resolution.ToString() });
 
             cr.Backgrounds = new VelnetoRSSWebServicesSchema.Backgrounds();
 
-            for (int i = 0; i < gcResponse.Assets.Length; i++)
+            for (int i = 0; i < assetsResponse.Assets.Length; i++)
             {
-                for (int j = 0; j < gcResponse.Assets[i].AssetInfos.Length; j++)
+                for (int j = 0; j < assetsResponse.Assets[i].AssetInfos.Length; j++)
                 {
                     // Matching is case-insensitive and on the suffix only, so "Page1 Background"
                     // and "background" both qualify. A null Description throws here and fails the
                     // whole calendar.
-                    if (gcResponse.Assets[i].AssetInfos[j].Description.ToLower().EndsWith("background"))
+                    if (assetsResponse.Assets[i].AssetInfos[j].Description.ToLower().EndsWith("background"))
                     {
                         VelnetoRSSWebServicesSchema.Background newBackground = new VelnetoRSSWebServicesSchema.Background();
 
                         // The id is the local file name without extension, so "x/bkg_normal.png"
                         // gives "bkg_normal".
-                        newBackground.Id = Path.GetFileNameWithoutExtension(gcResponse.Assets[i].AssetInfos[j].LocalFilename);
+                        newBackground.Id = Path.GetFileNameWithoutExtension(assetsResponse.Assets[i].AssetInfos[j].LocalFilename);
 
                         // Add suffix so that researchable unique id for background will be contentId.bkg_normal.background etc..
-                        newBackground.Name = gcResponse.Assets[i].AssetInfos[j].Description + "." + j;
-                        newBackground.GlyphURL = HttpUtility.UrlPathEncode(gcResponse.Assets[i].AssetInfos[j].URL);
+                        newBackground.Name = assetsResponse.Assets[i].AssetInfos[j].Description + "." + j;
+                        newBackground.GlyphURL = HttpUtility.UrlPathEncode(assetsResponse.Assets[i].AssetInfos[j].URL);
                         newBackground.ImageURL = newBackground.GlyphURL;
 
                         cr.Backgrounds.Add(newBackground);
@@ -400,8 +400,8 @@ namespace RpContentServiceImpl
                 }
                 catch (Exception ex)
                 {
-	                string jsonResponse = string.Format("Error during WebClient.DownloadData(\"{0}\") => {1}", uri, ex.ToString());
-	                Log.LogDebug("{0} => {1}", key, jsonResponse);
+	                string errorMessage = string.Format("Error during WebClient.DownloadData(\"{0}\") => {1}", uri, ex.ToString());
+	                Log.LogDebug("{0} => {1}", key, errorMessage);
                     jsonString = null;
                 }
 
@@ -502,20 +502,20 @@ namespace RpContentServiceImpl
             cr.Faces = new FaceDescriptions();
             Velneto.RetailPlatform.ContentService.ServiceRef.Resolution resolution = Velneto.RetailPlatform.ContentService.ServiceRef.Resolution.LowResolution;
 
-            GetAssetsResponse gcResponse = csClient.GetAssets(submitterId, language, cr.Id, resolution);
+            GetAssetsResponse assetsResponse = csClient.GetAssets(submitterId, language, cr.Id, resolution);
 
-            for (int i = 0; i < gcResponse.Assets.Length; i++)
+            for (int i = 0; i < assetsResponse.Assets.Length; i++)
             {
-                for (int j = 0; j < gcResponse.Assets[i].AssetInfos.Length; j++)
+                for (int j = 0; j < assetsResponse.Assets[i].AssetInfos.Length; j++)
                 {
-                    if (gcResponse.Assets[i].AssetInfos[j].Description.ToLower().EndsWith("background"))
+                    if (assetsResponse.Assets[i].AssetInfos[j].Description.ToLower().EndsWith("background"))
                     {
                         VelnetoRSSWebServicesSchema.FaceDescription newFace = new VelnetoRSSWebServicesSchema.FaceDescription();
-                        newFace.Id = Path.GetFileNameWithoutExtension(gcResponse.Assets[i].AssetInfos[j].LocalFilename);
+                        newFace.Id = Path.GetFileNameWithoutExtension(assetsResponse.Assets[i].AssetInfos[j].LocalFilename);
                         // Face names are prefixed with the card id, unlike calendar backgrounds,
                         // which use the description plus an index.
-                        newFace.Name = cr.Id + "." + gcResponse.Assets[i].AssetInfos[j].Description;
-                        newFace.GlyphURL = HttpUtility.UrlPathEncode(gcResponse.Assets[i].AssetInfos[j].URL);
+                        newFace.Name = cr.Id + "." + assetsResponse.Assets[i].AssetInfos[j].Description;
+                        newFace.GlyphURL = HttpUtility.UrlPathEncode(assetsResponse.Assets[i].AssetInfos[j].URL);
 
                         cr.Faces.Add(newFace);
                         // Only the first background in each asset group becomes a face, so the
@@ -672,18 +672,18 @@ namespace RpContentServiceImpl
             cr.Backgrounds = new VelnetoRSSWebServicesSchema.Backgrounds();
             Velneto.RetailPlatform.ContentService.ServiceRef.Resolution resolution = Velneto.RetailPlatform.ContentService.ServiceRef.Resolution.MediumResolution;
 
-            GetAssetsResponse gcResponse = csClient.GetAssets(submitterId, language, cr.Id, resolution);
-            if (gcResponse.Assets.Length > 0)
+            GetAssetsResponse assetsResponse = csClient.GetAssets(submitterId, language, cr.Id, resolution);
+            if (assetsResponse.Assets.Length > 0)
             {
                 // Only the first asset group is read; backgrounds and music in later groups are
                 // ignored, and an empty Assets array leaves only the default music.
-                for (int i = 0; i < gcResponse.Assets[0].AssetInfos.Length; i++)
+                for (int i = 0; i < assetsResponse.Assets[0].AssetInfos.Length; i++)
                 {
-                    if (gcResponse.Assets[0].AssetInfos[i].Description.ToLower().EndsWith("background"))
+                    if (assetsResponse.Assets[0].AssetInfos[i].Description.ToLower().EndsWith("background"))
                     {
                         VelnetoRSSWebServicesSchema.Background resBackground = new VelnetoRSSWebServicesSchema.Background();
 
-                        resBackground.Id = Path.GetFileNameWithoutExtension(gcResponse.Assets[0].AssetInfos[i].LocalFilename);
+                        resBackground.Id = Path.GetFileNameWithoutExtension(assetsResponse.Assets[0].AssetInfos[i].LocalFilename);
                         // Themes request MediumResolution, so this branch is not taken as written;
                         // it only applies if the resolution above is changed to LowResolution.
                         if (resolution == Velneto.RetailPlatform.ContentService.ServiceRef.Resolution.LowResolution)
@@ -695,7 +695,7 @@ namespace RpContentServiceImpl
                         // "T12.3", so it stays unique within one theme even when descriptions
                         // repeat.
                         resBackground.Name = cr.Id + "." + i;
-                        resBackground.GlyphURL = HttpUtility.UrlPathEncode(gcResponse.Assets[0].AssetInfos[i].URL);
+                        resBackground.GlyphURL = HttpUtility.UrlPathEncode(assetsResponse.Assets[0].AssetInfos[i].URL);
                         // ImageURL inserts "_scr" before the last four characters of the encoded
                         // glyph URL, so "a/bg.jpg" becomes "a/bg_scr.jpg". This assumes a
                         // four-character extension such as ".jpg"; a URL shorter than four
@@ -704,9 +704,9 @@ namespace RpContentServiceImpl
 
                         cr.Backgrounds.Add(resBackground);
                     }
-                    else if (gcResponse.Assets[0].AssetInfos[i].Type == AssetType.MP3)
+                    else if (assetsResponse.Assets[0].AssetInfos[i].Type == AssetType.MP3)
                     {
-                        cr.Music = HttpUtility.UrlPathEncode(gcResponse.Assets[0].AssetInfos[i].URL);
+                        cr.Music = HttpUtility.UrlPathEncode(assetsResponse.Assets[0].AssetInfos[i].URL);
                     }
                 }
             }

@@ -119,13 +119,13 @@ namespace RpContentServiceImpl
             {
               // The parent key comes from the reference's EntityKey, so the related starter does
               // not have to be loaded.
-              string psSql =
+              string countrySql =
                         String.Format("insert into ContentSearchStarterCountry(Id,ContentSearchStarterId, CountryCode) Values({0},{1},'{2}')",
                             cssc.Id,
                             cssc.ContentSearchStarterReference.EntityKey.EntityKeyValues[0].Value.ToString(),
                             (cssc.CountryCode ?? "").Replace("'", "''"));
 
-              script.AppendLine(psSql);
+              script.AppendLine(countrySql);
             }
             script.AppendLine("GO");
             script.AppendLine("SET IDENTITY_INSERT ContentSearchStarterCountry OFF");
@@ -164,14 +164,14 @@ namespace RpContentServiceImpl
             {
               if (submitterIDList.Contains(x.SubmitterId))
               {
-                string emusiSql = String.Format("insert into ContentCategorySubmitterIdXRef(Id, SortOrder, IsEnabled, SubmitterId, ContentCategoryId) Values({0},{1},{2},'{3}',{4})",
+                string submitterXRefSql = String.Format("insert into ContentCategorySubmitterIdXRef(Id, SortOrder, IsEnabled, SubmitterId, ContentCategoryId) Values({0},{1},{2},'{3}',{4})",
                     x.Id,
                     x.SortOrder,
                     (x.IsEnabled ? 1 : 0),
                     x.SubmitterId.Replace("'", "''"),
                     x.ContentCategoryReference.EntityKey.EntityKeyValues[0].Value.ToString());
                 
-                script.AppendLine(emusiSql);
+                script.AppendLine(submitterXRefSql);
               }
             }
             script.AppendLine("GO");
@@ -187,7 +187,7 @@ namespace RpContentServiceImpl
 
             foreach (var css in cc.ContentCategorySearchStarterXRefs)
             {
-              string emppsSql = String.Format("insert into ContentCategorySearchStarterXRef(Id, SortOrder, IsEnabled, IsEnabledAfterRollOff, ContentCategoryId, ContentSearchStarterId) Values({0},{1},{2},{3},{4},{5})",
+              string starterXRefSql = String.Format("insert into ContentCategorySearchStarterXRef(Id, SortOrder, IsEnabled, IsEnabledAfterRollOff, ContentCategoryId, ContentSearchStarterId) Values({0},{1},{2},{3},{4},{5})",
                   css.Id,
                   css.SortOrder,
                   (css.IsEnabled ? 1 : 0),
@@ -195,7 +195,7 @@ namespace RpContentServiceImpl
                   css.ContentCategoryReference.EntityKey.EntityKeyValues[0].Value.ToString(),
                   css.ContentSearchStarterReference.EntityKey.EntityKeyValues[0].Value.ToString());
               
-              script.AppendLine(emppsSql);
+              script.AppendLine(starterXRefSql);
             }
             script.AppendLine("GO");
             script.AppendLine("SET IDENTITY_INSERT ContentCategorySearchStarterXRef OFF");
@@ -209,7 +209,7 @@ namespace RpContentServiceImpl
              {
                // Schedule rows have RecordId as their identity column and use the scalar Id
                // properties instead of the references.
-               string emppsSql = String.Format("insert into ContentCategorySearchStarterSchedule( RecordId, ContentCategoryId, ContentSearchStarterId, ActivationDayOfYear, DeactivationDayOfYear, SlotNumber) Values({0},{1},{2},{3},{4},{5})",
+               string scheduleSql = String.Format("insert into ContentCategorySearchStarterSchedule( RecordId, ContentCategoryId, ContentSearchStarterId, ActivationDayOfYear, DeactivationDayOfYear, SlotNumber) Values({0},{1},{2},{3},{4},{5})",
                  cssc.RecordId,
                  cssc.ContentCategoryId,
                  cssc.ContentSearchStarterId,
@@ -217,7 +217,7 @@ namespace RpContentServiceImpl
                  cssc.DeactivationDayOfYear,
                  cssc.SlotNumber);
 
-               script.AppendLine(emppsSql);
+               script.AppendLine(scheduleSql);
             }
             script.AppendLine("GO");
             script.AppendLine("SET IDENTITY_INSERT ContentCategorySearchStarterSchedule OFF");
@@ -374,9 +374,9 @@ namespace RpContentServiceImpl
         values.GroupJoin
         (
           DLX.Translations,
-          new Func<string, string>(valueLhs => valueLhs),
-          new Func<Translation, string>(translationRhs => translationRhs.LookupKey),
-          new Func<string, IEnumerable<Translation>, Tuple<string, IEnumerable<Translation>>>((valueLhs, translations) => new Tuple<string, IEnumerable<Translation>>(valueLhs, translations))
+          valueLhs => valueLhs,
+          translationRhs => translationRhs.LookupKey,
+          (valueLhs, translations) => new Tuple<string, IEnumerable<Translation>>(valueLhs, translations)
         )
         .SelectMany
         (
@@ -384,13 +384,13 @@ namespace RpContentServiceImpl
           (valueLhs_translations, translationRhs) => new { valueLhs_translations, translationRhs}
         ).Where
         (
-          valueLhs_translation => (valueLhs_translation.translationRhs.LanguageCode == (int)language)
+          pair => (pair.translationRhs.LanguageCode == (int)language)
         ).OrderBy
         (
-          coalesce => coalesce.valueLhs_translations.Item1
+          pair => pair.valueLhs_translations.Item1
         ).Select
         (
-          coalesce => new { Id = coalesce.valueLhs_translations.Item1, Name = coalesce.translationRhs.Text }
+          pair => new { Id = pair.valueLhs_translations.Item1, Name = pair.translationRhs.Text }
         );
 
       foreach (var f in result)
@@ -629,7 +629,7 @@ namespace RpContentServiceImpl
         {
           languageStr = "en_US";
         }
-        lng = (Language)0;
+        lng = Language.Unspecified;
 
         // it is OK to have the language string map to something that is not an ICU 
         // locale, so long as there is an associated ICU locale.  Valid examples are 

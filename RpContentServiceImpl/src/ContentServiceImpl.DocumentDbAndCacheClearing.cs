@@ -53,8 +53,7 @@ namespace RpContentServiceImpl
             try
             {
                 // Reading the property can throw; any exception other than a ContentFault is
-                // logged and turned into an InternalSystemError fault, so callers only ever see
-                // ContentFault from this method.
+                // logged and turned into an InternalSystemError fault.
                 docDb = DocumentDB;
             }
             catch (FaultException<ContentFault>)
@@ -119,8 +118,7 @@ namespace RpContentServiceImpl
             if (languageFilters.Count() > 0)
             {
                 var filterLanguage = languageFilters.First().Id;
-                // The second argument passed as false is kept as is; its effect lies in
-                // ConvertLanguage.
+                // permitAll is false, so ConvertLanguage refuses the language "all".
                 language = ConvertLanguage(filterLanguage, false);
                 if (languageFilters.Count() > 1)
                 {
@@ -231,10 +229,10 @@ namespace RpContentServiceImpl
 
             try
             {
-                ObjectCacheCmls occlms = new ObjectCacheCmls(cacheName);
+                ObjectCacheCmls cache = new ObjectCacheCmls(cacheName);
                 // RemoveAll is called through the IObjectCache interface; a false result is turned
                 // into a fault here.
-                if (!((RPCommonDefs.IObjectCache)occlms).RemoveAll())
+                if (!((RPCommonDefs.IObjectCache)cache).RemoveAll())
                 {
                     Log.LogErr("ObjectCacheCmls(" + cacheName + ").RemoveAll returned false");
                     ContentFault.Throw(ErrorClass.System, ErrorCode.InternalSystemError, "Failed to clear cache");

@@ -261,7 +261,7 @@ namespace RpContentServiceImpl
                     // These images must be located under the Images folder and have the exact name specified.
                     List<string> imageFolders = job.Where(x => x.Name == "ImageFolder").Select(x => x.StringVal.Value).ToList();
                     List<string> imageNames = job.Where(x => x.Name == "Image").Select(x => x.StringVal.Value).ToList();
-                    List<string> image = new List<string>();
+                    List<string> imagePaths = new List<string>();
                     string imagesBase = Path.Combine(configPath, "Images");
                     foreach (string iName in imageNames)
                     {
@@ -273,7 +273,7 @@ namespace RpContentServiceImpl
                             Log.LogConcern("GlyphinateContent: image \"{0}\" is not located under the Images folder", iName);
                             ContentFault.Throw(ErrorClass.Param, ErrorCode.ParamOotBounds, "image \"{0}\" is not located under the Images folder", iName);
                         }
-                        image.Add(imagePath);
+                        imagePaths.Add(imagePath);
                     }
                     if (imageFolders != null && imageFolders.Count > 0)
                     {
@@ -290,10 +290,10 @@ namespace RpContentServiceImpl
                             try
                             {
                                 string[] folderFiles = Directory.GetFiles(folderPath);
-                                foreach (string sfiles in folderFiles)
+                                foreach (string filePath in folderFiles)
                                 {
                                     // GetFiles returns paths that already include folderPath.
-                                    image.Add(sfiles);
+                                    imagePaths.Add(filePath);
                                 }
                             }
                             catch (Exception e)
@@ -306,13 +306,13 @@ namespace RpContentServiceImpl
 
                     // Make sure that all the images are usable.  An image can be unusable
                     // when it is too large to be handled by the content glyphinator's components.
-                    var usableImages = ContentGlyphinator.UsableImages(image);
+                    var usableImages = ContentGlyphinator.UsableImages(imagePaths);
 
                     // usableImages is compared by count first; the slower per-item difference is
                     // only built when some image was dropped.
-                    if (image.Count != usableImages.Count)
+                    if (imagePaths.Count != usableImages.Count)
                     {
-                        var unusedImages = image.Where(x => !usableImages.Contains(x)).ToList();
+                        var unusedImages = imagePaths.Where(x => !usableImages.Contains(x)).ToList();
 
                         // .db, .pdf and .DS_Store files are removed only from the log message, not
                         // from processing. EndsWith is case-sensitive here, so ".PDF" is still
@@ -474,20 +474,20 @@ namespace RpContentServiceImpl
                     };
                     data.Add(currentStatus2Datum);
                 }
-                var percentageDone = new Datum
+                var percentageDatum = new Datum
                 {
                     Type = DatumType.DOUBLE,
                     Name = "Percentage",
                     DoubleVal = new DoubleVal { Value = mContentJobStatusPercentage }
                 };
-                data.Add(percentageDone);
-                var jobType = new Datum
+                data.Add(percentageDatum);
+                var jobTypeDatum = new Datum
                 {
                     Type = DatumType.STRING,
                     Name = "JobType",
                     StringVal = new StringVal { Value = (!String.IsNullOrEmpty(mContentJobStatusType) ? mContentJobStatusType : "") }
                 };
-                data.Add(jobType);
+                data.Add(jobTypeDatum);
             }
 
             // InProgress is read after the lock is released, so it can differ from the snapshot

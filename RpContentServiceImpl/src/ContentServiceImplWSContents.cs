@@ -140,8 +140,8 @@ namespace RpContentServiceImpl
                                 };
                                 // The same parent object is reused for every pair. Only the sub
                                 // classification changes with each inner iteration.
-                                RpContentService.Classification[] cls2 = new RpContentService.Classification[] { cls, subCls };
-                                string suswd = SuperSubmitterId;
+                                RpContentService.Classification[] classificationArray = new RpContentService.Classification[] { cls, subCls };
+                                string superSubmitterId = SuperSubmitterId;
 
                                 lock (mContentJobStatusLockObject)
                                 {
@@ -157,7 +157,7 @@ namespace RpContentServiceImpl
                                     // The parent and sub classification are sent together as one
                                     // linked pair. Only the pair is removed, not either
                                     // classification on its own.
-                                    svc.RemoveContentInfoLinkedClassification(suswd, language, contentId, cls2);
+                                    svc.RemoveContentInfoLinkedClassification(superSubmitterId, language, contentId, classificationArray);
                                     modifiedCount = modifiedCount + 1;
                                 }
                                 catch (System.ServiceModel.FaultException<Velneto.RetailPlatform.ContentService.ServiceRef.ContentServiceFault> ex)
@@ -290,7 +290,7 @@ namespace RpContentServiceImpl
                             ContentServiceImpl.mContentJobStatusMessage = "Batch Update Content Popularity started";
                         }
                         svc = new RpContentService.ContentServiceClient();
-                        string suswd = SuperSubmitterId;
+                        string superSubmitterId = SuperSubmitterId;
                         foreach (var contentId in contentIds)
                         {
                             lock (mContentJobStatusLockObject)
@@ -301,7 +301,7 @@ namespace RpContentServiceImpl
                             // There is no per-item handler around this call. The first fault ends
                             // the loop through the outer catches, and earlier items keep their new
                             // popularity.
-                            svc.UpdateContentInfoPopularity(suswd, language, contentId, updatedPopularity);
+                            svc.UpdateContentInfoPopularity(superSubmitterId, language, contentId, updatedPopularity);
                             modifiedCount = modifiedCount + 1;
                         }
                         lock (mContentJobStatusLockObject)
@@ -398,7 +398,7 @@ namespace RpContentServiceImpl
                         {
                             ContentServiceImpl.mContentJobStatusMessage = "Batch Add Content Attribute started";
                         }
-                        string suswd = SuperSubmitterId;
+                        string superSubmitterId = SuperSubmitterId;
                         svc = new RpContentService.ContentServiceClient();
                         // The GroupingType is built from the enum name, and the filter below
                         // compares against the same string. Both must use the same form for the
@@ -421,7 +421,7 @@ namespace RpContentServiceImpl
                                 // the item's existing GROUP6 values untouched. The returned
                                 // content info is used to find what else is already in that
                                 // dimension.
-                                var ci = svc.AddContentInfoClassification(suswd, language, contentId, cls);
+                                var ci = svc.AddContentInfoClassification(superSubmitterId, language, contentId, cls);
                                 // A null Classifications collection yields a null list rather than
                                 // an empty one, and the checks below treat both the same way.
                                 List<Velneto.RetailPlatform.ContentService.ServiceRef.Classification> classifications = ci.Classifications == null ? null : ci.Classifications.Where(x => x.GroupingType == Velneto.RetailPlatform.ContentService.ServiceRef.ClassificationDimension.GROUP6.ToString()).ToList();
@@ -433,7 +433,7 @@ namespace RpContentServiceImpl
                                 {
                                     foreach (Velneto.RetailPlatform.ContentService.ServiceRef.Classification toVerify in classifications)
                                     {
-                                        svc.RemoveContentInfoClassification(suswd, language, contentId, toVerify);
+                                        svc.RemoveContentInfoClassification(superSubmitterId, language, contentId, toVerify);
                                     }
                                 }
                                 // The item is counted only after both the add and all removals
@@ -545,7 +545,7 @@ namespace RpContentServiceImpl
                             ContentServiceImpl.mContentJobStatusMessage = "Batch Update Content Expiration Date started";
                         }
                         svc = new RpContentService.ContentServiceClient();
-                        string suswd = SuperSubmitterId;
+                        string superSubmitterId = SuperSubmitterId;
                         foreach (var contentId in contentIds)
                         {
                             lock (mContentJobStatusLockObject)
@@ -555,7 +555,7 @@ namespace RpContentServiceImpl
                             }
                             // As in the popularity job, a fault here ends the whole job through
                             // the outer catches.
-                            svc.UpdateContentInfoExpirationDate(suswd, language, contentId, expirationDate);
+                            svc.UpdateContentInfoExpirationDate(superSubmitterId, language, contentId, expirationDate);
                             modifiedCount = modifiedCount + 1;
                         }
                         lock (mContentJobStatusLockObject)
@@ -633,11 +633,11 @@ namespace RpContentServiceImpl
 
                 // Passing false here differs from the batch methods, which pass true.
                 RpContentService.Language language = ConvertLanguage(languageStr, false);
-                string suswd = SuperSubmitterId;
+                string superSubmitterId = SuperSubmitterId;
 
                 svc = new RpContentService.ContentServiceClient();
                 
-                var ci = svc.GetContentClassifications(suswd, language, contentId);
+                var ci = svc.GetContentClassifications(superSubmitterId, language, contentId);
                 // A null reply means contentDetail stays null, and null is what the caller
                 // receives.
                 if (ci != null)

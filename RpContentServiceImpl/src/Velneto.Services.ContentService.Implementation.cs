@@ -150,9 +150,8 @@ namespace RpContentServiceImpl
                     ThrowAsContentFault(ex, null, submitterId);
                 }
 
-                // The compiler treats ContentFault.Throw and ThrowAsContentFault as ordinary
-                // calls, so a return is required here. The caller sees null only if neither helper
-                // throws.
+                // ContentFault.Throw and ThrowAsContentFault always throw, so this return is never
+                // reached.
                 return null;
             }
             catch (System.ServiceModel.FaultException<ContentFault>)
