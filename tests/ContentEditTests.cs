@@ -44,7 +44,7 @@ namespace Tests
         /// </summary>
         public static string[] Content()
         {
-            bool seeded = mSeeded.Value;
+            _ = mSeeded.Value;
             string[] ids = Enumerable.Range(1, 3).Select(i => "S5-" + ++mCount).ToArray();
             using (var db = new DLXEntities())
             {

@@ -30,7 +30,7 @@ namespace Tests
 
         public static void Ensure()
         {
-            bool seeded = mSeeded.Value;
+            _ = mSeeded.Value;
         }
 
         /// <summary>
@@ -71,10 +71,10 @@ namespace Tests
             using (var db = new DLXEntities())
             {
                 ContentInfo[] cards = Cards.Select(id => AddContent(db, id, "Cards", "P4-CARD")).ToArray();
-                db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = cards[0], LanguageCode = 1033 });
-                db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = cards[0], LanguageCode = 1036 });
-                AddTranslation(db, Cards[0], 1033, "Winter card");
-                AddTranslation(db, Cards[0], 1036, "Carte d'hiver");
+                db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = cards[0], LanguageCode = (int)LanguageCode.en_US });
+                db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = cards[0], LanguageCode = (int)LanguageCode.fr_FR });
+                AddTranslation(db, Cards[0], (int)LanguageCode.en_US, "Winter card");
+                AddTranslation(db, Cards[0], (int)LanguageCode.fr_FR, "Carte d'hiver");
                 AddAsset(db, cards[0], 1, "Layout", "Front background", "front.png");
                 AddAsset(db, cards[0], 2, "Layout", "Inside background", "inside.png");
                 var winter = new Group { Identifier = "S4-Winter", Active = true, CreatedAt = DateTime.UtcNow };
@@ -103,11 +103,11 @@ namespace Tests
                 Assign(db, d3, cards[3]);
 
                 var category = new ContentCategory { CategoryName = "S4-Cat", DisplayName = "S4-Cat name", Description = "S4-Cat text" };
-                AddTranslation(db, "S4-Cat name", 1036, "Catégorie");
+                AddTranslation(db, "S4-Cat name", (int)LanguageCode.fr_FR, "Catégorie");
                 category.ContentCategorySubmitterIdXRefs.Add(new ContentCategorySubmitterIdXRef { SubmitterId = Kiosk, SortOrder = 1, IsEnabled = true });
                 for (int i = 1; i <= 2; i++)
                 {
-                    var starter = new ContentSearchStarter { Name = "S4-Starter" + i, Filters = "Usage=Cards,Class=Seed4", GlyphURL = "", DisplayName = "S4-Starter" + i, IsEnabled = true };
+                    var starter = new ContentSearchStarter { Name = "S4-Starter" + i, Filters = "Usage=Cards,Class=" + Class, GlyphURL = "", DisplayName = "S4-Starter" + i, IsEnabled = true };
                     starter.ContentSearchStarterCountries.Add(new ContentSearchStarterCountry { CountryCode = i == 1 ? "ALL" : "US" });
                     db.ContentSearchStarters.AddObject(starter);
                     category.ContentCategorySearchStarterXRefs.Add(new ContentCategorySearchStarterXRef { ContentSearchStarter = starter, SortOrder = i, IsEnabled = true });

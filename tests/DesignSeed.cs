@@ -31,7 +31,7 @@ namespace Tests
 
         public static void Ensure()
         {
-            bool seeded = mSeeded.Value;
+            _ = mSeeded.Value;
         }
 
         /// <summary>The local glyph file of content (language: glyph.LCN.png, else glyph.png).</summary>
@@ -84,15 +84,15 @@ namespace Tests
                     content.Vendor = vendor;
                     if (card.Item1 == P2)
                     {
-                        db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = content, LanguageCode = 1033 });
-                        db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = content, LanguageCode = 1036 });
+                        db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = content, LanguageCode = (int)LanguageCode.en_US });
+                        db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = content, LanguageCode = (int)LanguageCode.fr_FR });
                     }
                 }
                 ContentSeed.AddContent(db, K1, "Cards").Class = "S6-Coll";
                 ContentSeed.AddContent(db, K2, "Cards").Class = "S6-Coll";
-                ContentSeed.AddTranslation(db, "CONTENT_GENDER", 1036, "S6-Genre");
-                ContentSeed.AddTranslation(db, "S6-Spring", 1036, "S6-Printemps");
-                ContentSeed.AddTranslation(db, "S6-Vendor", 1036, "S6-Fournisseur");
+                ContentSeed.AddTranslation(db, "CONTENT_GENDER", (int)LanguageCode.fr_FR, "S6-Genre");
+                ContentSeed.AddTranslation(db, "S6-Spring", (int)LanguageCode.fr_FR, "S6-Printemps");
+                ContentSeed.AddTranslation(db, "S6-Vendor", (int)LanguageCode.fr_FR, "S6-Fournisseur");
                 db.SaveChanges();
             }
             foreach (string id in new[] { P3, P2, L1, Q1, Bad })

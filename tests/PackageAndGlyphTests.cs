@@ -60,10 +60,10 @@ namespace Tests
                 cards[2].Width = Cfg.GetDouble(kind, "Width");
                 cards[2].Height = Cfg.GetDouble(kind, "Height");
                 ContentSeed.Assign(db, d1, cards);
-                db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = cards[0], LanguageCode = 1033 });
-                db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = cards[0], LanguageCode = 1036 });
-                ContentSeed.AddTranslation(db, "S7-C1", 1036, "Carte sept");
-                ContentSeed.AddTranslation(db, "S7-P3", 1036, "Carte préférée");
+                db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = cards[0], LanguageCode = (int)LanguageCode.en_US });
+                db.ContentInfoLanguages.AddObject(new ContentInfoLanguage { ContentInfo = cards[0], LanguageCode = (int)LanguageCode.fr_FR });
+                ContentSeed.AddTranslation(db, "S7-C1", (int)LanguageCode.fr_FR, "Carte sept");
+                ContentSeed.AddTranslation(db, "S7-P3", (int)LanguageCode.fr_FR, "Carte préférée");
                 ContentSeed.AddAsset(db, cards[0], 1, "Layout", "Front", "front.png");
                 Group spring = db.Groups.FirstOrDefault(g => g.Identifier == "S7-Spring") ?? new Group { Identifier = "S7-Spring", Active = true, CreatedAt = DateTime.UtcNow };
                 db.ContentGroupings.AddObject(new ContentGrouping { ContentInfo = cards[0], Group6 = spring });
